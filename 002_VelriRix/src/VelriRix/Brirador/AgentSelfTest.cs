@@ -1,0 +1,431 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace VelriRix.Business.Brirador
+{
+    public static partial class AgentSelfTest
+    {
+        private sealed class PollTestServer
+        {
+            // Fields
+            public ConcurrentQueue<JObject> polls;
+
+            public int badSignatures;
+
+            public int pollCount;
+
+            public ConcurrentQueue<JObject> resultPosts;
+            public TcpListener listener;
+            public Func<FakeRequest, Tuple<int, string>> handler;
+
+            public List<JObject> pollList;
+            public JObject result;
+
+            // Methods
+            internal Tuple<int, string> Handle(FakeRequest request)
+            {
+                if (request.Path == "/api/connector/poll")
+                {
+                    JObject poll = JObject.Parse(request.Body);
+                    this.polls.Enqueue(poll);
+                    // The agent's key travels on every poll, next to the proof it signed.
+                    JObject jwk = poll["agentKey"] as JObject;
+                    if (jwk == null || !AgentKey.VerifyPoll(jwk, "134", "SELFTEST-CLOUD",
+                            (long)poll["timestamp"], (string)poll["signature"]))
+                    {
+                        Interlocked.Increment(ref this.badSignatures);
+                        return Tuple.Create<int, string>(403, "{\"error\":\"agent_proof_invalid\"}");
+                    }
+                    
+                    int i = Interlocked.Increment(ref this.pollCount);
+                    if (i == 1)
+                    {
+                        string sealed_pt = AgentKey.PlaceOf("134", "autocount", "sql.password");
+                        JObject config = new JObject()
+                        {
+                            ["version"] = "v1",
+                            ["connections"] = new JArray(new JObject()
+                                {
+                                    ["name"] = "autocount",
+                                    ["sql"] = new JObject()
+                                    {
+                                        ["server"] = "127.0.0.1,1",
+                                        ["database"] = "AED_SELFTEST",
+                                        ["user"] = "selftest",
+                                        ["password"] = AgentKey.Seal(
+                                            (string)jwk["n"], (string)jwk["e"], "selftest-sql", sealed_pt)
+                                    },
+                                    ["tables"] = new JArray("dbo.IV")
+                                }
+                            )
+                        };
+                        return Tuple.Create<int, string>(200, new JObject()
+                            {
+                                ["commands"] = new JArray(),
+                                ["configVersion"] = "v1",
+                                ["config"] = config
+                            }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                    }
+                    
+                    if (i == 2)
+                    {
+                        JObject command = new JObject()
+                        {
+                            ["requestId"] = "c1",
+                            ["connection"] = "autocount",
+                            ["kind"] = "source.query",
+                            ["timeoutSeconds"] = 15,
+                            ["body"] = new JObject()
+                            {
+                                ["sql"] = "SELECT [x] FROM [dbo].[Payroll]",
+                                ["parameters"] = new JArray(),
+                                ["commandTimeoutSeconds"] = 15,
+                                ["maxRows"] = 10
+                            }
+                        };
+                        return Tuple.Create<int, string>(200, new JObject()
+                            {
+                                ["commands"] = new JArray(command),
+                                ["configVersion"] = "v1"
+                            }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                    }
+                    
+                    Thread.Sleep(300);
+                    return Tuple.Create<int, string>(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
+                }
+                
+                if (request.Path == "/api/connector/results")
+                {
+                    JObject j = JObject.Parse(request.Body);
+                    this.resultPosts.Enqueue(j);
+                    IEnumerable<string> accepted = ((JArray)j["results"]).Select<JToken, string>((Func<JToken, string>)((JToken x) => (string)x["requestId"]));
+                    return Tuple.Create<int, string>(200, new JObject()
+                    {
+                        ["accepted"] = new JArray(accepted),
+                        ["unknown"] = new JArray()
+                    }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                }
+                
+                return Tuple.Create<int, string>(404, "{}");
+
+            }
+            
+            internal async Task AcceptLoopAsync()
+            {
+                while (true)
+                {
+                    PollConnection connection = new PollConnection();
+                    connection.owner = this;
+                    try
+                    {
+                        TcpClient tcpClient = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
+                        connection.client = tcpClient;
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
+                    
+                   _ = Task.Run((Func<Task>)connection.ServeAsync);
+                }
+                
+            }
+            internal bool PollsWereSigned() =>
+                this.pollList.Count >= 3 && badSignatures == 0;
+
+            internal string DescribePolls() => "polls=" + (this.pollList.Count).ToString((IFormatProvider)CultureInfo.InvariantCulture) + ", bad signatures=" + this.badSignatures.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+
+            internal bool FirstPollHasNoConnections()
+            {
+                return this.pollList.Count > 0 && ((JArray)this.pollList[0]["connections"]).Count == 0 && this.pollList[0]["configVersion"] == null;
+            }
+            
+            internal bool SecondPollListsConnection()
+            {
+                if (this.pollList.Count < 2)
+                    return false;
+                
+                JObject jobject = (JObject)((JArray)this.pollList[1]["connections"]).Single<JToken>();
+                if ((string)jobject["name"] == "autocount" && string.Join(",", jobject["kinds"].Select<JToken, string>(k => (string)k)) == "source.query")
+                    return (string)this.pollList[1]["configVersion"] == "v1";
+                
+                return false;
+            }
+
+            internal bool QueryWasRefusedByPolicy() => this.result != null && !(bool)this.result["ok"] && (string)this.result["error"][(object)"kind"] == "policy" && (string)this.result["error"][(object)"message"] != "Unknown connection.";
+
+            internal string DescribeResult() => this.result == null ? "no result" : this.result.ToString(Formatting.None, Array.Empty<JsonConverter>());
+
+            internal bool PollsCarryNoSecrets() =>
+                System.Linq.Enumerable.All<JObject>((System.Collections.Generic.IEnumerable<JObject>)this.pollList, (System.Func<JObject, bool>)(poll => (poll.ToString(Formatting.None, Array.Empty<JsonConverter>())).IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0 && (poll.ToString(Formatting.None, Array.Empty<JsonConverter>())).IndexOf("selftest-sql", StringComparison.Ordinal) < 0));
+        }
+        private sealed class PollConnection
+        {
+            // Fields
+            public TcpClient client;
+            public AgentSelfTest.PollTestServer owner;
+
+            // Methods
+            internal async Task ServeAsync()
+            {
+                using (TcpClient connection = this.client)
+                using (NetworkStream stream = this.client.GetStream())
+                {
+                    try
+                    {
+                        while (await AgentSelfTest.ServeOneAsync(stream, this.owner.handler).ConfigureAwait(false))
+                        {
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+        private sealed class PairingTestServer
+        {
+            // Fields
+            public ConcurrentQueue<JObject> pairBodies;
+
+            public ConcurrentQueue<JObject> polls;
+
+            public int pollCount;
+            public int approvedAt;
+            public TcpListener listener;
+            public Func<FakeRequest, Tuple<int, string>> handler;
+
+            public JObject pair;
+            public PairingResult paired;
+            public PairingResult refused;
+            public string pendingSeen;
+            public string approvalAfter;
+            public List<string> served;
+
+            // Methods
+            internal Tuple<int, string> Handle(FakeRequest request)
+            {
+                if (request.Path == "/api/connector/pair") {
+                    JObject body = JObject.Parse(request.Body);
+                    this.pairBodies.Enqueue(body);
+                    if (!AgentKey.VerifyPair((JObject)body["agentKey"], (string)body["code"], (string)body["agentId"],
+                            (long)body["timestamp"], (string)body["signature"]))
+                        return Tuple.Create<int, string>(403,
+                            "{\"error\":\"agent_proof_invalid\",\"message\":\"bad signature\"}");
+                    if ((string)body["code"] != "4K7QM2XP9")
+                        return Tuple.Create<int, string>(404,
+                            "{\"error\":\"code_unknown\",\"message\":\"This code is not known.\"}");
+                    
+                    return Tuple.Create<int, string>(200, new JObject()
+                    {
+                        ["workspaceId"]   = 140,
+                        ["workspaceName"] = "ABC Trading",
+                        ["agentId"]       = body["agentId"],
+                        ["kind"]          = "autocount",
+                        ["token"]         = "ist_paired_selftest",
+                        ["fingerprint"]   = AgentKey.FingerprintOf(AgentKey.Thumbprint((string)body["agentKey"][(object)"n"], (string)body["agentKey"][(object)"e"])),
+                        ["status"]        = "pending"
+                    }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                }
+                
+                if (request.Path == "/api/connector/poll")
+                {
+                    JObject poll = JObject.Parse(request.Body);
+                    this.polls.Enqueue(poll);
+                    int i = Interlocked.Increment(ref this.pollCount);
+                    if (i < this.approvedAt)
+                        return Tuple.Create<int, string>(200,
+                            "{\"commands\":[],\"approval\":\"pending\",\"fingerprint\":\"AAAA BBBB CCCC DDDD\"}");
+                    
+                    if (i == this.approvedAt) {
+                        JObject jwk = (JObject)poll["agentKey"];
+                        Func<string, string, JObject> makeConnection = (name, database) => new JObject()
+                        {
+                            ["name"] = name,
+                            ["sql"] = new JObject()
+                            {
+                                ["server"] = ".\\A2006",
+                                ["database"] = database,
+                                ["user"] = "reader",
+                                ["password"] = AgentKey.Seal((string)jwk["n"], (string)jwk["e"], "pw", AgentKey.PlaceOf("140", name, "sql.password"))
+                            },
+                            ["tables"] = new JArray("dbo.IV")
+                        };
+                        var config = new JObject();
+                        config["version"] = "v1";
+                        config["connections"] = new JArray((object)new[]
+
+                        {
+                            makeConnection("autocount", "AED_ABC"),
+                            makeConnection("sneaky", "AED_ABCHOLD")
+                        });
+                        return Tuple.Create<int, string>(200, new JObject
+                        {
+                            ["commands"] = new JArray((object)new object[0]),
+                            ["configVersion"] = "v1",
+                            ["config"] = config
+                        }.ToString(Formatting.None, new JsonConverter[0]));
+                    }
+
+                    Thread.Sleep(200);
+                    return Tuple.Create<int, string>(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
+                }
+                return Tuple.Create<int, string>(404, "{}");
+            }
+            
+            internal async Task AcceptLoopAsync()
+            {
+                while (true)
+                {
+                    AgentSelfTest.PairingConnection connection = new PairingConnection();
+                    connection.owner = this;
+                    try
+                    {
+                        TcpClient tcpClient = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
+                        connection.client = tcpClient;
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
+
+                    _ = Task.Run((Func<Task>)connection.ServeAsync);
+                }
+                
+            }
+            internal bool PairRequestWasSent() =>
+                this.pair != null && (string)this.pair["code"] == "4K7QM2XP9" &&
+                (string)this.pair["agentId"] == "SELFTEST-JOIN" && (string)this.pair["book"][(object)"database"] == "AED_ABC" &&
+                (string)this.pair["book"][(object)"company"] == "ABC Trading Sdn Bhd" && this.pair["agentKey"][(object)"d"] == null;
+
+            internal bool PairingSucceeded() => this.paired != null && this.paired.Ok && this.paired.WorkspaceId == "140" && this.paired.WorkspaceName == "ABC Trading" && this.paired.Token == "ist_paired_selftest";
+
+            internal string DescribePaired() => this.paired == null ? "no answer" : this.paired.ErrorCode + " " + this.paired.ErrorMessage;
+
+            internal bool RefusalNamesUnknownCode()
+            {
+                return this.refused != null && !this.refused.Ok && this.refused.ErrorCode == "code_unknown" && this.refused.ErrorMessage == "This code is not known.";
+            }
+            
+            internal bool PendingFingerprintSeen() =>
+                this.pendingSeen == "AAAA BBBB CCCC DDDD" && this.approvalAfter == null;
+
+            internal bool OnlyApprovedBookServed() => this.served != null && served.SequenceEqual(new[] { "autocount" });
+
+            internal string DescribeServed() => this.served == null ? "none" : string.Join(",", this.served);
+        }
+        private sealed class PairingConnection
+        {
+            // Fields
+            public TcpClient client;
+            public AgentSelfTest.PairingTestServer owner;
+
+            // Methods
+            internal async Task ServeAsync()
+            {
+                using (TcpClient connection = this.client)
+                using (NetworkStream stream = this.client.GetStream())
+                {
+                    try
+                    {
+                        while (await AgentSelfTest.ServeOneAsync(stream, this.owner.handler).ConfigureAwait(false))
+                        {
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+        private sealed class GuardChecks
+        {
+            // Fields
+            public Runner r;
+            public HashSet<string> tables;
+
+            // Methods
+            internal void Allows(string name, string sql)
+            {
+                AgentSelfTest.AllowedCase vl = new AgentSelfTest.AllowedCase();
+
+                vl.owner    = this;
+                vl.sql      = sql;
+                vl.refusal = null;
+                this.r.Check("guard allows: " + name, new System.Func<bool>(vl.Passes), new System.Func<string>(vl.Refusal));
+            }
+            
+            internal void Refuses(string name, string sql)
+            {
+                AgentSelfTest.RefusedCase vl = new AgentSelfTest.RefusedCase();
+                
+                vl.owner    = this;
+                vl.sql      = sql;
+                vl.refusal  = null;
+                this.r.Check("guard refuses: " + name, new System.Func<bool>(vl.Passes), new System.Func<string>(vl.Refusal));
+            }
+        }
+        private sealed class AllowedCase
+        {
+            // Fields
+            public string refusal;
+
+            public string sql;
+
+            public AgentSelfTest.GuardChecks owner;
+
+            // Methods
+            internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) == null;
+            internal string Refusal() => this.refusal;
+        }
+        private sealed class RefusedCase
+        {
+            // Fields
+            public string refusal;
+
+            public string sql;
+
+            public AgentSelfTest.GuardChecks owner;
+
+            // Methods
+            internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) != null;
+            internal string Refusal() => refusal;
+        }
+    }
+
+    /// <summary>
+    /// An error the connector reports to its server rather than a stack trace: its
+    /// machine-readable kind and message, optionally naming the column and the document
+    /// number it concerns.
+    /// </summary>
+    public sealed class ConnectorException : Exception
+    {
+        public ConnectorException(string kind, string message, string column = null, string docNo = null)
+            : base(message)
+        {
+            Kind = kind;
+            Column = column;
+            DocNo = docNo;
+        }
+
+        public string Kind { get; }
+        public string Column { get; }
+        public string DocNo { get; }
+
+        public JObject ToErrorJson()
+        {
+            var result = new JObject { ["kind"] = Kind, ["message"] = Message };
+            if (!string.IsNullOrEmpty(Column)) result["column"] = Column;
+            if (!string.IsNullOrEmpty(DocNo)) result["docNo"] = DocNo;
+            return result;
+        }
+    }
+}
