@@ -272,7 +272,7 @@ namespace Brirador.ModuleSources.Databases
                 Single = single
             };
 
-            plan.Children.Join.AddRange(child.Join.Keys.Select(x => x.Name));
+            plan.Children.Join.AddRange(child.Join.Select(x => x.Key.Name));
             plan.Children.Select.AddRange(child.SelectColumns().Select(x => x.Name));
 
             plan.Children.OrderBy.AddRange(child.OrderBy.Select(x => new PlanOrder(x.Key.Name, x.Value)));

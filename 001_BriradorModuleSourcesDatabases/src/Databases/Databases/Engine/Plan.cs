@@ -116,7 +116,7 @@ namespace Brirador.ModuleSources.Databases
                 }
             }
             checkPredicate(plan.Where ?? ConstPredicate.True, plan, scope, -1, 0);
-            if (plan.Kind == PlanKind.Page)
+            if (plan.Kind == PlanKind.Rows)
             {
                 if (plan.Take < 1 || plan.Take > MaxPageSize || plan.Offset < 0)
                 {

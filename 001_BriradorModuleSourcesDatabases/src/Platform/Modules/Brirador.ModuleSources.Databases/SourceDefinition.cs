@@ -330,7 +330,7 @@ namespace Brirador.ModuleSources.Databases
                     case JArray list:
                         foreach (var entry in list.OfType<JObject>())
                         {
-                            var raw = Text(entry[SourceDefinition.BlockKey] ?? entry["value"]);
+                            var raw = Text(entry["code"] ?? entry["value"]);
                             var state = Text(entry["state"] ?? entry["name"]);
                             if (raw != null && !string.IsNullOrEmpty(state))
                             {
