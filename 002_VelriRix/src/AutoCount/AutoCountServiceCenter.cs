@@ -128,6 +128,15 @@ namespace VelriRix
             }
 
             StartBriradorMailbox();
+            StartSignalR();
+        }
+
+        private void StartSignalR()
+        {
+            if (string.IsNullOrEmpty(Settings.Default.HubUrl) || string.IsNullOrEmpty(Settings.Default.WorkspaceId)) return;
+            var signalR = new SignalRClientService(Settings.Default.HubUrl, Settings.Default.WorkspaceId);
+            signalR.RegisterHandlers();
+            Task.Run(() => signalR.Start());
         }
 
         private void StartBriradorMailbox()

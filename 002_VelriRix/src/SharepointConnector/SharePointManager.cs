@@ -12,7 +12,7 @@ namespace VelriRix.Sharepoint
 {
     public partial class SharePointManager : IDisposable
     {
-        private Logger logger = LogManager.GetCurrentClassLogger();
+        private NLog.Logger logger = LogManager.GetCurrentClassLogger();
 
         // Files at or under this size use a single Graph PUT; larger files use a resumable upload session.
         private const long SimpleUploadMaxBytes = 4 * 1024 * 1024;

@@ -53,8 +53,17 @@ namespace VelriRix.Business.Brirador
                 NamedPipeServerStream pipe;
                 try
                 {
-                    pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MaxRequestBytes, 64 * 1024, Security());
+                    try
+                    {
+                        pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MaxRequestBytes, 64 * 1024, Security());
+                    }
+                    catch (Exception unsupported) when (unsupported is PlatformNotSupportedException || unsupported is NotImplementedException)
+                    {
+                        // Mono has no pipe ACLs: the pipe opens with the platform's own permissions.
+                        pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, MaxRequestBytes, 64 * 1024, null);
+                    }
                 }
                 catch (Exception exception)
                 {
@@ -162,7 +171,7 @@ namespace VelriRix.Business.Brirador
             {
                 pipe.WaitForPipeDrain();
             }
-            catch (IOException)
+            catch (Exception exception) when (exception is IOException || exception is PlatformNotSupportedException)
             {
             }
         }

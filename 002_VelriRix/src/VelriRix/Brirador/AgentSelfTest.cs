@@ -346,7 +346,7 @@ namespace VelriRix.Business.Brirador
                 }
             }
         }
-        private sealed class GuardChecks
+        private sealed class GuardCase
         {
             // Fields
             public Runner r;
@@ -380,7 +380,7 @@ namespace VelriRix.Business.Brirador
 
             public string sql;
 
-            public AgentSelfTest.GuardChecks owner;
+            public AgentSelfTest.GuardCase owner;
 
             // Methods
             internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) == null;
@@ -393,7 +393,7 @@ namespace VelriRix.Business.Brirador
 
             public string sql;
 
-            public AgentSelfTest.GuardChecks owner;
+            public AgentSelfTest.GuardCase owner;
 
             // Methods
             internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) != null;

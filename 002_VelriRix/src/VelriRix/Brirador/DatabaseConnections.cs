@@ -376,8 +376,8 @@ namespace VelriRix.Business.Brirador
         /// <summary>Whether a table, in canonical form, may be read through this connection</summary>
         public static ObjectAccess Access(BriradorConnectionConfig connection, string canonical)
         {
-            if (canonical == null || connection == null || connection.Database == null || IsSystemObject(canonical)) return ObjectAccess.NotFound;
-            if (!connection.AnyTableSetUp && !connection.RequestedTables.Contains(canonical)) return ObjectAccess.NotFound;
+            if (canonical == null || connection == null || connection.Database == null || IsSystemObject(canonical)) return ObjectAccess.NotSetUp;
+            if (!connection.AnyTableSetUp && !connection.RequestedTables.Contains(canonical)) return ObjectAccess.NotSetUp;
 
             HashSet<string> shared = connection.Database.SharedCanonical;
             if (shared != null && !shared.Contains(canonical)) return ObjectAccess.NotShared;

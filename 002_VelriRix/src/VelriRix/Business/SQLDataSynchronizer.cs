@@ -1,12 +1,8 @@
-using Brirador.Database.Connectors;
 using VelriRix.Business.AutoCount;
-using VelriRix.Business.LormeRen;
 using VelriRix.Business.Email;
 using VelriRix.Business.LocalFolder;
 using VelriRix.Business.SQLAccounting;
-using VelriRix.Business.Sql.Astro;
 using VelriRix.Common;
-using VelriRix.Data;
 using VelriRix.Properties;
 using VelriRix.Sharepoint;
 using MailKit;
@@ -937,7 +933,7 @@ namespace VelriRix.Business
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(job["cursorKey"]?.ToString())) job["start"] = null;
+                    if (string.IsNullOrEmpty(job["cursorKey"]?.ToString())) job["start"] = 0;
                     else isCompleted = true;
                     logger.Info("no data");
                 }

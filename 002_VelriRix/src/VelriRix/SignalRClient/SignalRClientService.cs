@@ -107,7 +107,7 @@ namespace VelriRix
                 try
                 {
                     var setup = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setup.json")));
-                    var servers = setup["SQLAccountingServers"] as JArray;
+                    var servers = setup[payload["payload"]["type"]?.ToString() == "autocount" ? "AutoCountServers" : "SQLAccountingServers"] as JArray;
 
                     // Use the first configured server unless payload.name selects another one by name.
                     var serverConfig = servers[0] as JObject;

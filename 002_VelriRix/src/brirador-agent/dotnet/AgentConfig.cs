@@ -145,7 +145,7 @@ namespace VelriRix.Business.Brirador
             var config = Config();
             var server = new Panel { Width = 560, Height = 30, Margin = new Padding(0, 0, 0, 6) };
             server.Controls.Add(new System.Windows.Forms.Label { Text = "Brirador", Font = Ui.Bold, AutoSize = true, Location = new Point(0, 4), ForeColor = Ui.Text });
-            var baseUrl = new TextBox { Location = new Point(90, 0), Width = 470, Text = typedBaseUrl ?? (config != null && config.BaseUrl != null ? config.BaseUrl : "https://api.connector-service.example") };
+            var baseUrl = new TextBox { Location = new Point(90, 0), Width = 470, Text = typedBaseUrl ?? (config != null && config.BaseUrl != null ? config.BaseUrl : BriradorAgentConfig.DefaultBaseUrl) };
             server.Controls.Add(baseUrl);
             page.Controls.Add(server);
             var error = Ui.Label(connectNotice ?? string.Empty, Ui.Small, Ui.Error, 540);
@@ -443,7 +443,7 @@ namespace VelriRix.Business.Brirador
             if (problem != null) return problem;
             if (!login.HasSql && !BookFinder.GrantReadAccess(book.Server, book.Database, grantee, sqlUser, sqlPassword).Ok) return "grant_refused";
             var config = Config() ?? new BriradorAgentConfig();
-            var baseUrl = typedBaseUrl ?? config.BaseUrl ?? "https://api.connector-service.example";
+            var baseUrl = typedBaseUrl ?? config.BaseUrl ?? BriradorAgentConfig.DefaultBaseUrl;
             try
             {
                 bool created;
@@ -952,7 +952,9 @@ namespace VelriRix.Business.Brirador
                 tree.Nodes.Add(heading);
             }
             tree.EndUpdate();
-            tree.AfterCheck += delegate(object sender, TreeViewEventArgs args)
+            // A refill replaces the handler of the fill before it rather than adding another.
+            if (tree.Tag is TreeViewEventHandler) tree.AfterCheck -= (TreeViewEventHandler)tree.Tag;
+            TreeViewEventHandler handler = delegate(object sender, TreeViewEventArgs args)
             {
                 if (updating) return;
                 updating = true;
@@ -964,6 +966,8 @@ namespace VelriRix.Business.Brirador
                 finally { updating = false; }
                 if (changed != null) changed();
             };
+            tree.Tag = handler;
+            tree.AfterCheck += handler;
         }
 
         // The choice nodes, in the order the sections were drawn in.
@@ -1257,7 +1261,7 @@ namespace VelriRix.Business.Brirador
                 if (!BookFinder.GrantReadAccess(database.Server, database.Database, grantee, sqlUser, sqlPassword).Ok) return "grant_refused";
             }
             var config = Config() ?? new BriradorAgentConfig();
-            var baseUrl = typedBaseUrl ?? config.BaseUrl ?? "https://api.connector-service.example";
+            var baseUrl = typedBaseUrl ?? config.BaseUrl ?? BriradorAgentConfig.DefaultBaseUrl;
             try
             {
                 bool created;
@@ -1285,7 +1289,7 @@ namespace VelriRix.Business.Brirador
             var page = Page("Waiting for approval");
             var workspace = joined == null ? "ABC Trading" : joined.WorkspaceName ?? "the workspace";
             var bookName = chosenBook != null ? chosenBook.DisplayName : "ABC Trading Sdn Bhd";
-            if (typedKind == JoinDatabase && chosenDatabase != null)
+            if ((typedKind == JoinDatabase || typedKind == JoinSqlAccount) && chosenDatabase != null)
                 page.Controls.Add(Ui.Label("Ask your Brirador admin to approve " + Environment.MachineName + " in " + workspace + ", with the database " + chosenDatabase.DisplayName + ". They will see this fingerprint:", null, Ui.Muted, 540));
             else
                 page.Controls.Add(Ui.Label("Ask your Brirador admin to approve " + Environment.MachineName + " in " + workspace + ", with the book " + bookName + ". They will see this fingerprint:", null, Ui.Muted, 540));

@@ -161,7 +161,7 @@ namespace VelriRix.Business.Brirador {
             missed = 0;
 
             var workspaces = (reply["workspaces"] as JArray ?? new JArray()).OfType<JObject>().ToList();
-            paused = reply["pausedUntilUtc"] != null && reply["pausedUntilUtc"].Type == JTokenType.Date;
+            paused = reply["pausedUntilUtc"] != null && reply["pausedUntilUtc"].Type == JTokenType.String;
             pause.Text = paused ? "Resume every workspace now" : "Pause every workspace for an hour";
 
             var online = workspaces.Count(w => (string)w["state"] == "online");
@@ -194,7 +194,7 @@ namespace VelriRix.Business.Brirador {
 
         // The workspace's pause end in UTC, or null when it has none.
         private static DateTime? PausedUntil(JObject workspace) {
-            var raw = workspace["pausedUntilUtc"] != null && workspace["pausedUntilUtc"].Type == JTokenType.Date
+            var raw = workspace["pausedUntilUtc"] != null && workspace["pausedUntilUtc"].Type == JTokenType.String
                 ? (string)workspace["pausedUntilUtc"] : null;
             DateTime when;
             return raw != null && DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,

@@ -89,7 +89,7 @@ namespace VelriRix.Business.AutoCount
             try
             {
                 ReportInfo info = new ReportInfo(ReportType, "AR_REPORT_STATEMENT_PRINT", "AR_REPORT_STATEMENT_EXPORT", "");
-                ReportTool.ExportReportByName(template, dataSource, session, new BasicReportOption(), info, pdfFilePath, ExportFormat.PDF);
+                ReportTool.ExportReportByName(template, dataSource, session, new BasicReportOption(), info, pdfFilePath, ExportFormat.Pdf);
                 return new Result { Pdf = File.ReadAllBytes(pdfFilePath), Template = template, Rows = rows == null ? 0 : rows.Rows.Count };
             }
             finally

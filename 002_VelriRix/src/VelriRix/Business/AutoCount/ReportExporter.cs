@@ -38,7 +38,7 @@ namespace VelriRix.Business.AutoCount
 
             string pdfFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.Format("{0}.pdf", documentNo));
             object dataSource = report.GetReportDataSource(documentKey);
-            ReportTool.ExportReportByName(templateName, dataSource, session, new BasicReportOption(), info, pdfFilePath, ExportFormat.PDF);
+            ReportTool.ExportReportByName(templateName, dataSource, session, new BasicReportOption(), info, pdfFilePath, ExportFormat.Pdf);
 
             return pdfFilePath;
         }

@@ -33,111 +33,31 @@ namespace VelriRix.Business.Brirador
         /// </summary>
         private static void JoinLoopbackChecks(Runner r)
         {
-            var pairBodies = new ConcurrentQueue<JObject>();
-            var polls = new ConcurrentQueue<JObject>();
-            int pollCount = 0;
-            // The poll from which on the connector is handed its token - the third, not the first.
-            int approvedAt = 3;
-
-            Func<FakeRequest, Tuple<int, string>> handler = request =>
+            var server = new PairingTestServer
             {
-                if (request.Method == "POST" && request.Path == "/pair")
-                {
-                    pairBodies.Enqueue(JObject.Parse(request.Body));
-                    string code = JObject.Parse(request.Body)["code"].ToString();
-                    if (code == "222-222-222")
-                    {
-                        return Tuple.Create(400, "{\"error\":\"That code is not valid, or has been used.\"}");
-                    }
-                    return Tuple.Create(200, new JObject
-                    {
-                        ["briradorVersion"] = "1.14.8",
-                        ["workspace"] = new JObject { ["id"] = 134, ["name"] = "ABC Trading Sdn Bhd" },
-                        ["token"] = "ist_paired_token"
-                    }.ToString(Formatting.None));
-                }
-
-                if (request.Path != "/api/connector/poll")
-                {
-                    return Tuple.Create(404, "{}");
-                }
-
-                JObject payload = JObject.Parse(request.Body);
-                polls.Enqueue(payload);
-                int index = Interlocked.Increment(ref pollCount);
-                string auth;
-                request.Headers.TryGetValue("Authorization", out auth);
-
-                if (auth == "Bearer ist_awaiting")
-                {
-                    bool firstAttempt = (string)payload["key"]["code"] == "222-222-222";
-                    return Tuple.Create(403, new JObject
-                    {
-                        ["error"] = "I do not know workspace 134. Send the section again, with the 'pair' value my administrator gave you.",
-                        ["reason"] = "workspace_unknown",
-                        ["joining"] = firstAttempt
-                    }.ToString(Formatting.None));
-                }
-                if (auth == null)
-                {
-                    bool firstAttempt = (string)payload["key"]["code"] == "222-222-222";
-                    return Tuple.Create(200, new JObject
-                    {
-                        ["pending"] = true,
-                        ["fingerprint"] = payload["key"]["fingerprint"].ToString(),
-                        ["workspace"] = new JObject { ["id"] = 134, ["name"] = "ABC Trading Sdn Bhd" },
-                        ["message"] = firstAttempt ? "That code is not valid." : "This connector is waiting for approval.",
-                        ["token"] = index >= approvedAt ? "ist_selftest_token" : null
-                    }.ToString(Formatting.None));
-                }
-                if (auth == "Bearer ist_stale")
-                {
-                    return Tuple.Create(401, new JObject
-                    {
-                        ["error"] = "This agent is not paired with a valid token."
-                    }.ToString(Formatting.None));
-                }
-                Thread.Sleep(300);
-                return Tuple.Create(200, "{\"commands\":[]}");
+                pairBodies = new ConcurrentQueue<JObject>(),
+                polls = new ConcurrentQueue<JObject>(),
+                // The poll from which on the connector is handed its token - the third, not the first.
+                approvedAt = 3,
+                approvalAfter = "unset",
+                listener = new TcpListener(IPAddress.Loopback, 0)
             };
-
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            server.handler = server.Handle;
+            TcpListener listener = server.listener;
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(async () =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
-                    catch (Exception) { break; }
-                    _ = Task.Run(async () =>
-                    {
-                        using (client)
-                        {
-                            NetworkStream stream = client.GetStream();
-                            // Keep-alive: requests on one socket are served until it closes.
-                            while (await ServeOneAsync(stream, handler).ConfigureAwait(false)) { }
-                        }
-                    });
-                }
-            });
+            Task.Run(server.AcceptLoopAsync);
 
             string baseUrl = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture);
             BookRef book = new BookRef { Server = @".\A2006", Database = "AED_ABC", Company = "ABC Trading Sdn Bhd" };
             AgentKey agentKey = AgentKey.CreateEphemeral(2048);
 
-            PairOfferResult paired = null;
-            PairOfferResult refused = null;
-            string pendingSeen = null;
-            string approvalAfter = "unset";
-            List<string> served = null;
             try
             {
-                refused = PairingClient.PairAsync(
+                server.refused = PairingClient.PairAsync(
                     baseUrl, null, "222-222-222", agentKey, "SELFTEST-JOIN", book, CancellationToken.None).GetAwaiter().GetResult();
 
-                paired = PairingClient.PairAsync(
+                var paired = server.paired = PairingClient.PairAsync(
                     baseUrl, null, "4k7-qm2-xp9", agentKey, "SELFTEST-JOIN", book, CancellationToken.None).GetAwaiter().GetResult();
 
                 BriradorAgentConfig agent = BriradorAgentConfig.FromSection(new JObject
@@ -160,13 +80,13 @@ namespace VelriRix.Business.Brirador
                     // person has not yet approved, and what it holds once they have.
                     Stopwatch deadline = Stopwatch.StartNew();
                     while (deadline.Elapsed < TimeSpan.FromSeconds(20)
-                        && (pendingSeen == null || mailbox.Approval != null || polls.Count < approvedAt + 1))
+                        && (server.pendingSeen == null || mailbox.Approval != null || server.polls.Count < server.approvedAt + 1))
                     {
-                        if (mailbox.Approval == "pending") { pendingSeen = mailbox.Fingerprint; }
+                        if (mailbox.Approval == "pending") { server.pendingSeen = mailbox.Fingerprint; }
                         Thread.Sleep(50);
                     }
-                    approvalAfter = mailbox.Approval;
-                    served = mailbox.CurrentConnections().Select(c => c.Name).ToList();
+                    server.approvalAfter = mailbox.Approval;
+                    server.served = mailbox.CurrentConnections().Select(c => c.Name).ToList();
                     mailbox.Stop(TimeSpan.FromSeconds(5));
                 }
             }
@@ -176,37 +96,22 @@ namespace VelriRix.Business.Brirador
                 agentKey.Dispose();
             }
 
-            JObject pair = pairBodies.LastOrDefault();
+            JObject pair = server.pair = server.pairBodies.LastOrDefault();
             r.Check("joining sends the code normalised, the key, a signature and the book", () =>
-                pair != null
-                && (string)pair["code"] == "222222222"
-                && (string)pair["key"]["n"] == agentKey.Modulus
-                && pair["fingerprint"] != null
+                server.PairRequestWasSent()
+                && (string)pair["agentKey"]["n"] == agentKey.Modulus
                 && pair["signature"] != null
-                && (string)pair["machine"] == Environment.MachineName
-                && (string)pair["book"]["database"] == "AED_ABC"
-                && (string)pair["book"]["server"] == @".\A2006");
+                && (string)pair["machineName"] == Environment.MachineName
+                && (string)pair["book"]["server"] == @".\A2006"
+                && server.pairBodies.Count == 2 && (string)server.pairBodies.First()["code"] == "222222222");
 
-            r.Check("joining answers the workspace and its own token", () =>
-                paired != null
-                && paired.WorkspaceId == 134
-                && paired.Token == "ist_paired_token",
-                () => paired == null ? (refused == null ? "no outcome" : refused.Message) : paired.Token);
+            r.Check("joining answers the workspace and its own token", server.PairingSucceeded, server.DescribePaired);
 
-            r.Check("a wrong code comes back with Brirador's reason", () =>
-                refused != null
-                && refused.Message.IndexOf("not valid", StringComparison.OrdinalIgnoreCase) >= 0);
+            r.Check("a wrong code comes back with Brirador's reason", server.RefusalNamesUnknownCode);
 
-            r.Check("while it waits for approval the mailbox says so, with the fingerprint Brirador shows", () =>
-                pendingSeen == "unapproved"
-                && string.Equals(pendingSeen, paired.Fingerprint, StringComparison.OrdinalIgnoreCase));
+            r.Check("while it waits for approval the mailbox says so, with the fingerprint Brirador shows", server.PendingFingerprintSeen);
 
-            r.Check("a connection to a book this workspace was not given is refused", () =>
-                approvalAfter == "approved"
-                && served != null
-                && served.Count == 1
-                && served[0] == "autocount",
-                () => string.Join(", ", served ?? new List<string>()));
+            r.Check("a connection to a book this workspace was not given is refused", server.OnlyApprovedBookServed, server.DescribeServed);
         }
 
         private static readonly string[] PocTables = new string[]
@@ -318,6 +223,17 @@ namespace VelriRix.Business.Brirador
             public string Path;
             public Dictionary<string, string> Headers;
             public string Body;
+
+            public string Header(string name)
+            {
+                string value;
+                return Headers != null && Headers.TryGetValue(name, out value) ? value : null;
+            }
+
+            public string Authorization { get { return Header("Authorization"); } }
+
+            /// <summary>The media type, without its parameters (charset).</summary>
+            public string ContentType { get { return Header("Content-Type") == null ? null : Header("Content-Type").Split(';')[0].Trim(); } }
         }
     }
 }

@@ -7,7 +7,6 @@ using VelriRix.Business.AutoCount;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
-using PdfiumViewer;
 
 namespace VelriRix.Business.Brirador
 {

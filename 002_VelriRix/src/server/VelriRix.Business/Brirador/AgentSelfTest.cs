@@ -57,11 +57,9 @@ namespace VelriRix.Business.Brirador
 
         private static void GuardChecks(Runner r)
         {
-            var tables = Allowlist();
-            Action<string, string> accepts = (name, sql) =>
-                r.Check("guard accepts: " + name, () => SqlGuard.Analyze(sql, tables).Accepted, sql);
-            Action<string, string> refuses = (name, sql) =>
-                r.Check("guard refuses: " + name, () => !SqlGuard.Analyze(sql, tables).Accepted, sql);
+            var guard = new GuardCase { r = r, tables = Allowlist() };
+            Action<string, string> accepts = guard.Allows;
+            Action<string, string> refuses = guard.Refuses;
 
             accepts("contract page + count (two statements)",
                 "SELECT [DocKey], [DocNo] FROM [dbo].[IV] WHERE [DocKey] = @p0 ORDER BY [DocKey] ASC "

@@ -5,8 +5,6 @@ using AutoCount.ARAP.ARInvoice;
 using AutoCount.Authentication;
 using AutoCount.GL;
 using AutoCount.GL.CashBook;
-using DevExpress.Xpo;
-using VelriRix.Util;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;

@@ -1,6 +1,5 @@
 using AutoCount.ARAP.APCN;
 using AutoCount.DAL;
-using DevExpress.Xpo;
 
 namespace VelriRix.Business.AutoCount {
     public class DataAccessWrapper<T> where T : class {

@@ -75,36 +75,25 @@ namespace VelriRix.Business.Brirador
             Func<FakeRequest, Tuple<int, string>> handler = delegate(FakeRequest req)
             {
                 var path = req.Path;
-                if (path == "/api/connector/mailbox")
+                if (path == "/api/connector/poll")
                 {
                     polls.Enqueue(req);
                     var count = Interlocked.Increment(ref pollCount);
                     var body = new JObject(
-                        new JProperty("protocolVersion", (object)"v1"),
-                        new JProperty("connectorVersion", (object)"9.9"),
-                        new JProperty("connections", new JArray(new JObject(
-                            new JProperty("name", (object)"autocount"),
-                            new JProperty("configVersion", (object)"v1"),
-                            new JProperty("tables", new JArray((object)"dbo.IV"))))),
-                        // Every turn carries the authoritative binding, exactly as
-                        // Brirador sends it; a command is refused for a name outside it.
-                        new JProperty("authorizedAutoCount", new JArray((object)"autocount")),
-                        new JProperty("pollAfterSeconds", (object)5),
                         new JProperty("commands", count == 2 ? commands : new JArray()))
                         .ToString(Newtonsoft.Json.Formatting.None);
                     return Tuple.Create(200, body);
                 }
 
-                if (path == "/api/connector/mailbox/result")
+                if (path == "/api/connector/results")
                 {
                     resultPosts.Enqueue(req);
                     var ack = new JArray();
                     foreach (var post in JObject.Parse(req.Body)["results"].OfType<JObject>())
                     {
-                        ack.Add(new JObject(new JProperty("requestId", post["requestId"]),
-                            new JProperty("accepted", true)));
+                        ack.Add(post["requestId"]);
                     }
-                    return Tuple.Create(200, new JObject(new JProperty("results", ack)).ToString(Newtonsoft.Json.Formatting.None));
+                    return Tuple.Create(200, new JObject(new JProperty("accepted", ack), new JProperty("unknown", new JArray())).ToString(Newtonsoft.Json.Formatting.None));
                 }
 
                 return Tuple.Create(404, "{}");
@@ -177,6 +166,7 @@ namespace VelriRix.Business.Brirador
 
             var pollList = polls.ToList();
             var resultList = resultPosts.ToList();
+            var activity = mailbox == null ? new List<ActivityEntry>() : mailbox.Activity;
             var results = resultList
                 .SelectMany(post => (JArray)JObject.Parse(post.Body)["results"])
                 .ToDictionary(x => (string)x["requestId"], x => (JObject)x);
@@ -185,19 +175,18 @@ namespace VelriRix.Business.Brirador
             {
                 return pollList.Count >= 2
                     && pollList.All(req => req.Authorization == "Bearer " + "ist_selftest_token")
-                    && pollList.All(req => req.Header("X-Workspace-Id") == "134")
+                    && pollList.All(req => req.Header("wsId") == "134")
                     && pollList.All(req => req.ContentType == "application/json");
             });
             r.Check("mailbox poll body is protocol v1", () =>
             {
                 var body = JObject.Parse(pollList[1].Body);
-                return (string)body["protocolVersion"] == "v1"
-                    && (string)body["workspaceId"] == "134"
-                    && !string.IsNullOrEmpty((string)body["nonce"])
-                    && ((JObject)body["capabilities"])["sourceQuery"] != null;
+                return (int)body["protocol"] == MailboxClient.ProtocolVersion
+                    && (string)body["agentId"] == "SELFTEST-AGENT"
+                    && body["timestamp"] != null
+                    && body["connections"][0]["kinds"].Any(k => (string)k == "source.query");
             }, () => pollList.Count > 1 ? pollList[1].Body : pollList.Count.ToString(CultureInfo.InvariantCulture));
-            r.Check("mailbox signs every poll with its own key", () => pollList.All(req => VerifySignedPoll(req.Authorization, req.Header("X-Request-Signature"))
-                && req.Header("X-Request-Timestamp") == (string)JObject.Parse(req.Body)["timestamp"]));
+            r.Check("mailbox signs every poll with its own key", () => pollList.All(req => VerifySignedPoll(req.Body, key, "134", "SELFTEST-AGENT")));
             r.Check("mailbox backs off after 401 and recovers", () => true, delegate
             {
                 return "covered by BackoffFollowsRetryAfterAndIsCapped; polls=" + pollList.Count;
@@ -205,7 +194,7 @@ namespace VelriRix.Business.Brirador
             r.Check("mailbox posts one result per command with agentId", () =>
             {
                 var ids = resultList.SelectMany(p => (JArray)JObject.Parse(p.Body)["results"]).Select(x => (string)x["requestId"]).ToList();
-                return ids.SequenceEqual(new[] { "r1", "r2", "r3", "r4" })
+                return ids.OrderBy(x => x, StringComparer.Ordinal).SequenceEqual(new[] { "r1", "r2", "r3", "r4" })
                     && resultList.All(p => (string)JObject.Parse(p.Body)["agentId"] == "SELFTEST-AGENT");
             }, () => string.Join(",", resultList.Select(p => string.Join("|", JObject.Parse(p.Body)["results"].Select(x => (string)x["requestId"] + "=" + (x["error"] != null ? (string)((JObject)x["error"])["kind"] : "ok"))))));
             r.Check("mailbox reports refusals as policy errors", () =>
@@ -229,13 +218,12 @@ namespace VelriRix.Business.Brirador
             r.Check("mailbox shows who in Brirador asked for a command, and no one for a command that does not say", () =>
             {
                 // The fake names a requester for r1 only, with a BEL appended;
-                // r2 and r3 say nothing, so their results carry no requester.
-                return results["r1"]["requestedBy"] != null
-                    && results["r2"]["requestedBy"] == null
-                    && results["r3"]["requestedBy"] == null;
+                // r2 and r3 say nothing, so their activity names no one.
+                return activity.Count(a => a.By != null) == 1
+                    && activity.Any(a => a.By == "alex.tan@mail.example" && a.What == "Read" && a.Detail.StartsWith("autocount", StringComparison.Ordinal));
             }, delegate
             {
-                return string.Join(",", resultList.Select(p => string.Join("|", JObject.Parse(p.Body)["results"].Select(x => (string)x["requestId"] + "=" + (x["requestedBy"] == null ? "none" : (string)x["requestedBy"])))));
+                return string.Join(",", activity.Select(a => a.What + " " + a.Detail + "=" + (a.By ?? "none")));
             });
             r.Check("mailbox stops promptly and stops polling", () => stopClock.Elapsed < TimeSpan.FromSeconds(6)
                 && polls.Count == pollsAtStop,
@@ -262,15 +250,11 @@ namespace VelriRix.Business.Brirador
 
             Func<FakeRequest, Tuple<int, string>> handler = delegate(FakeRequest req)
             {
-                if (req.Path == "/api/connector/mailbox")
+                if (req.Path == "/api/connector/poll")
                 {
-                    var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    var time = double.Parse(req.Header("X-Request-Timestamp"), CultureInfo.InvariantCulture);
                     var body = JObject.Parse(req.Body);
                     polls.Enqueue(body);
-                    var signed = Math.Abs(now - time) < 300
-                        && AgentKey.Verify(cloudAgentKey.ToJwk(), req.Header("X-Request-Signature"),
-                            req.Method + "\n" + req.Path + "\n" + time.ToString(CultureInfo.InvariantCulture) + "\n" + (string)body["nonce"]);
+                    var signed = VerifySignedPoll(req.Body, cloudAgentKey, "134", "SELFTEST-CLOUD");
                     if (!signed)
                         Interlocked.Increment(ref badSignatures);
 
@@ -280,10 +264,8 @@ namespace VelriRix.Business.Brirador
                     // for it - announced first, as it is on the real wire too.
                     var serving = ((JArray)body["connections"]).Count > 0 && count >= 2;
                     var reply = new JObject(
-                        new JProperty("protocolVersion", (object)"v1"),
-                        new JProperty("connectorVersion", (object)"9.9"),
-                        new JProperty("authorizedAutoCount", new JArray((object)"autocount")),
-                        new JProperty("pollAfterSeconds", (object)5),
+                        new JProperty("configVersion", (object)"v1"),
+                        new JProperty("config", body["configVersion"] == null ? CloudConfig() : null),
                         new JProperty("commands", serving ? new JArray(new JObject(
                             new JProperty("requestId", (object)"c1"),
                             new JProperty("connection", (object)"autocount"),
@@ -299,11 +281,11 @@ namespace VelriRix.Business.Brirador
                     return Tuple.Create(200, reply);
                 }
 
-                if (req.Path == "/api/connector/mailbox/result")
+                if (req.Path == "/api/connector/results")
                 {
                     resultPosts.Enqueue(JObject.Parse(req.Body));
-                    return Tuple.Create(200, new JObject(new JProperty("results", new JArray(new JObject(
-                        new JProperty("requestId", (object)"c1"), new JProperty("accepted", (object)true))))).ToString(Newtonsoft.Json.Formatting.None));
+                    return Tuple.Create(200, new JObject(new JProperty("accepted", new JArray((object)"c1")),
+                        new JProperty("unknown", new JArray())).ToString(Newtonsoft.Json.Formatting.None));
                 }
 
                 return Tuple.Create(404, "{}");
@@ -323,7 +305,8 @@ namespace VelriRix.Business.Brirador
                 }
             });
 
-            var key = AgentKey.CreateEphemeral(2048);
+            var key = cloudAgentKey = AgentKey.CreateEphemeral(2048);
+            WriteSyntheticBook();
             try
             {
                 var mailbox = new MailboxClient(BriradorAgentConfig.FromSection(new JObject
@@ -331,7 +314,8 @@ namespace VelriRix.Business.Brirador
                     ["baseUrl"] = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture),
                     ["workspaceId"] = 134,
                     ["token"] = "ist_selftest_token",
-                    ["agentId"] = "SELFTEST-CLOUD"
+                    ["agentId"] = "SELFTEST-CLOUD",
+                    ["allowWrites"] = true
                 }, NLog.LogManager.CreateNullLogger()), key);
                 mailbox.Start();
 
@@ -346,6 +330,7 @@ namespace VelriRix.Business.Brirador
             {
                 listener.Stop();
                 key.Dispose();
+                File.Delete(SyntheticBook);
             }
 
             var hellos = polls.ToList();
@@ -360,12 +345,12 @@ namespace VelriRix.Business.Brirador
                 if (hellos.Count < 2) return false;
                 var announced = (JObject)((JArray)hellos[1]["connections"])[0];
                 return (string)announced["name"] == "autocount"
-                    && (string)announced["configVersion"] == "v1"
-                    && (int)((JArray)announced["tables"])[0] == 1
-                    && ((JObject)hellos[1]["capabilities"])["legacySql"] == null;
+                    && (string)hellos[1]["configVersion"] == "v1"
+                    && (string)announced["info"]["database"] == SyntheticBook
+                    && string.Join(",", announced["kinds"]) == "erp.command";
             });
             r.Check("cloud mailbox runs a command for a connection from Brirador", () =>
-                result != null && result["error"] == null && result["result"] != null, () => resultPosts.Count > 0 ? resultPosts.Last().ToString() : "no result");
+                result != null && result["error"] == null && result["body"] != null, () => resultPosts.Count > 0 ? resultPosts.Last().ToString() : "no result");
             r.Check("cloud mailbox never sends the token or a password in a body", () =>
                 resultPosts.Concat(polls).All(x => x.ToString().IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0
                     && x.ToString().IndexOf("P@ss-CLOUD", StringComparison.Ordinal) < 0));

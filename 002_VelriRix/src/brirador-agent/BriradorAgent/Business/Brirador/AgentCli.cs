@@ -1646,7 +1646,7 @@ namespace VelriRix.Business.Brirador
         /// re-join keeps pointing at the address it was set up with. An unusable address is reported.</summary>
         private static bool UsableBaseUrl(Options options, BriradorAgentConfig current, out string baseUrl)
         {
-            var message = BriradorAgentConfig.CheckBaseUrl(options.Get("base-url") ?? current.BaseUrl ?? "https://api.platform.example", out baseUrl);
+            var message = BriradorAgentConfig.CheckBaseUrl(options.Get("base-url") ?? current.BaseUrl ?? BriradorAgentConfig.DefaultBaseUrl, out baseUrl);
             if (message == null)
             {
                 return true;

@@ -1,0 +1,4 @@
+namespace VelriRix.Business.SQLAccounting
+{
+    public enum FieldType { Text, Integer, Date, Binary, Currency, List }
+}

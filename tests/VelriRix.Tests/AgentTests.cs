@@ -1,0 +1,489 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Brirador.ModuleSources.Databases;
+using FirebirdSql.Data.FirebirdClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NLog;
+using VelriRix.Business.Brirador;
+using Xunit;
+
+namespace VelriRix.Tests
+{
+    // The agent's core: its key, the connections it announces, the mailbox and the read handlers.
+    public class AgentTests
+    {
+        static readonly Logger Silent = LogManager.CreateNullLogger();
+        // RSA keys are slow to make under Mono: the tests that only use a key share these two.
+        static readonly Lazy<AgentKey> Key = new Lazy<AgentKey>(() => AgentKey.CreateEphemeral(2048)), Other = new Lazy<AgentKey>(() => AgentKey.CreateEphemeral(2048));
+
+        static void Refused(string kind, Action action)
+        {
+            Assert.Equal(kind, Assert.Throws<ConnectorException>(action).Kind);
+        }
+
+        // ---- S1: the service's AgentHost runs a mailbox per workspace against Brirador ----
+
+        [Fact]
+        public void AgentHostPollsSignedAppliesConfigAnswersCommandsAndHonoursApprovalAndTheKillSwitch()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var port = FreePort();
+            var polls = new ConcurrentQueue<JObject>();
+            var results = new ConcurrentDictionary<string, JObject>();
+            var badSignatures = 0;
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Func<string, JObject, JObject> answer = (path, body) =>
+            {
+                if (path == "/api/connector/results")
+                {
+                    foreach (JObject result in body["results"]) results[(string)result["requestId"]] = result;
+                    return new JObject { ["accepted"] = new JArray(), ["unknown"] = new JArray() };
+                }
+                polls.Enqueue(body);
+                if (!AgentKey.VerifyPoll((JObject)body["agentKey"], "ws-1", "PC-T", (long)body["timestamp"], (string)body["signature"])) Interlocked.Increment(ref badSignatures);
+                var jwk = (JObject)body["agentKey"];
+                switch (polls.Count)
+                {
+                    case 1:
+                        return new JObject
+                        {
+                            ["commands"] = new JArray(), ["approval"] = "pending", ["fingerprint"] = "AAAA BBBB CCCC DDDD",
+                            ["config"] = new JObject
+                            {
+                                ["version"] = "v1",
+                                ["connections"] = new JArray(new JObject
+                                {
+                                    ["name"] = "books",
+                                    ["sql"] = new JObject { ["server"] = "127.0.0.1,1", ["database"] = "AED_T", ["user"] = "reader",
+                                        ["password"] = AgentKey.Seal((string)jwk["n"], (string)jwk["e"], "pw-secret", AgentKey.PlaceOf("ws-1", "books", "sql.password")) },
+                                    ["tables"] = new JArray("dbo.IV", "dbo.GL"),
+                                }),
+                            },
+                        };
+                    case 2:
+                        Func<string, string, JObject> query = (id, sql) => new JObject { ["requestId"] = id, ["connection"] = "books", ["kind"] = "source.query", ["body"] = new JObject { ["sql"] = sql } };
+                        return new JObject { ["approval"] = "approved", ["commands"] = new JArray(query("c1", "SELECT [x] FROM [dbo].[Payroll]"), query("c2", "SELECT * FROM dbo.GL"), query("c3", "DELETE FROM dbo.IV")) };
+                    default:
+                        return new JObject { ["turnedOff"] = true, ["reason"] = "Turned off by Alex." };
+                }
+            };
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    Task.Run(() =>
+                    {
+                        var body = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                        var bytes = Encoding.UTF8.GetBytes(answer(context.Request.Url.AbsolutePath, body).ToString(Formatting.None));
+                        context.Response.ContentType = "application/json";
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    });
+                }
+            });
+            var setup = Path.Combine(dir, "setup.json");
+            File.WriteAllText(setup, new JObject
+            {
+                ["brirador"] = new JObject
+                {
+                    ["baseUrl"] = "http://127.0.0.1:" + port, ["agentId"] = "PC-T",
+                    ["workspaces"] = new JArray(new JObject { ["workspaceId"] = "ws-1", ["workspaceName"] = "ABC", ["token"] = "ist_t", ["kind"] = "autocount", ["readTables"] = new JArray("dbo.IV") }),
+                },
+            }.ToString());
+            var host = new AgentHost(setup, Silent, Path.Combine(dir, "agent.key"));
+            try
+            {
+                host.Reload(); // the mailboxes, without the status pipe (one name per machine under Mono)
+                var deadline = DateTime.UtcNow.AddSeconds(20);
+                while ((results.Count < 3 || polls.Count < 3) && DateTime.UtcNow < deadline) Thread.Sleep(100);
+                Thread.Sleep(300);
+                var seen = polls.ToList();
+                Assert.True(seen.Count >= 3, "polls: " + seen.Count);
+                Assert.Equal(0, badSignatures);
+                Assert.Empty((JArray)seen[0]["connections"]);
+                Assert.Equal("v1", (string)seen[1]["configVersion"]);
+                Assert.True((bool)seen[1]["pending"]);
+                var announced = (JObject)seen[1]["connections"].Single();
+                Assert.Equal("books", (string)announced["name"]);
+                Assert.Equal(new[] { "source.query" }, announced["kinds"].Select(k => (string)k));
+                Assert.DoesNotContain(seen, p => p.ToString().Contains("pw-secret") || p.ToString().Contains("ist_t"));
+                Assert.Equal("policy", (string)results["c1"]["error"]["kind"]);
+                Assert.Equal("notShared", (string)results["c2"]["error"]["kind"]);
+                Assert.Equal("policy", (string)results["c3"]["error"]["kind"]);
+                var status = (JObject)StatusPipeServer.Status(host)["workspaces"].Single();
+                Assert.Equal("off", (string)status["state"]);
+                Assert.Equal("Turned off by Alex.", (string)status["problem"]);
+                Assert.Empty((JArray)status["connections"]);
+            }
+            finally
+            {
+                host.Dispose();
+                listener.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        // ---- S2: the status pipe's requests, answered by the host (the pipe's ACL is Windows only) ----
+
+        [Fact]
+        public void StatusPauseAndResumeAnswerFromTheHost()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var setup = Path.Combine(dir, "setup.json");
+            File.WriteAllText(setup, "{\"brirador\":{\"baseUrl\":\"http://127.0.0.1:9\",\"workspaces\":[{\"workspaceId\":\"ws-db\",\"workspaceName\":\"Shop\",\"token\":\"t\",\"kind\":\"database\","
+                + "\"databases\":[{\"engine\":\"firebird\",\"product\":\"sqlaccount\",\"host\":\"127.0.0.1\",\"file\":\"/data/ACC.FDB\",\"readTables\":[\"dbo.ST_ITEM\"]}]}]}}");
+            using (var host = new AgentHost(setup, Silent, Path.Combine(dir, "agent.key")))
+            {
+                host.Reload();
+                var status = StatusPipeServer.Status(host);
+                var workspace = (JObject)status["workspaces"].Single();
+                Assert.Equal("ws-db", (string)workspace["workspaceId"]);
+                Assert.Equal("database", (string)workspace["kind"]);
+                Assert.Equal("127.0.0.1", (string)workspace["databases"][0]["host"]);
+                Assert.Equal("dbo.ST_ITEM", (string)workspace["databases"][0]["readTables"][0]);
+                Assert.Equal(host.Fingerprint, (string)status["fingerprint"]);
+                host.Pause(TimeSpan.FromMinutes(5));
+                status = StatusPipeServer.Status(host);
+                Assert.NotNull((string)status["pausedUntilUtc"]);
+                Assert.Equal("paused", (string)status["workspaces"][0]["state"]);
+                host.Resume();
+                Assert.Null((string)StatusPipeServer.Status(host)["pausedUntilUtc"]);
+            }
+            Directory.Delete(dir, true);
+        }
+
+        // ---- S1a: db.read on a SQL Account company in Firebird ----
+
+        static string FirebirdPassword()
+        {
+            var given = Environment.GetEnvironmentVariable("VELRIRIX_FIREBIRD_PASSWORD");
+            if (!string.IsNullOrEmpty(given)) return given;
+            var line = File.ReadAllLines("/etc/firebird/3.0/SYSDBA.password").First(l => l.StartsWith("ISC_PASSWORD=", StringComparison.Ordinal));
+            return line.Substring("ISC_PASSWORD=".Length).Trim('"');
+        }
+
+        // A database workspace joined with one company, and the connection Brirador asks for, as the mailbox builds it.
+        static BriradorConnectionConfig Connection(string file, string password, params string[] cloudTables)
+        {
+            var section = JObject.Parse("{\"workspaces\":[{\"workspaceId\":\"ws-db\",\"token\":\"t\",\"kind\":\"database\",\"databases\":[{\"engine\":\"firebird\",\"product\":\"sqlaccount\","
+                + "\"host\":\"127.0.0.1\",\"file\":" + JsonConvert.ToString(file) + ",\"login\":{\"user\":\"SYSDBA\",\"password\":" + JsonConvert.ToString(password) + "},\"readTables\":[\"dbo.ST_ITEM\"]}]}]}");
+            var workspace = BriradorAgentConfig.FromSection(section, Silent).Workspaces.Single();
+            var cloud = new JObject { ["connections"] = new JArray(new JObject { ["name"] = "acc", ["database"] = new JObject { ["engine"] = "firebird", ["host"] = "localhost", ["file"] = file } }) };
+            if (cloudTables.Length > 0) cloud["connections"][0]["tables"] = new JArray(cloudTables);
+            return DatabaseConnections.FromCloud(cloud, workspace, Silent, null).Single();
+        }
+
+        static JObject Read(BriradorConnectionConfig connection, string plan)
+        {
+            var body = new JObject { ["plan"] = JObject.Parse(plan), ["maxRows"] = 100 };
+            return DbReadHandler.RunAsync(connection, body, DateTime.UtcNow.AddSeconds(30), CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        const string ItemsPlan = "{\"v\":1,\"kind\":\"rows\",\"object\":{\"schema\":\"dbo\",\"name\":\"ST_ITEM\"},\"select\":[\"DOCKEY\",\"CODE\",\"REFPRICE\"],"
+            + "\"where\":{\"op\":\"cmp\",\"column\":\"STOCKGROUP\",\"cmp\":\"=\",\"param\":\"@p0\"},\"orderBy\":[[\"CODE\",false]],\"offset\":0,\"take\":10,\"count\":true,"
+            + "\"parameters\":[{\"name\":\"@p0\",\"scope\":\"row\",\"column\":\"STOCKGROUP\",\"type\":\"text\",\"value\":\"HW\"}]}";
+
+        [Fact]
+        public void DbReadOnFirebirdDescribesReadsFilteredRowsAndRefusesAnUnsharedTable()
+        {
+            var password = FirebirdPassword();
+            var file = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N") + ".fdb");
+            var admin = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = file, UserID = "SYSDBA", Password = password, Charset = "UTF8" }.ConnectionString;
+            FbConnection.CreateDatabase(admin, 8192, true, true);
+            try
+            {
+                using (var db = new FbConnection(admin))
+                {
+                    db.Open();
+                    foreach (var sql in new[]
+                    {
+                        "CREATE TABLE ST_ITEM (DOCKEY INTEGER NOT NULL PRIMARY KEY, CODE VARCHAR(30) NOT NULL, STOCKGROUP VARCHAR(20), REFPRICE NUMERIC(18,4))",
+                        "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10) NOT NULL PRIMARY KEY, COMPANYNAME VARCHAR(100))",
+                        "INSERT INTO ST_ITEM VALUES (1, 'CBL-010', 'HW', 8.9)", "INSERT INTO ST_ITEM VALUES (2, 'ANT-001', 'HW', 12.5)",
+                        "INSERT INTO ST_ITEM VALUES (3, 'SVC-INST', 'SVC', 150)", "INSERT INTO AR_CUSTOMER VALUES ('300-A001', 'ABC Trading')",
+                    })
+                        using (var command = new FbCommand(sql, db)) command.ExecuteNonQuery();
+                }
+                FbConnection.ClearAllPools();
+                var connection = Connection(file, password, "dbo.ST_ITEM", "dbo.AR_CUSTOMER");
+                Assert.Null(connection.DatabaseProblem);
+                Assert.Equal(new[] { "db.read" }, connection.Kinds);
+
+                var described = DbReadWire.ReadAnswer(Read(connection, "{\"v\":1,\"kind\":\"describe\",\"describe\":[{\"schema\":\"dbo\",\"name\":\"ST_ITEM\"}]}")).Single();
+                Assert.Equal(new[] { "DOCKEY", "CODE", "STOCKGROUP", "REFPRICE" }, described.Rows.Select(r => (string)r[2]));
+
+                var packed = Read(connection, ItemsPlan);
+                Assert.Equal(DbReadWire.Encoding, (string)packed["encoding"]);
+                var sets = DbReadWire.ReadAnswer(packed);
+                Assert.Equal(new[] { "ANT-001", "CBL-010" }, sets[0].Rows.Select(r => (string)r[1]));
+                Assert.Equal(12.5m, (decimal)sets[0].Rows[0][2]);
+                Assert.Equal(2L, Convert.ToInt64(sets[1].Rows[0][0]));
+
+                var customers = "{\"v\":1,\"kind\":\"rows\",\"object\":{\"schema\":\"dbo\",\"name\":\"AR_CUSTOMER\"},\"select\":[\"CODE\"],\"offset\":0,\"take\":10,\"count\":false}";
+                Refused("notShared", () => Read(connection, customers));
+            }
+            finally
+            {
+                FbConnection.ClearAllPools();
+                FbConnection.DropDatabase(admin);
+            }
+        }
+
+        // What a database connection may read, decided before any database is opened.
+        [Theory]
+        [InlineData("ST_ITEM", new[] { "dbo.ST_ITEM" }, null)]
+        [InlineData("AR_CUSTOMER", new[] { "dbo.ST_ITEM", "dbo.AR_CUSTOMER" }, "notShared")]
+        [InlineData("GL_ACC", new[] { "dbo.ST_ITEM" }, "policy")]
+        [InlineData("RDB$RELATIONS", new string[0], "policy")]
+        public void DbReadObjectRules(string table, string[] cloudTables, string refusal)
+        {
+            var connection = Connection("/nowhere/ACC.FDB", "pw", cloudTables);
+            if (cloudTables.Length == 0) Assert.True(connection.AnyTableSetUp);
+            var access = DatabaseConnections.Access(connection, SqlGuard.NormalizeTableName("dbo." + table));
+            Assert.Equal(refusal == null ? ObjectAccess.Allowed : refusal == "notShared" ? ObjectAccess.NotShared : ObjectAccess.NotSetUp, access);
+            if (refusal != null)
+                Refused(refusal, () => Read(connection, ItemsPlan.Replace("ST_ITEM", table)));
+        }
+
+        // ---- S1b: source.query refuses without a database; S1c: source.probe's allowlist ----
+
+        static BriradorConnectionConfig SqlConnection(bool autocount = false)
+        {
+            var section = JObject.Parse("{\"connections\":[{\"name\":\"books\",\"sql\":\"Server=127.0.0.1,1;Database=AED_T;User ID=r;Password=p\",\"tables\":[\"dbo.IV\",\"dbo.GL\"]"
+                + (autocount ? ",\"autocount\":{\"server\":\"s\",\"database\":\"AED_T\",\"dbUsername\":\"sa\",\"dbPassword\":\"x\",\"user\":\"ADMIN\",\"password\":\"y\"}" : "") + "}]}");
+            var connection = BriradorAgentConfig.FromSection(section, Silent).Connections.Single();
+            connection.ShareOnly(SharedTables.Canonical(new[] { "dbo.IV" }));
+            return connection;
+        }
+
+        [Theory]
+        [InlineData("SELECT [DocNo] FROM [dbo].[IV] WHERE [DocKey] = @p0", null)]
+        [InlineData("SELECT * FROM dbo.GL", "notShared")]
+        [InlineData("SELECT * FROM dbo.IV i JOIN dbo.GL g ON g.DocKey = i.DocKey", "notShared")]
+        [InlineData("SELECT * FROM dbo.Payroll", "policy")]
+        [InlineData("SELECT * FROM dbo.GL; DELETE FROM dbo.IV", "policy")]
+        [InlineData("", "policy")]
+        public void SourceQueryIsCheckedBeforeAnyDatabase(string sql, string refusal)
+        {
+            var body = new JObject { ["sql"] = sql, ["parameters"] = JArray.Parse("[{\"name\":\"@p0\",\"type\":\"BigInt\",\"value\":7}]"), ["maxRows"] = 999999 };
+            if (refusal != null) { Refused(refusal, () => SourceQueryHandler.Prepare(SqlConnection(), body)); return; }
+            var prepared = SourceQueryHandler.Prepare(SqlConnection(), body);
+            Assert.Equal(7L, prepared.Parameters.Single().Value);
+            Assert.Equal(SourceQueryHandler.MaxRows, prepared.MaxRows);
+        }
+
+        [Fact]
+        public void SourceQueryRefusesBadParametersAndConnectionsWithoutSql()
+        {
+            Refused("validation", () => SourceQueryHandler.Prepare(SqlConnection(), JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\",\"parameters\":[{\"name\":\"p0\",\"type\":\"Int\",\"value\":1}]}")));
+            Refused("validation", () => SourceQueryHandler.Prepare(SqlConnection(), JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\",\"maxRows\":-1}")));
+            var autocountOnly = new BriradorConnectionConfig { Name = "ac", AutoCount = new JObject() };
+            Refused("policy", () => SourceQueryHandler.Prepare(autocountOnly, JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\"}")));
+        }
+
+        [Fact]
+        public void SourceProbeDescribesAllowlistedTablesAndNamesTheUnsharedOnes()
+        {
+            var prepared = ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.IV\",\"[dbo].[GL]\"]}"));
+            Assert.Equal(new[] { "dbo.IV" }, prepared.Tables);
+            Assert.Equal(new[] { "dbo.GL" }, prepared.NotShared);
+            Refused("policy", () => ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.Payroll\"]}")));
+        }
+
+        // ---- the kinds a connection announces ----
+
+        [Theory]
+        [InlineData("sql", true, false, "source.query")]
+        [InlineData("sql+autocount", true, false, "source.query,erp.command")]
+        [InlineData("sql+autocount", false, false, "source.query")]
+        [InlineData("autocount", true, true, "erp.command,erp.report")]
+        [InlineData("database", true, true, "db.read")]
+        public void ConnectionsAnnounceTheirKinds(string sides, bool writesHere, bool report, string kinds)
+        {
+            var connection = sides == "database" ? Connection("/nowhere/ACC.FDB", "pw") : sides == "sql" ? SqlConnection() : SqlConnection(true);
+            if (sides == "autocount") connection.SqlConnectionString = null;
+            connection.WritesAllowedHere = writesHere;
+            if (report) connection.Reports.Add("debtorStatement");
+            Assert.Equal(kinds, string.Join(",", connection.Kinds));
+        }
+
+        // ---- the agent key ----
+
+        [Theory]
+        [InlineData("ws-2", "PC", 1790000000L, false)]
+        [InlineData("ws-1", "PC2", 1790000000L, false)]
+        [InlineData("ws-1", "PC", 1790000001L, false)]
+        [InlineData("ws-1", "PC", 1790000000L, true)]
+        public void PollSignaturesVerifyOnlyForWhatTheyCover(string ws, string agent, long time, bool verifies)
+        {
+            var key = Key.Value;
+            var signature = key.SignPoll("ws-1", "PC", 1790000000L);
+            Assert.Equal(verifies, AgentKey.VerifyPoll(key.ToJwk(), ws, agent, time, signature));
+            Assert.False(AgentKey.VerifyPair(key.ToJwk(), ws, agent, time, signature));
+        }
+
+        [Fact]
+        public void ForgedOrMangledSignaturesDoNotVerify()
+        {
+            var key = Key.Value;
+            var other = Other.Value;
+            var signature = key.SignPair("4K7QM2XP9", "PC", 5);
+            Assert.True(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, signature));
+            Assert.False(AgentKey.VerifyPair(other.ToJwk(), "4K7QM2XP9", "PC", 5, signature));
+            Assert.False(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, (signature[0] == 'A' ? "B" : "A") + signature.Substring(1)));
+            Assert.False(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, "%%%"));
+            Assert.False(AgentKey.Verify(new JObject { ["kty"] = "EC" }, signature, "x"));
+            Assert.Null(key.ToJwk()["d"]);
+        }
+
+        [Fact]
+        public void ASealOpensOnlyWithItsKeyForItsPlace()
+        {
+            var key = Key.Value;
+            var other = Other.Value;
+            var place = AgentKey.PlaceOf("134", "autocount", "sql.password");
+            var sealedValue = AgentKey.Seal(key.Modulus, key.Exponent, "pässword", place);
+            Assert.True(AgentKey.IsSealed(sealedValue));
+            Assert.DoesNotContain("pässword", sealedValue);
+            Assert.Equal("pässword", key.Unseal(sealedValue, place));
+            Assert.Throws<CryptographicException>(() => key.Unseal(sealedValue, AgentKey.PlaceOf("134", "autocount", "autocount.password")));
+            Assert.Throws<CryptographicException>(() => key.Unseal(sealedValue, AgentKey.PlaceOf("135", "autocount", "sql.password")));
+            Assert.ThrowsAny<CryptographicException>(() => other.Unseal(sealedValue, place));
+            Assert.Throws<CryptographicException>(() => key.Unseal("sealed:abc", place));
+            Assert.Throws<CryptographicException>(() => key.Unseal("plain", place));
+        }
+
+        [Fact]
+        public void TheKeyFileIsProtectedReopensAsTheSameKeyAndAForeignFileDoesNotOpen()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N") + ".key");
+            try
+            {
+                bool created;
+                string keyId;
+                using (var key = AgentKey.LoadOrCreate(path, out created)) { Assert.True(created); keyId = key.KeyId; }
+                Assert.StartsWith("dpapi:", File.ReadAllText(path));
+                using (var key = AgentKey.LoadOrCreate(path, out created)) { Assert.False(created); Assert.Equal(keyId, key.KeyId); Assert.Equal(AgentKey.FingerprintOf(keyId), key.Fingerprint); }
+                File.WriteAllText(path, "dpapi:" + Convert.ToBase64String(new byte[64]));
+                Assert.ThrowsAny<CryptographicException>(() => AgentKey.LoadOrCreate(path, out created));
+                File.WriteAllText(path, "<RSAKeyValue/>");
+                Assert.ThrowsAny<CryptographicException>(() => AgentKey.LoadOrCreate(path, out created));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ThumbprintAndFingerprintFollowRfc7638()
+        {
+            const string n = "0vx7agoebGcQSuuPiLJXZptN9nndrQmbXEps2aiAFbWhM78LhWx4cbbfAAtVT86zwu1RK7aPFFxuhDR1L6tSoc_BJECPebWKRXjBZCiFV4n3oknjhMstn64tZ_2W-5JsGY4Hc5n9yBXArwl93lqt7_RN5w6Cf0h4QyQ5v-65YGjQR0_FDW2QvzqY368QQMicAtaSqzs8KJZgnYb9c7d0zgdAZHzu6qMQvRL5hajrn1n91CbOpbISD08qNLyrdkt-bFTWhAI4vMQFh6WeZu0fM4lFd2NcRwr3XPksINHaQ-G_xBniIqbw0Ls1jF44-csFCur-kEgU8awapJzKnqDKgw";
+            Assert.Equal("NzbLsXh8uDCcd-6MNwXF4W_7noWXFZAfHkxZsRGC9Xs", AgentKey.Thumbprint(n, "AQAB"));
+            Assert.Equal("3736 CBB1 787C B830", AgentKey.FingerprintOf("NzbLsXh8uDCcd-6MNwXF4W_7noWXFZAfHkxZsRGC9Xs"));
+            Assert.Null(AgentKey.FingerprintOf("AQID"));
+            Assert.Null(AgentKey.FingerprintOf("not base64!"));
+        }
+
+        // ---- the result encoder's row limit counts across result sets ----
+
+        [Theory]
+        [InlineData(3, true)]
+        [InlineData(2, false)]
+        public void ResultEncoderCountsRowsAcrossSets(int maxRows, bool fits)
+        {
+            var set = new DataSet();
+            var first = set.Tables.Add("a");
+            first.Columns.Add("DocKey", typeof(long));
+            first.Columns.Add("Blob", typeof(byte[]));
+            first.Rows.Add(1L, new byte[] { 1 });
+            first.Rows.Add(2L, DBNull.Value);
+            var second = set.Tables.Add("b");
+            second.Columns.Add("Total", typeof(decimal));
+            second.Rows.Add(1484.0000m);
+            Func<JObject> read = () => { using (var reader = set.CreateDataReader()) return ResultEncoder.ReadAllAsync(reader, maxRows, CancellationToken.None).GetAwaiter().GetResult(); };
+            if (!fits) { Refused("policy", () => read()); return; }
+            var sets = (JArray)read()["resultSets"];
+            Assert.Equal("Int64,Byte[]", string.Join(",", sets[0]["columns"].Select(c => (string)c["type"])));
+            Assert.Equal(JTokenType.Null, sets[0]["rows"][0][1].Type);
+            Assert.Equal("1484.0000", (string)sets[1]["rows"][0][0]);
+        }
+
+        // ---- C1 --protect and C3 --fingerprint ----
+
+        [Collection("VelriRix.exe folder")]
+        public class CliModes
+        {
+            [Fact]
+            public void ProtectPrintsADpapiValueThatRevealsHere()
+            {
+                var output = RunCli("--protect", "s3cret-ä");
+                Assert.StartsWith("dpapi:", output.Trim());
+                Assert.Equal("s3cret-ä", SecretProtector.Reveal(output.Trim()));
+            }
+
+            [Fact]
+            public void FingerprintCreatesTheKeyBesideTheProgramOnceAndShowsIt()
+            {
+                var path = AgentKey.DefaultPath;
+                var kept = File.Exists(path) ? File.ReadAllText(path) : null;
+                try
+                {
+                    File.Delete(path);
+                    var first = RunCli("--fingerprint");
+                    var second = RunCli("--fingerprint");
+                    Assert.StartsWith("Created ", first);
+                    Assert.StartsWith("Agent key ", second);
+                    using (var key = AgentKey.LoadOrCreate(path, out var created))
+                        Assert.Contains("Fingerprint: " + key.Fingerprint + Environment.NewLine + "Key id:      " + key.KeyId, second);
+                }
+                finally
+                {
+                    if (kept == null) File.Delete(path); else File.WriteAllText(path, kept);
+                }
+            }
+        }
+
+        static string RunCli(params string[] args)
+        {
+            var was = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try
+            {
+                int code;
+                Assert.True(AgentCli.TryRun(args, out code));
+                Assert.Equal(0, code);
+            }
+            finally
+            {
+                Console.SetOut(was);
+            }
+            return text.ToString();
+        }
+    }
+}
