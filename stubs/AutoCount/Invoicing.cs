@@ -203,6 +203,14 @@ namespace AutoCount.Invoicing.Sales.CashSale
         public short? PaymentMode { get => Get<short?>(); set => Set(value); }
         public decimal? CashPayment { get => Get<decimal?>(); set => Set(value); }
 
+        /// <summary>A cancelled cash sale cancels its payment with it.</summary>
+        internal override void Store()
+        {
+            base.Store();
+            var payment = ReferPaymentDocKey == null ? null : book.Row("ARPayment", "DocKey", ReferPaymentDocKey.Value);
+            if (payment != null) Book.Put(payment, "Cancelled", Cancelled ? "T" : "F");
+        }
+
         public override void Save()
         {
             lock (book)

@@ -15,7 +15,7 @@
 //                     to the workspace whose config.json names their connection; those in <folder>/<wsId>/commands to that workspace.
 //   replies/<name>.json  the answer to a POST on any other path; <name> is the path with / turned into _ (e.g. hooks_items.json).
 // It writes every body it receives to <folder>/received/<n>-<what>.json, and each result to <folder>/results/<requestId>.json.
-// Polls are signed: a poll whose signature does not verify gets 403 agent_proof_invalid.
+// Polls are signed: a poll without a token gets 401; one whose signature does not verify gets 403 agent_proof_invalid.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -75,7 +75,11 @@ namespace BriradorCloud
                     {
                         case "/api/connector/pair/check": answer = Read(null, "pair-check.json"); if (answer == null) { status = 404; answer = "{\"error\":\"code_unknown\",\"message\":\"This code is not known.\"}"; } break;
                         case "/api/connector/pair": answer = Pair(request, ref status); break;
-                        case "/api/connector/poll": answer = Poll(request, wsId, ref status); break;
+                        case "/api/connector/poll":
+                            // A poll without a workspace's token is not signed in: 401, as Brirador answers.
+                            if (context.Request.Headers["Authorization"] == null) { status = 401; answer = "{\"error\":\"unauthorized\"}"; }
+                            else answer = Poll(request, wsId, ref status);
+                            break;
                         case "/api/connector/results": answer = Results(request); break;
                         default: answer = Read(null, Path.Combine("replies", name + ".json")) ?? "{}"; break;
                     }

@@ -25,6 +25,7 @@ namespace SignalRHub
             folder = args[1];
             Directory.CreateDirectory(Path.Combine(folder, "push", "sent"));
             Directory.CreateDirectory(Path.Combine(folder, "responses"));
+            responses = Directory.GetFiles(Path.Combine(folder, "responses")).Length;
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + int.Parse(args[0]) + "/");
             listener.Start();

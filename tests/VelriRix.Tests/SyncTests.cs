@@ -26,7 +26,7 @@ namespace VelriRix.Tests
         public void Dispose()
         {
             hooks.Dispose();
-            foreach (string file in new[] { "jobs.json", "jobs.json.bak", "setup.json", PushPause.FileName }) File.Delete(Path.Combine(Base, file));
+            foreach (string file in new[] { "jobs.json", "jobs.json.bak", PushPause.FileName }) File.Delete(Path.Combine(Base, file));
             if (Directory.Exists(Path.Combine(Base, "sync-tests"))) Directory.Delete(Path.Combine(Base, "sync-tests"), true);
         }
 
@@ -113,7 +113,8 @@ namespace VelriRix.Tests
         {
             JObject server = (JObject)AutoCountJob("{}")["server"];
             server["name"] = "main";
-            File.WriteAllText(Path.Combine(Base, "setup.json"), new JObject { ["AutoCountServers"] = new JArray(server), ["SQLAccountingServers"] = new JArray(new JObject { ["name"] = "main" }) }.ToString());
+            string setup = Path.Combine(Base, "setup.json");
+            File.WriteAllText(setup, new JObject { ["AutoCountServers"] = new JArray(server), ["SQLAccountingServers"] = new JArray(new JObject { ["name"] = "main" }) }.ToString());
             string hub = Path.Combine(Path.GetTempPath(), "vx-hub-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(hub, "push"));
             File.WriteAllText(Path.Combine(hub, "push", "1.json"), "{id:'p1',payload:{type:'autocount',name:'main',payload:{type:'ARDebtor',payload:{CompanyName:'Pushed Trading'}}}}");
@@ -126,6 +127,7 @@ namespace VelriRix.Tests
             string response = Path.Combine(hub, "responses", "1.json");
             for (int i = 0; i < 150 && !File.Exists(response); i++) await Task.Delay(200);
             await Task.Delay(200);
+            File.Delete(setup);
 
             JObject answer = JObject.Parse(File.ReadAllText(response));
             Assert.Equal("p1", (string)answer["id"]);
@@ -158,10 +160,11 @@ namespace VelriRix.Tests
         {
             JObject job = FileJob("cron");
             job["cron"] = new JObject { ["schedule"] = "0 0 * * * ?" };
+            DateTime before = DateTime.Now;
             JToken cron = (await RunJob(job))["cron"];
             Assert.Empty(hooks.Bodies("/cron"));
             DateTime next = cron.Value<DateTime>("nextRun");
-            Assert.True(next > DateTime.Now && next <= DateTime.Now.AddHours(1) && next.Minute == 0 && next.Second == 0);
+            Assert.True(next > before && next <= DateTime.Now.AddHours(1) && next.Minute == 0 && next.Second == 0);
 
             DateTime due = next.AddHours(-3);
             job["cron"]["nextRun"] = due;

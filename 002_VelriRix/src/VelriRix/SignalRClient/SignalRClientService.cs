@@ -17,6 +17,9 @@ namespace VelriRix
 
         private IHubProxy hubProxy;
 
+        // True while a start and its retries go on: a failed start closes the connection too, and must not start more retries.
+        private bool starting;
+
         public SignalRClientService(string hubUrl, string workspaceId)
         {
             hubConnection = new HubConnection(hubUrl, new Dictionary<string, string> { { "Workspace", "connector-" + workspaceId } });
@@ -31,13 +34,16 @@ namespace VelriRix
             // Maximum retry attempts
             if (retryCount >= 10)
             {
+                starting = false;
                 this.logger.Error("Maximum retry attempts reached. Connection to SignalR Hub failed.");
                 return;
             }
 
+            starting = true;
             try
             {
                 await hubConnection.Start();
+                starting = false;
                 this.logger.Info("Connected to the SignalR Hub.");
             }
             catch (Exception)
@@ -71,6 +77,7 @@ namespace VelriRix
 
             hubConnection.Closed += async () =>
             {
+                if (starting) return;
                 this.logger.Warn("Disconnected from the SignalR Hub. Attempting to reconnect...");
                 // Add random delay before retrying connection
                 await Task.Delay(new Random().Next(0, 5) * 1000);
@@ -83,9 +90,11 @@ namespace VelriRix
 
         private async Task StartConnection()
         {
+            starting = true;
             try
             {
                 await hubConnection.Start();
+                starting = false;
                 this.logger.Info("Connected to the SignalR Hub.");
             }
             catch (Exception ex)
