@@ -17,7 +17,7 @@ using Xunit;
 namespace VelriRix.Tests
 {
     // The setup window, the tray and the snapshots (JOBS C16-C18). WinForms needs a display: run under xvfb-run.
-    [Collection("ui")]
+    [Collection("VelriRix.exe folder")] // the tray test serves the status pipe "VelriRix", which the CLI tests also reach
     public class UiTests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
