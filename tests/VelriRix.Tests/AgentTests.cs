@@ -137,7 +137,7 @@ namespace VelriRix.Tests
             }
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -107,10 +106,7 @@ namespace VelriRix.Tests
         [Fact]
         public async Task PrintFetchesThePdfWithTheTokenAndPrintsItOnTheNamedPrinter()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = AgentTests.FreePort();
             using (var server = new HttpListener())
             {
                 server.Prefixes.Add($"http://127.0.0.1:{port}/");

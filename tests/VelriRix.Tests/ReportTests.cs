@@ -97,7 +97,7 @@ namespace VelriRix.Tests
         [Fact]
         public void MailboxAnswersReportsAndRefusals()
         {
-            var port = FreePort();
+            var port = AgentTests.FreePort();
             var results = new ConcurrentDictionary<string, JObject>();
             var sent = 0;
             var listener = new HttpListener();
@@ -288,14 +288,6 @@ namespace VelriRix.Tests
             Assert.Throws<InvalidOperationException>(() => ReportRecipeGuard.Inquire(resolved, helper, criteria, run)); // not signed in
         }
 
-        static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
     }
 
     // ---- C15: --try-report from the command line, with setup.json beside the program (shared with CliTests) ----

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -118,7 +117,7 @@ namespace VelriRix.Tests
             string hub = Path.Combine(Path.GetTempPath(), "vx-hub-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(hub, "push"));
             File.WriteAllText(Path.Combine(hub, "push", "1.json"), "{id:'p1',payload:{type:'autocount',name:'main',payload:{type:'ARDebtor',payload:{CompanyName:'Pushed Trading'}}}}");
-            string port = FreePort().ToString();
+            string port = AgentTests.FreePort().ToString();
             new Thread(() => SignalRHub.Program.Main(new[] { port, hub })) { IsBackground = true }.Start();
 
             var service = new SignalRClientService("http://127.0.0.1:" + port + "/signalr", "77");
@@ -277,14 +276,6 @@ namespace VelriRix.Tests
             Assert.Equal("0 rows", engine.Execute<string>("str(len(rows)) + ' rows'", new Dictionary<string, object> { ["rows"] = new JArray() }));
         }
 
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
 
         // The jobs' hooks: records every body posted and answers with Reply(path).
         sealed class Hooks : IDisposable
@@ -296,7 +287,7 @@ namespace VelriRix.Tests
 
             public Hooks()
             {
-                Url = "http://127.0.0.1:" + FreePort() + "/";
+                Url = "http://127.0.0.1:" + AgentTests.FreePort() + "/";
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 Task.Run(async () =>

@@ -167,7 +167,7 @@ namespace VelriRix.Business.Brirador
         }
 
         // The resume time of one row in UTC, or null when the row has none that reads.
-        static DateTime? UntilOf(JToken entry)
+        internal static DateTime? UntilOf(JToken entry)
         {
             var value = entry is JObject && entry["untilUtc"] != null && entry["untilUtc"].Type == JTokenType.String
                 ? (string)entry["untilUtc"] : null;

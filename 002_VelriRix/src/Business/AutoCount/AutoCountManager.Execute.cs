@@ -137,7 +137,7 @@ namespace VelriRix.Business.AutoCount
             }
         }
 
-        private static bool IsSet(JObject model, string flag)
+        internal static bool IsSet(JObject model, string flag)
         {
             var value = model[flag];
             return value != null && value.Type == JTokenType.Boolean && (bool)value;

@@ -70,9 +70,7 @@ namespace VelriRix.Business.Brirador
 
         public static AgentKey CreateEphemeral(int bits)
         {
-            var created = NewRsa(bits);
-            created.ExportParameters(true);
-            return new AgentKey(created);
+            return new AgentKey(NewRsa(bits));
         }
 
         private static RSACryptoServiceProvider NewRsa(int bits)

@@ -4,7 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -214,14 +213,7 @@ namespace VelriRix.Business.Brirador
         [MethodImpl(MethodImplOptions.NoInlining)]
         static object SignIn(JObject server)
         {
-            typeof(global::AutoCount.Application.ProductVersion).GetMethod("SetFullProductVersion", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-                .Invoke(null, new object[] { "2.2.0" });
-            var db = new global::AutoCount.Data.DBSetting(global::AutoCount.Data.DBServerType.SQL2000, (string)server["server"], (string)server["dbUsername"],
-                (string)server["dbPassword"], (string)server["database"], false);
-            var session = new global::AutoCount.Authentication.UserSession(db);
-            if (!session.Login((string)server["user"], (string)server["password"]))
-                throw new UnauthorizedAccessException("AutoCount refused the login of user " + (string)server["user"] + ".");
-            return session;
+            return DebtorStatementExporter.SignIn(server);
         }
     }
 }

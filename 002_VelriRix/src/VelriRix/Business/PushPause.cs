@@ -36,16 +36,13 @@ namespace VelriRix.Business
             try
             {
                 if (!File.Exists(path)) return null;
-                var root = BriradorAgentConfig.ParseJson(File.ReadAllText(path)) as JObject;
-                var value = root != null && root["untilUtc"] != null && root["untilUtc"].Type == JTokenType.String ? (string)root["untilUtc"] : null;
-                DateTime until;
-                if (value == null || !DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out until))
+                var until = WorkspacePause.UntilOf(BriradorAgentConfig.ParseJson(File.ReadAllText(path)));
+                if (!until.HasValue)
                 {
                     logger.Error("push-pause.json has no readable untilUtc; pushing goes on.");
                     return null;
                 }
-                until = until.ToUniversalTime();
-                return until > nowUtc ? until : (DateTime?)null;
+                return until.Value > nowUtc ? until : null;
             }
             catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is JsonException)
             {

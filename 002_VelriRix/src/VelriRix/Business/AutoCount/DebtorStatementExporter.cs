@@ -37,19 +37,9 @@ namespace VelriRix.Business.AutoCount
 
         public Result Export(JObject server, string debtorCode, DateTime fromDate, DateTime toDate, int statementType)
         {
-            // Sets the product version the report framework runs under.
-            typeof(ProductVersion).GetMethod("SetFullProductVersion", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-                .Invoke(null, new object[] { "2.2.0" });
-
-            DBSetting db = new DBSetting(DBServerType.SQL2000, server["server"].ToString(), server["dbUsername"].ToString(), server["dbPassword"].ToString(), server["database"].ToString(), false);
-
-            // Logs in as the AutoCount user the server settings keep.
-            UserSession session = new UserSession(db);
+            UserSession session = SignIn(server);
+            DBSetting db = session.DBSetting;
             string user = server["user"].ToString();
-            if (!session.Login(user, server["password"].ToString()))
-            {
-                throw new UnauthorizedAccessException("AutoCount refused the login of user " + user + ".");
-            }
 
             // Applies AutoCount's own agent filter for this user.
             typeof(UserSession)
@@ -97,6 +87,25 @@ namespace VelriRix.Business.AutoCount
                 try { if (File.Exists(pdfFilePath)) { File.Delete(pdfFilePath); } }
                 catch (IOException) { }
             }
+        }
+
+        /// <summary>A session of the report framework, signed in as the AutoCount user the server settings keep.</summary>
+        public static UserSession SignIn(JObject server)
+        {
+            // Sets the product version the report framework runs under.
+            typeof(ProductVersion).GetMethod("SetFullProductVersion", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Invoke(null, new object[] { "2.2.0" });
+
+            DBSetting db = new DBSetting(DBServerType.SQL2000, server["server"].ToString(), server["dbUsername"].ToString(), server["dbPassword"].ToString(), server["database"].ToString(), false);
+
+            // Logs in as the AutoCount user the server settings keep.
+            UserSession session = new UserSession(db);
+            string user = server["user"].ToString();
+            if (!session.Login(user, server["password"].ToString()))
+            {
+                throw new UnauthorizedAccessException("AutoCount refused the login of user " + user + ".");
+            }
+            return session;
         }
 
         // Registers the report type once; a second registration throws ArgumentException.

@@ -49,8 +49,7 @@ namespace VelriRix.Business.AutoCount.Service
             var db = session.DBSetting;
             var accNo = PayloadReader.Text(payload, "AccNo");
             var record = accNo == null ? null : retrieve(accNo);
-            var cancelled = model["cancelled"];
-            if (cancelled != null && cancelled.Type == JTokenType.Boolean && (bool)cancelled)
+            if (AutoCountManager.IsSet(model, "cancelled"))
             {
                 if (record == null) return new { docKey = (string)null, docNo = accNo };
                 new DocumentSetValueService(session).setValue(record, new JObject { ["IsActive"] = false });
