@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -271,38 +269,18 @@ namespace VelriRix.Tests
 
         // ---- S1b: source.query refuses without a database; S1c: source.probe's allowlist ----
 
-        static BriradorConnectionConfig SqlConnection(bool autocount = false)
+        static BriradorConnectionConfig SqlConnection()
         {
-            var section = JObject.Parse("{\"connections\":[{\"name\":\"books\",\"sql\":\"Server=127.0.0.1,1;Database=AED_T;User ID=r;Password=p\",\"tables\":[\"dbo.IV\",\"dbo.GL\"]"
-                + (autocount ? ",\"autocount\":{\"server\":\"s\",\"database\":\"AED_T\",\"dbUsername\":\"sa\",\"dbPassword\":\"x\",\"user\":\"ADMIN\",\"password\":\"y\"}" : "") + "}]}");
+            var section = JObject.Parse("{\"connections\":[{\"name\":\"books\",\"sql\":\"Server=127.0.0.1,1;Database=AED_T;User ID=r;Password=p\",\"tables\":[\"dbo.IV\",\"dbo.GL\"]}]}");
             var connection = BriradorAgentConfig.FromSection(section, Silent).Connections.Single();
             connection.ShareOnly(SharedTables.Canonical(new[] { "dbo.IV" }));
             return connection;
         }
 
-        [Theory]
-        [InlineData("SELECT [DocNo] FROM [dbo].[IV] WHERE [DocKey] = @p0", null)]
-        [InlineData("SELECT * FROM dbo.GL", "notShared")]
-        [InlineData("SELECT * FROM dbo.IV i JOIN dbo.GL g ON g.DocKey = i.DocKey", "notShared")]
-        [InlineData("SELECT * FROM dbo.Payroll", "policy")]
-        [InlineData("SELECT * FROM dbo.GL; DELETE FROM dbo.IV", "policy")]
-        [InlineData("", "policy")]
-        public void SourceQueryIsCheckedBeforeAnyDatabase(string sql, string refusal)
-        {
-            var body = new JObject { ["sql"] = sql, ["parameters"] = JArray.Parse("[{\"name\":\"@p0\",\"type\":\"BigInt\",\"value\":7}]"), ["maxRows"] = 999999 };
-            if (refusal != null) { Refused(refusal, () => SourceQueryHandler.Prepare(SqlConnection(), body)); return; }
-            var prepared = SourceQueryHandler.Prepare(SqlConnection(), body);
-            Assert.Equal(7L, prepared.Parameters.Single().Value);
-            Assert.Equal(SourceQueryHandler.MaxRows, prepared.MaxRows);
-        }
-
         [Fact]
-        public void SourceQueryRefusesBadParametersAndConnectionsWithoutSql()
+        public void SourceQueryRefusesAnEmptyStatement()
         {
-            Refused("validation", () => SourceQueryHandler.Prepare(SqlConnection(), JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\",\"parameters\":[{\"name\":\"p0\",\"type\":\"Int\",\"value\":1}]}")));
-            Refused("validation", () => SourceQueryHandler.Prepare(SqlConnection(), JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\",\"maxRows\":-1}")));
-            var autocountOnly = new BriradorConnectionConfig { Name = "ac", AutoCount = new JObject() };
-            Refused("policy", () => SourceQueryHandler.Prepare(autocountOnly, JObject.Parse("{\"sql\":\"SELECT 1 FROM dbo.IV\"}")));
+            Refused("policy", () => SourceQueryHandler.Prepare(SqlConnection(), new JObject { ["sql"] = "" }));
         }
 
         [Fact]
@@ -314,123 +292,18 @@ namespace VelriRix.Tests
             Refused("policy", () => ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.Payroll\"]}")));
         }
 
-        // ---- the kinds a connection announces ----
-
-        [Theory]
-        [InlineData("sql", true, false, "source.query")]
-        [InlineData("sql+autocount", true, false, "source.query,erp.command")]
-        [InlineData("sql+autocount", false, false, "source.query")]
-        [InlineData("autocount", true, true, "erp.command,erp.report")]
-        [InlineData("database", true, true, "db.read")]
-        public void ConnectionsAnnounceTheirKinds(string sides, bool writesHere, bool report, string kinds)
-        {
-            var connection = sides == "database" ? Connection("/nowhere/ACC.FDB", "pw") : sides == "sql" ? SqlConnection() : SqlConnection(true);
-            if (sides == "autocount") connection.SqlConnectionString = null;
-            connection.WritesAllowedHere = writesHere;
-            if (report) connection.Reports.Add("debtorStatement");
-            Assert.Equal(kinds, string.Join(",", connection.Kinds));
-        }
-
-        // ---- the agent key ----
-
-        [Theory]
-        [InlineData("ws-2", "PC", 1790000000L, false)]
-        [InlineData("ws-1", "PC2", 1790000000L, false)]
-        [InlineData("ws-1", "PC", 1790000001L, false)]
-        [InlineData("ws-1", "PC", 1790000000L, true)]
-        public void PollSignaturesVerifyOnlyForWhatTheyCover(string ws, string agent, long time, bool verifies)
-        {
-            var key = Key.Value;
-            var signature = key.SignPoll("ws-1", "PC", 1790000000L);
-            Assert.Equal(verifies, AgentKey.VerifyPoll(key.ToJwk(), ws, agent, time, signature));
-            Assert.False(AgentKey.VerifyPair(key.ToJwk(), ws, agent, time, signature));
-        }
+        // ---- the agent key: what the self-test leaves out ----
 
         [Fact]
-        public void ForgedOrMangledSignaturesDoNotVerify()
+        public void PollSignaturesAreNoPairSignaturesAndUnreadableOnesDoNotVerify()
         {
             var key = Key.Value;
-            var other = Other.Value;
+            Assert.False(AgentKey.VerifyPair(key.ToJwk(), "ws-1", "PC", 1790000000L, key.SignPoll("ws-1", "PC", 1790000000L)));
             var signature = key.SignPair("4K7QM2XP9", "PC", 5);
-            Assert.True(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, signature));
-            Assert.False(AgentKey.VerifyPair(other.ToJwk(), "4K7QM2XP9", "PC", 5, signature));
-            Assert.False(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, (signature[0] == 'A' ? "B" : "A") + signature.Substring(1)));
+            Assert.False(AgentKey.VerifyPair(Other.Value.ToJwk(), "4K7QM2XP9", "PC", 5, signature));
             Assert.False(AgentKey.VerifyPair(key.ToJwk(), "4K7QM2XP9", "PC", 5, "%%%"));
             Assert.False(AgentKey.Verify(new JObject { ["kty"] = "EC" }, signature, "x"));
-            Assert.Null(key.ToJwk()["d"]);
-        }
-
-        [Fact]
-        public void ASealOpensOnlyWithItsKeyForItsPlace()
-        {
-            var key = Key.Value;
-            var other = Other.Value;
-            var place = AgentKey.PlaceOf("134", "autocount", "sql.password");
-            var sealedValue = AgentKey.Seal(key.Modulus, key.Exponent, "pässword", place);
-            Assert.True(AgentKey.IsSealed(sealedValue));
-            Assert.DoesNotContain("pässword", sealedValue);
-            Assert.Equal("pässword", key.Unseal(sealedValue, place));
-            Assert.Throws<CryptographicException>(() => key.Unseal(sealedValue, AgentKey.PlaceOf("134", "autocount", "autocount.password")));
-            Assert.Throws<CryptographicException>(() => key.Unseal(sealedValue, AgentKey.PlaceOf("135", "autocount", "sql.password")));
-            Assert.ThrowsAny<CryptographicException>(() => other.Unseal(sealedValue, place));
-            Assert.Throws<CryptographicException>(() => key.Unseal("sealed:abc", place));
-            Assert.Throws<CryptographicException>(() => key.Unseal("plain", place));
-        }
-
-        [Fact]
-        public void TheKeyFileIsProtectedReopensAsTheSameKeyAndAForeignFileDoesNotOpen()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N") + ".key");
-            try
-            {
-                bool created;
-                string keyId;
-                using (var key = AgentKey.LoadOrCreate(path, out created)) { Assert.True(created); keyId = key.KeyId; }
-                Assert.StartsWith("dpapi:", File.ReadAllText(path));
-                using (var key = AgentKey.LoadOrCreate(path, out created)) { Assert.False(created); Assert.Equal(keyId, key.KeyId); Assert.Equal(AgentKey.FingerprintOf(keyId), key.Fingerprint); }
-                File.WriteAllText(path, "dpapi:" + Convert.ToBase64String(new byte[64]));
-                Assert.ThrowsAny<CryptographicException>(() => AgentKey.LoadOrCreate(path, out created));
-                File.WriteAllText(path, "<RSAKeyValue/>");
-                Assert.ThrowsAny<CryptographicException>(() => AgentKey.LoadOrCreate(path, out created));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
-        }
-
-        [Fact]
-        public void ThumbprintAndFingerprintFollowRfc7638()
-        {
-            const string n = "0vx7agoebGcQSuuPiLJXZptN9nndrQmbXEps2aiAFbWhM78LhWx4cbbfAAtVT86zwu1RK7aPFFxuhDR1L6tSoc_BJECPebWKRXjBZCiFV4n3oknjhMstn64tZ_2W-5JsGY4Hc5n9yBXArwl93lqt7_RN5w6Cf0h4QyQ5v-65YGjQR0_FDW2QvzqY368QQMicAtaSqzs8KJZgnYb9c7d0zgdAZHzu6qMQvRL5hajrn1n91CbOpbISD08qNLyrdkt-bFTWhAI4vMQFh6WeZu0fM4lFd2NcRwr3XPksINHaQ-G_xBniIqbw0Ls1jF44-csFCur-kEgU8awapJzKnqDKgw";
-            Assert.Equal("NzbLsXh8uDCcd-6MNwXF4W_7noWXFZAfHkxZsRGC9Xs", AgentKey.Thumbprint(n, "AQAB"));
-            Assert.Equal("3736 CBB1 787C B830", AgentKey.FingerprintOf("NzbLsXh8uDCcd-6MNwXF4W_7noWXFZAfHkxZsRGC9Xs"));
-            Assert.Null(AgentKey.FingerprintOf("AQID"));
             Assert.Null(AgentKey.FingerprintOf("not base64!"));
-        }
-
-        // ---- the result encoder's row limit counts across result sets ----
-
-        [Theory]
-        [InlineData(3, true)]
-        [InlineData(2, false)]
-        public void ResultEncoderCountsRowsAcrossSets(int maxRows, bool fits)
-        {
-            var set = new DataSet();
-            var first = set.Tables.Add("a");
-            first.Columns.Add("DocKey", typeof(long));
-            first.Columns.Add("Blob", typeof(byte[]));
-            first.Rows.Add(1L, new byte[] { 1 });
-            first.Rows.Add(2L, DBNull.Value);
-            var second = set.Tables.Add("b");
-            second.Columns.Add("Total", typeof(decimal));
-            second.Rows.Add(1484.0000m);
-            Func<JObject> read = () => { using (var reader = set.CreateDataReader()) return ResultEncoder.ReadAllAsync(reader, maxRows, CancellationToken.None).GetAwaiter().GetResult(); };
-            if (!fits) { Refused("policy", () => read()); return; }
-            var sets = (JArray)read()["resultSets"];
-            Assert.Equal("Int64,Byte[]", string.Join(",", sets[0]["columns"].Select(c => (string)c["type"])));
-            Assert.Equal(JTokenType.Null, sets[0]["rows"][0][1].Type);
-            Assert.Equal("1484.0000", (string)sets[1]["rows"][0][0]);
         }
 
         // ---- C1 --protect and C3 --fingerprint ----

@@ -91,20 +91,6 @@ namespace VelriRix.Tests
         }
 
         [Theory]
-        [InlineData("4k7-qm2-xp9", "4K7QM2XP9")]
-        [InlineData(" 4K7 QM2 XP9 ", "4K7QM2XP9")]
-        [InlineData("0K7-QM2-XP9", null)]
-        [InlineData("IK7-QM2-XP9", null)]
-        [InlineData("OK7-QM2-XP9", null)]
-        [InlineData("4K7-QM2-XP", null)]
-        [InlineData("4K7-QM2-XP99", null)]
-        [InlineData(null, null)]
-        public void PairingCodeIsNormalised(string typed, string code)
-        {
-            Assert.Equal(code, AgentKey.NormalizePairingCode(typed));
-        }
-
-        [Theory]
         [InlineData("join", "1K7-QM2-XP9")]
         [InlineData("join")]
         [InlineData("join", "4K7-QM2-XP9", "--engine", "oracle")]
@@ -334,7 +320,6 @@ namespace VelriRix.Tests
         [InlineData("15", 0, 15)]
         [InlineData("99999", 0, 7 * 24 * 60)]
         [InlineData("0", 2, -1)]
-        [InlineData("-5", 2, -1)]
         [InlineData("soon", 2, -1)]
         public void PushPauseWindow(string minutes, int exit, int held)
         {

@@ -192,10 +192,15 @@ namespace VelriRix.Business.Brirador
             change(entries);
 
             if (!entries.HasValues) { if (File.Exists(path)) File.Delete(path); return; }
+            Replace(path, new JObject { ["workspaces"] = entries });
+        }
 
+        // Writes the new content beside the file, then replaces the file atomically.
+        internal static void Replace(string path, JObject root)
+        {
             var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllText(temp,
-                new JObject { ["workspaces"] = entries }.ToString(Formatting.Indented),
+                root.ToString(Formatting.Indented),
                 new UTF8Encoding(false));
             if (File.Exists(path))
                 File.Replace(temp, path, null);

@@ -63,16 +63,5 @@ namespace VelriRix.Sharepoint
                 .Select(l => new SharePointDriveInfo { Name = l.Title, IsDefault = l.Title == defaultLibrary.Title })
                 .ToList();
         }
-
-        private static Folder CsomFolder(ClientContext context, string documentLibraryName, string directory)
-        {
-            Folder folder = context.Web.Lists.GetByTitle(documentLibraryName).RootFolder;
-            foreach (string segment in (directory ?? string.Empty).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                folder = folder.Folders.GetByUrl(segment);
-            }
-
-            return folder;
-        }
     }
 }

@@ -288,11 +288,7 @@ namespace VelriRix.Sharepoint
         private byte[] CsomDownload(JObject payload, string siteUrl, string documentLibraryName, string directory, string fileName)
         {
             ClientContext context = BuildContext(payload, siteUrl, out _);
-            Folder folder = context.Web.Lists.GetByTitle(documentLibraryName).RootFolder;
-            foreach (string segment in (directory ?? string.Empty).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                folder = folder.Folders.GetByUrl(segment);
-            }
+            Folder folder = CsomFolder(context, documentLibraryName, directory);
 
             context.Load(folder, f => f.ServerRelativeUrl);
             context.ExecuteQuery();
@@ -305,6 +301,17 @@ namespace VelriRix.Sharepoint
                 fileInfo.Stream.CopyTo(ms);
                 return ms.ToArray();
             }
+        }
+
+        private static Folder CsomFolder(ClientContext context, string documentLibraryName, string directory)
+        {
+            Folder folder = context.Web.Lists.GetByTitle(documentLibraryName).RootFolder;
+            foreach (string segment in (directory ?? string.Empty).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                folder = folder.Folders.GetByUrl(segment);
+            }
+
+            return folder;
         }
 
         public bool Exists(JObject payload, string directory, string name)

@@ -340,12 +340,12 @@ namespace VelriRix.Business.AutoCount
         private static AccountFacts FindAccount(UserSession session, string accNo)
         {
             var db = session.DBSetting;
-            var description = db.ExecuteScalar("SELECT Description FROM GLMast WHERE AccNo=?", accNo);
-            if (description == null) return null;
+            var account = db.GetDataTable("SELECT Description, SpecialAccType FROM GLMast WHERE AccNo=?", false, accNo).Rows.Cast<System.Data.DataRow>().FirstOrDefault();
+            if (account == null) return null;
             return new AccountFacts
             {
-                Description = Text(description),
-                SpecialAccType = Text(db.ExecuteScalar("SELECT SpecialAccType FROM GLMast WHERE AccNo=?", accNo)),
+                Description = Text(account["Description"]),
+                SpecialAccType = Text(account["SpecialAccType"]),
                 SubAccount = Text(db.ExecuteScalar("SELECT TOP 1 AccNo FROM GLMast WHERE ParentAccNo=? ORDER BY AccNo", accNo)),
             };
         }
@@ -372,18 +372,19 @@ namespace VelriRix.Business.AutoCount
         private static DocumentToTransfer FindTransferSource(UserSession session, string type, string docNo)
         {
             var db = session.DBSetting;
-            var key = db.ExecuteScalar("SELECT DocKey FROM " + type + " WHERE DocNo=?", docNo);
-            if (key == null || key == DBNull.Value) return null;
-            var toType = Text(db.ExecuteScalar("SELECT ToDocType FROM " + type + " WHERE DocKey=?", key));
+            var document = db.GetDataTable("SELECT DocKey, DocNo, DebtorCode, Cancelled, ToDocType, ToDocKey FROM " + type + " WHERE DocNo=?", false, docNo).Rows.Cast<System.Data.DataRow>().FirstOrDefault();
+            if (document == null || document["DocKey"] == DBNull.Value) return null;
+            var key = document["DocKey"];
+            var toType = Text(document["ToDocType"]);
             var toTable = TransferTargetTable(toType);
             var transferred = db.ExecuteScalar("SELECT SUM(TransferedQty) FROM " + type + "DTL WHERE DocKey=?", key);
             return new DocumentToTransfer
             {
                 DocType = type,
-                DocNo = Text(db.ExecuteScalar("SELECT DocNo FROM " + type + " WHERE DocKey=?", key)),
-                DebtorCode = Text(db.ExecuteScalar("SELECT DebtorCode FROM " + type + " WHERE DocKey=?", key)),
-                Cancelled = Text(db.ExecuteScalar("SELECT Cancelled FROM " + type + " WHERE DocKey=?", key)) == "T",
-                TransferredTo = string.IsNullOrWhiteSpace(toType) ? null : TransferredToName(toType, toTable == null ? null : Text(db.ExecuteScalar("SELECT DocNo FROM " + toTable + " WHERE DocKey=?", db.ExecuteScalar("SELECT ToDocKey FROM " + type + " WHERE DocKey=?", key)))),
+                DocNo = Text(document["DocNo"]),
+                DebtorCode = Text(document["DebtorCode"]),
+                Cancelled = Text(document["Cancelled"]) == "T",
+                TransferredTo = string.IsNullOrWhiteSpace(toType) ? null : TransferredToName(toType, toTable == null ? null : Text(db.ExecuteScalar("SELECT DocNo FROM " + toTable + " WHERE DocKey=?", document["ToDocKey"]))),
                 PartlyTransferred = string.IsNullOrWhiteSpace(toType) && transferred != null && transferred != DBNull.Value && Convert.ToDecimal(transferred) > 0,
             };
         }

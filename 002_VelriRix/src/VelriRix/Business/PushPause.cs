@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VelriRix.Business.Brirador;
@@ -73,19 +72,17 @@ namespace VelriRix.Business
                 return 2;
             }
             var who = Environment.UserDomainName + "\\" + Environment.UserName;
-            try
+            return AgentCli.SavePause(() =>
             {
                 if (pause)
                 {
                     var until = nowUtc.AddMinutes(Math.Min(minutes, WorkspacePause.MaxMinutes));
-                    var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-                    File.WriteAllText(temp, new JObject
+                    WorkspacePause.Replace(path, new JObject
                     {
                         ["untilUtc"] = until.ToString("o", CultureInfo.InvariantCulture),
                         ["pausedAtUtc"] = nowUtc.ToString("o", CultureInfo.InvariantCulture),
                         ["pausedBy"] = who,
-                    }.ToString(Formatting.Indented), new UTF8Encoding(false));
-                    if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+                    });
                     logger.Info("Pushing data paused until " + until.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) + " by " + who + ".");
                     Console.Out.WriteLine("Pushing data is paused until " + WorkspacePause.When(until)
                         + ": the scheduled sync is skipped until then and catches up afterwards. Resume early with --resume-push.");
@@ -101,18 +98,7 @@ namespace VelriRix.Business
                     if (File.Exists(path)) File.Delete(path);
                     Console.Out.WriteLine("Pushing data was not paused.");
                 }
-            }
-            catch (UnauthorizedAccessException)
-            {
-                Console.Error.WriteLine("Run this from an administrator command prompt: the pause is kept beside the connector's program files.");
-                return 1;
-            }
-            catch (IOException ex)
-            {
-                Console.Error.WriteLine("The pause could not be saved (" + ex.GetType().Name + ").");
-                return 1;
-            }
-            return 0;
+            });
         }
 
         static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();

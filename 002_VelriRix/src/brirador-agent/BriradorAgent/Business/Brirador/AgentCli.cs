@@ -1611,7 +1611,7 @@ namespace VelriRix.Business.Brirador
                 return 3;
             }
             var who = Environment.UserDomainName + "\\" + Environment.UserName;
-            try
+            return SavePause(() =>
             {
                 var control = new WorkspacePause(pausePath);
                 if (pause)
@@ -1628,6 +1628,15 @@ namespace VelriRix.Business.Brirador
                 {
                     Console.Out.WriteLine(label + " was not paused.");
                 }
+            });
+        }
+
+        /// <summary>Saves a change to a pause file: 0 done, 1 not saved (why is told on the console).</summary>
+        internal static int SavePause(Action save)
+        {
+            try
+            {
+                save();
             }
             catch (UnauthorizedAccessException)
             {
