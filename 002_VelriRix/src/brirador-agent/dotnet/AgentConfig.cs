@@ -804,7 +804,7 @@ namespace VelriRix.Business.Brirador
                     Application.DoEvents();
                     using (var picture = new Bitmap(window.Width, window.Height))
                     {
-                        window.DrawToBitmap(picture, new Rectangle(0, 0, window.Width, window.Height));
+                        DrawWithChildren(window, picture, new Rectangle(0, 0, window.Width, window.Height));
                         picture.Save(Path.Combine(directory, page.Key + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
@@ -816,7 +816,7 @@ namespace VelriRix.Business.Brirador
                 {
                     using (var background = new Bitmap(window.Width, window.Height))
                     {
-                        window.DrawToBitmap(background, new Rectangle(0, 0, window.Width, window.Height));
+                        DrawWithChildren(window, background, new Rectangle(0, 0, window.Width, window.Height));
                         menu.Size = menu.GetPreferredSize(Size.Empty);
                         using (var drawn = new Bitmap(menu.Width, menu.Height))
                         using (var graphics = Graphics.FromImage(background))
@@ -844,6 +844,15 @@ namespace VelriRix.Business.Brirador
             Draw(dialog, Path.Combine(directory, "sign-in-change.png"));
         }
 
+        // Mono's DrawToBitmap paints the control alone: there each visible child, its own inner ones (a list's rows, scroll bars) too, is drawn at its place.
+        static void DrawWithChildren(Control control, Bitmap picture, Rectangle bounds)
+        {
+            control.DrawToBitmap(picture, bounds);
+            if (Type.GetType("Mono.Runtime") == null) return;
+            foreach (var child in ((IEnumerable<Control>)control.Controls.GetType().GetMethod("GetAllControls", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control.Controls, null)).Reverse().Where(c => c.Visible))
+                DrawWithChildren(child, picture, Rectangle.Intersect(new Rectangle(bounds.Location + (Size)child.Location, child.Size), bounds));
+        }
+
         static void Draw(Form dialog, string path)
         {
             using (dialog)
@@ -855,7 +864,7 @@ namespace VelriRix.Business.Brirador
                 Application.DoEvents();
                 using (var picture = new Bitmap(dialog.Width, dialog.Height))
                 {
-                    dialog.DrawToBitmap(picture, new Rectangle(0, 0, dialog.Width, dialog.Height));
+                    DrawWithChildren(dialog, picture, new Rectangle(0, 0, dialog.Width, dialog.Height));
                     picture.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -903,7 +912,7 @@ namespace VelriRix.Business.Brirador
                     Application.DoEvents();
                     using (var picture = new Bitmap(window.Width, window.Height))
                     {
-                        window.DrawToBitmap(picture, new Rectangle(0, 0, window.Width, window.Height));
+                        DrawWithChildren(window, picture, new Rectangle(0, 0, window.Width, window.Height));
                         picture.Save(Path.Combine(directory, page.Key + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
@@ -919,7 +928,7 @@ namespace VelriRix.Business.Brirador
                 Application.DoEvents();
                 using (var picture = new Bitmap(dialog.Width, dialog.Height))
                 {
-                    dialog.DrawToBitmap(picture, new Rectangle(0, 0, dialog.Width, dialog.Height));
+                    DrawWithChildren(dialog, picture, new Rectangle(0, 0, dialog.Width, dialog.Height));
                     picture.Save(Path.Combine(directory, "db-9-access.png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -1296,7 +1305,7 @@ namespace VelriRix.Business.Brirador
             var groups = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 6, 0, 16) };
             var fingerprint = joined == null || joined.Fingerprint == null ? Fingerprint() ?? "" : joined.Fingerprint;
             foreach (var group in fingerprint.Split(' '))
-                groups.Controls.Add(new System.Windows.Forms.Label { Text = group, Font = Ui.Mono, AutoSize = true, BackColor = Ui.Soft, BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(8, 4, 8, 4), Margin = new Padding(0, 0, 10, 0) });
+                groups.Controls.Add(new System.Windows.Forms.Label { Text = group, Font = Ui.Mono, AutoSize = true, UseCompatibleTextRendering = true, BackColor = Ui.Soft, BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(8, 4, 8, 4), Margin = new Padding(0, 0, 10, 0) });
             page.Controls.Add(groups);
             var status = Ui.Label("Checking every few seconds. This window moves on by itself.", Ui.Small, Ui.Muted, 540);
             page.Controls.Add(status);
