@@ -1620,10 +1620,13 @@ namespace VelriRix.Business.Brirador
         {
             refresh.Stop();
             var tables = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            var saved = Config()?.FindWorkspace(workspaceId)?.Databases;
             foreach (var database in databases)
             {
                 string problem;
-                tables[database.Key] = DatabaseFinder.Tables(database, database.UsesWindowsSignIn ? null : database.User, database.Password, out problem) ?? new List<string>();
+                // The status answer carries no login: the tables are read with the one setup.json keeps for this database.
+                var login = saved?.FirstOrDefault(d => d.Matches(database)) ?? database;
+                tables[database.Key] = DatabaseFinder.Tables(login, login.UsesWindowsSignIn ? null : login.User, login.Password, out problem) ?? new List<string>();
             }
             using (var dialog = DatabaseAccessDialog(label, databases, tables, delegate(DatabaseRef database, List<string> readTables)
             {
