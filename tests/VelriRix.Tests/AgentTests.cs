@@ -178,7 +178,7 @@ namespace VelriRix.Tests
 
         // ---- S1a: db.read on a SQL Account company in Firebird ----
 
-        static string FirebirdPassword()
+        internal static string FirebirdPassword()
         {
             var given = Environment.GetEnvironmentVariable("VELRIRIX_FIREBIRD_PASSWORD");
             if (!string.IsNullOrEmpty(given)) return given;

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using FirebirdSql.Data.FirebirdClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VelriRix.Business.Brirador;
@@ -36,6 +37,7 @@ namespace VelriRix.Tests
         static string Texts(Control parent) { return string.Join("\n", All(parent).Where(c => c is Label || c is ButtonBase).Select(c => c.Text)); }
         static Button Find(Control parent, string text) { return All(parent).OfType<Button>().First(b => b.Text == text); }
         static object Call(Type type, object target, string name, params object[] args) { return type.GetMethod(name, Any).Invoke(target, args); }
+        static bool Has(Bitmap picture, Func<Color, bool> test) { return Enumerable.Range(0, picture.Width * picture.Height).Any(i => test(picture.GetPixel(i % picture.Width, i / picture.Width))); }
 
         static ConnectorWindow Open()
         {
@@ -99,6 +101,26 @@ namespace VelriRix.Tests
             });
         }
 
+        [Fact] // The Waiting page draws each fingerprint group in its box (Mono sizes a bordered auto-size label too short and draws no text).
+        public void WaitingDrawsTheFingerprintGroups()
+        {
+            OnUi(delegate
+            {
+                using (var window = Open())
+                {
+                    Call(typeof(ConnectorWindow), window, "ShowWaiting");
+                    var groups = All(window).OfType<Label>().Where(l => l.BorderStyle == BorderStyle.FixedSingle).ToList();
+                    Assert.Equal(new[] { "7F3A", "91C2", "0B4E", "55D1" }, groups.Select(l => l.Text));
+                    foreach (var label in groups)
+                        using (var picture = new Bitmap(label.Width, label.Height))
+                        {
+                            label.DrawToBitmap(picture, new Rectangle(Point.Empty, label.Size));
+                            Assert.True(Has(picture, c => c.GetBrightness() < 0.5f), label.Text + " is not drawn");
+                        }
+                }
+            });
+        }
+
         [Fact] // C18 Status: one pause button per workspace, resuming the paused one; its pause menu lists the lengths.
         public void StatusShowsPausesAndThePauseMenu()
         {
@@ -142,6 +164,58 @@ namespace VelriRix.Tests
                     Assert.Contains("3 of 3 tables ticked.", Texts(dialog));
                 }
             });
+        }
+
+        [Fact] // C18 access dialog while the service runs: a Firebird company's tables are read with setup.json's login (the status has none), all listed, and a tick is saved.
+        public void DatabaseAccessListsEveryTableWithTheSavedLogin()
+        {
+            var password = AgentTests.FirebirdPassword();
+            var file = Path.Combine(Path.GetTempPath(), "vx-ui-" + Guid.NewGuid().ToString("N") + ".fdb");
+            var admin = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = file, UserID = "SYSDBA", Password = password, Charset = "UTF8" }.ConnectionString;
+            FbConnection.CreateDatabase(admin, 8192, true, true);
+            using (var db = new FbConnection(admin))
+            {
+                db.Open();
+                foreach (var table in new[] { "AR_CUSTOMER", "ST_ITEM", "SL_IV" })
+                    using (var command = new FbCommand("CREATE TABLE " + table + " (CODE VARCHAR(10))", db)) command.ExecuteNonQuery();
+            }
+            var beside = BriradorAgentConfig.DefaultSetupPath;
+            var kept = File.Exists(beside) ? File.ReadAllText(beside) : null;
+            var database = new JObject { ["engine"] = "firebird", ["product"] = "sqlaccount", ["host"] = "127.0.0.1", ["file"] = file, ["readTables"] = new JArray("dbo.AR_CUSTOMER") };
+            File.WriteAllText(beside, new JObject { ["brirador"] = new JObject { ["baseUrl"] = "http://127.0.0.1:9", ["workspaces"] = new JArray(new JObject { ["workspaceId"] = "ws-db", ["workspaceName"] = "Shop", ["token"] = "t", ["kind"] = "database",
+                ["databases"] = new JArray(new JObject(database) { ["login"] = new JObject { ["user"] = "SYSDBA", ["password"] = password } }) }) } }.ToString());
+            var listed = 0;
+            try
+            {
+                OnUi(delegate
+                {
+                    using (var window = new ConnectorWindow { StartPosition = FormStartPosition.Manual, Location = new Point(-4000, -4000), ShowInTaskbar = false })
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                    {
+                        window.Show();
+                        timer.Tick += delegate
+                        {
+                            var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "What Shop can do");
+                            if (dialog == null) return;
+                            timer.Stop();
+                            var tables = All(dialog).OfType<TreeView>().Single().Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).ToList();
+                            listed = tables.Count;
+                            foreach (var table in tables.Where(n => n.Text.Contains("ST_ITEM"))) table.Checked = true;
+                            Find(dialog, "Save").PerformClick();
+                        };
+                        timer.Start();
+                        Call(typeof(ConnectorWindow), window, "ShowDatabaseAccess", "ws-db", "Shop", Call(typeof(ConnectorWindow), null, "DatabasesOf", new JObject { ["databases"] = new JArray(database) }));
+                    }
+                });
+                Assert.Equal(3, listed);
+                Assert.Contains("dbo.ST_ITEM", JObject.Parse(File.ReadAllText(beside))["brirador"]["workspaces"][0]["databases"][0]["readTables"].Select(t => (string)t));
+            }
+            finally
+            {
+                if (kept == null) File.Delete(beside); else File.WriteAllText(beside, kept);
+                FbConnection.ClearAllPools();
+                FbConnection.DropDatabase(admin);
+            }
         }
 
         // Answers the tray's status asks, one line each, as the service's pipe does: dates as strings.
@@ -197,6 +271,19 @@ namespace VelriRix.Tests
                 finally { tray.ExitThread(); }
             });
             Assert.True(serving.Wait(5000));
+        }
+
+        [Fact] // C16 under Mono: a snapshot draws the dialog's controls (its blue Save button), not the bare form.
+        public void SnapshotDrawsTheControls()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "velririx-snapshot-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                OnUi(() => ConnectorWindow.SnapshotSignIn(directory));
+                using (var picture = new Bitmap(Path.Combine(directory, "sign-in-change.png")))
+                    Assert.True(Has(picture, c => c.ToArgb() == Ui.Accent.ToArgb()));
+            }
+            finally { Directory.Delete(directory, true); }
         }
 
         [Fact] // C16: --snapshot writes the window's 19 pages as PNG.
