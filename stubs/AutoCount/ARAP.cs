@@ -394,7 +394,8 @@ namespace AutoCount.ARAP.DebtorStatement
         public DebtorFilter DebtorFilter { get; } = new DebtorFilter();
     }
 
-    /// <summary>A debtor's statement: the balance brought forward and the documents of the period, from the book's ledgers.</summary>
+    /// <summary>A debtor's statement, from the book's ledgers: BalanceForward gives the balance brought forward and the documents
+    /// of the period; OpenItem gives each document up to ToDate that is not fully knocked off by then, with what remains.</summary>
     public class DebtorStatement
     {
         private UserSession session;
@@ -408,6 +409,7 @@ namespace AutoCount.ARAP.DebtorStatement
             var rows = new DataTable("Statement");
             foreach (var column in new[] { "DebtorCode", "DocDate", "DocNo", "DocType", "Description", "Debit", "Credit", "Balance" })
                 rows.Columns.Add(column, column == "DocDate" ? typeof(DateTime) : column == "Debit" || column == "Credit" || column == "Balance" ? typeof(decimal) : typeof(string));
+            var openItem = criteria.StatementType == DebtorStatementStringID.OpenItem;
             lock (book)
             {
                 foreach (var code in criteria.DebtorFilter.Codes)
@@ -415,11 +417,14 @@ namespace AutoCount.ARAP.DebtorStatement
                     var entries = new[] { "ARInvoice", "ARDN", "ARCN", "ARPayment" }
                         .SelectMany(t => book.Rows(t, "DebtorCode", code, "Cancelled", "F").Select(r => new { Table = t, Row = r }))
                         .Where(x => Book.Get<DateTime?>(x.Row, "DocDate").GetValueOrDefault() <= criteria.ToDate)
-                        .Select(x => new { x.Table, x.Row, Date = Book.Get<DateTime?>(x.Row, "DocDate").GetValueOrDefault(), Amount = (x.Table == "ARInvoice" || x.Table == "ARDN" ? 1 : -1) * Book.Get<decimal>(x.Row, "NetTotal") })
+                        .Select(x => new { x.Table, x.Row, Date = Book.Get<DateTime?>(x.Row, "DocDate").GetValueOrDefault(), Amount = (x.Table == "ARInvoice" || x.Table == "ARDN" ? 1 : -1) * (Book.Get<decimal>(x.Row, "NetTotal")
+                            - (openItem ? book.Rows("KnockOff", x.Table == "ARInvoice" || x.Table == "ARDN" ? "KnockOffDocKey" : "FromDocKey", Book.Get<long>(x.Row, "DocKey"))
+                                .Where(k => Book.Get<DateTime?>(k, "KnockOffDate").GetValueOrDefault() <= criteria.ToDate).Sum(k => Book.Get<decimal>(k, "Amount")) : 0)) })
+                        .Where(x => !openItem || x.Amount != 0)
                         .OrderBy(x => x.Date).ToList();
-                    var balance = entries.Where(x => x.Date < criteria.FromDate).Sum(x => x.Amount);
-                    rows.Rows.Add(code, criteria.FromDate, "", "B/F", "Balance brought forward", balance > 0 ? balance : 0, balance < 0 ? -balance : 0, balance);
-                    foreach (var x in entries.Where(x => x.Date >= criteria.FromDate))
+                    var balance = openItem ? 0 : entries.Where(x => x.Date < criteria.FromDate).Sum(x => x.Amount);
+                    if (!openItem) rows.Rows.Add(code, criteria.FromDate, "", "B/F", "Balance brought forward", balance > 0 ? balance : 0, balance < 0 ? -balance : 0, balance);
+                    foreach (var x in entries.Where(x => openItem || x.Date >= criteria.FromDate))
                     {
                         balance += x.Amount;
                         rows.Rows.Add(code, x.Date, Book.Get<string>(x.Row, "DocNo"), x.Table, Book.Get<string>(x.Row, "Description"), x.Amount > 0 ? x.Amount : 0, x.Amount < 0 ? -x.Amount : 0, balance);

@@ -14,8 +14,10 @@
 //                     next poll (a missing requestId is the file's name), then moved to commands/sent/. Those in <folder>/commands go
 //                     to the workspace whose config.json names their connection; those in <folder>/<wsId>/commands to that workspace.
 //   replies/<name>.json  the answer to a POST on any other path; <name> is the path with / turned into _ (e.g. hooks_items.json).
+//   files/<path>      the answer to a GET of /<path>: an attachment the sync downloads (put its ConnectorApiUrl on this stand-in).
 // It writes every body it receives to <folder>/received/<n>-<what>.json, and each result to <folder>/results/<requestId>.json.
 // Polls are signed: a poll without a token gets 401; one whose signature does not verify gets 403 agent_proof_invalid.
+// Only a workspace's newest poll takes commands: an older one, whose agent has gone away, answers none.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -36,6 +38,7 @@ namespace BriradorCloud
         static int received;
         static readonly object gate = new object();
         static readonly ConcurrentDictionary<string, bool> issued = new ConcurrentDictionary<string, bool>();
+        static readonly ConcurrentDictionary<string, int> newest = new ConcurrentDictionary<string, int>();
 
         public static void Main(string[] args)
         {
@@ -59,13 +62,16 @@ namespace BriradorCloud
         {
             int status = 200;
             string answer;
+            byte[] file = null;
             try
             {
                 string body;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
                 var path = context.Request.Url.AbsolutePath.TrimEnd('/');
                 var wsId = context.Request.Headers["wsId"];
-                if (context.Request.HttpMethod != "POST") { status = 405; answer = "{\"error\":\"method_not_allowed\"}"; }
+                var download = Path.Combine(folder, "files", Uri.UnescapeDataString(path).TrimStart('/'));
+                if (context.Request.HttpMethod == "GET" && File.Exists(download)) { file = File.ReadAllBytes(download); answer = ""; }
+                else if (context.Request.HttpMethod != "POST") { status = 405; answer = "{\"error\":\"method_not_allowed\"}"; }
                 else
                 {
                     var name = path.Trim('/').Replace('/', '_');
@@ -90,7 +96,7 @@ namespace BriradorCloud
                 status = 400;
                 answer = new JObject { ["error"] = "bad_request", ["message"] = ex.Message }.ToString(Formatting.None);
             }
-            var bytes = new UTF8Encoding(false).GetBytes(answer);
+            var bytes = file ?? new UTF8Encoding(false).GetBytes(answer);
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
@@ -149,9 +155,10 @@ namespace BriradorCloud
             // Long poll: the commands a person drops in the folder go out as soon as they appear.
             var wait = Math.Min(poll["waitSeconds"] == null ? 25 : (int)poll["waitSeconds"], 25);
             var max = poll["maxCommands"] == null ? 8 : (int)poll["maxCommands"];
+            var generation = newest.AddOrUpdate(wsId ?? "-", 1, (key, n) => n + 1);
             for (var start = DateTime.UtcNow; ;)
             {
-                var commands = TakeCommands(wsId, max);
+                var commands = newest[wsId ?? "-"] == generation ? TakeCommands(wsId, max) : new JArray();
                 if (commands.Count > 0 || answer["config"] != null || DateTime.UtcNow - start > TimeSpan.FromSeconds(wait))
                 {
                     answer["commands"] = commands;

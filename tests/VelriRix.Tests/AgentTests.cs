@@ -137,6 +137,40 @@ namespace VelriRix.Tests
             }
         }
 
+        [Fact]
+        public void ACommandDroppedAfterTheMailboxRestartsRunsAndIsAnswered()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "vx-cloud-" + Guid.NewGuid().ToString("N"));
+            var port = FreePort().ToString();
+            Directory.CreateDirectory(Path.Combine(dir, "ws-c", "commands"));
+            File.WriteAllText(Path.Combine(dir, "config.json"), "{version:'v1',connections:[{name:'books',sql:{server:'127.0.0.1,1',database:'AED_T',user:'reader',password:{seal:'pw'}},tables:['dbo.IV']}]}");
+            File.WriteAllText(Path.Combine(dir, "setup.json"), "{brirador:{baseUrl:'http://127.0.0.1:" + port + "',agentId:'PC-C',workspaces:[{workspaceId:'ws-c',workspaceName:'C',token:'ist_c',kind:'autocount'}]}}");
+            new Thread(() => BriradorCloud.Program.Main(new[] { port, dir })) { IsBackground = true }.Start();
+            var host = new AgentHost(Path.Combine(dir, "setup.json"), Silent, Path.Combine(dir, "agent.key"));
+            Action<int> polls = count => { for (var until = DateTime.UtcNow.AddSeconds(30); (!Directory.Exists(Path.Combine(dir, "received")) || Directory.GetFiles(Path.Combine(dir, "received")).Length < count) && DateTime.UtcNow < until;) Thread.Sleep(100); };
+            try
+            {
+                host.Reload();
+                polls(2); // the config, then a long poll that waits
+                host.Pause(TimeSpan.FromMinutes(1)); // the mailbox stops while its long poll waits, then starts anew
+                host.Resume();
+                polls(3);
+                for (var i = 0; i < 4; i++)
+                {
+                    var result = Path.Combine(dir, "results", "c" + i + ".json");
+                    File.WriteAllText(Path.Combine(dir, "ws-c", "commands", "c" + i + ".json"), "{connection:'books',kind:'source.query',body:{sql:'DELETE FROM dbo.IV'}}");
+                    for (var until = DateTime.UtcNow.AddSeconds(10); !File.Exists(result) && DateTime.UtcNow < until;) Thread.Sleep(100);
+                    Assert.True(File.Exists(result), "no result for c" + i);
+                }
+            }
+            finally
+            {
+                host.Stop(TimeSpan.FromSeconds(10)); // as the service stops it: the poll loop ends before the key is disposed
+                host.Dispose();
+                Directory.Delete(dir, true);
+            }
+        }
+
         internal static int FreePort()
         {
             var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);

@@ -157,7 +157,6 @@ namespace VelriRix.Tests
         }
 
         [Theory]
-        [InlineData(null, "default")]
         [InlineData("balanceBF", "balanceBF")]
         public void DebtorStatementPrintsTheMonthFromTheBalanceBroughtForward(string statementType, string echoed)
         {
@@ -174,6 +173,21 @@ namespace VelriRix.Tests
             Assert.Contains("| OR-001 | ARPayment |  | 0 | 100 | 250.5", pdf);
             Assert.DoesNotContain("I-003", pdf);
             Assert.DoesNotContain("I-004", pdf);
+        }
+
+        [Fact]
+        public void DefaultDebtorStatementListsWhatRemainsOfEachOpenDocument()
+        {
+            var json = JObject.Parse(File.ReadAllText(book));
+            json["KnockOff"] = JArray.Parse("[{FromDocKey:5,FromDocType:'ARPayment',KnockOffDocType:'ARInvoice',KnockOffDocKey:2,Amount:100,KnockOffDate:'2026-09-20'}]");
+            File.WriteAllText(book, json.ToString());
+            var result = Run(Connection(), "{\"report\":\"debtorStatement\",\"debtorCode\":\"300-A001\",\"toDate\":\"2026-09-30\"}");
+            var pdf = PdfText(result);
+            Assert.Equal(2, (int)result["rows"]);
+            Assert.Contains("| I-001 | ARInvoice |  | 100 | 0 | 100", pdf);
+            Assert.Contains("| I-002 | ARInvoice |  | 150.5 | 0 | 250.5", pdf);
+            Assert.DoesNotContain("B/F", pdf);
+            Assert.DoesNotContain("OR-001", pdf);
         }
 
         [Fact]

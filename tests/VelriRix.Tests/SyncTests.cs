@@ -97,6 +97,17 @@ namespace VelriRix.Tests
         }
 
         [Fact]
+        public async Task LocalFolderJobDownloadsEachAttachmentFromTheConnectorApiUrl()
+        {
+            Properties.Settings.Default["ConnectorApiUrl"] = hooks.Url;
+            hooks.Reply = path => (200, path == "/attachments" ? "{results:[{directory:'INV-1',items:[{attachments:[{path:'files/a.txt',name:'a.txt'}]}]}]}" : "got " + path);
+            string root = Path.Combine(Base, "sync-tests", "local");
+            await RunJob(new JObject { ["name"] = "local", ["to"] = "localfolder", ["hook"] = hooks.Url + "attachments", ["rootFolder"] = root });
+
+            Assert.Equal("got /files/a.txt", File.ReadAllText(Path.Combine(root, "INV-1", "a.txt")));
+        }
+
+        [Fact]
         public async Task AutoCountJobSendsARefusedDocumentToItsErrorHookOrStops()
         {
             string refused = "{type:'Nonsense',payload:{}}";

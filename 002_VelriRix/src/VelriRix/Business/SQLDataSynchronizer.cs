@@ -288,7 +288,7 @@ namespace VelriRix.Business
                                                 {
                                                     foreach (JObject file in files)
                                                     {
-                                                        HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("https://api.connector.example/{0}", file["path"]));
+                                                        HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("{0}{1}", Settings.Default.ConnectorApiUrl, file["path"]));
                                                         byte[] content = await downloadResponse.Content.ReadAsByteArrayAsync();
                                                         using MemoryStream stream = new MemoryStream(content);
                                                         sharePointManager.Upload(jobForUpload, serverRelativePath, stream, file["name"]?.ToString());
@@ -355,7 +355,7 @@ namespace VelriRix.Business
                                             {
                                                 foreach (JObject file in files)
                                                 {
-                                                    HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("https://api.connector.example/{0}", file["path"]));
+                                                    HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("{0}{1}", Settings.Default.ConnectorApiUrl, file["path"]));
                                                     byte[] content = await downloadResponse.Content.ReadAsByteArrayAsync();
                                                     string fileName = file["name"]?.ToString();
                                                     string fullPath = localFolderManager.Write(rootFolder, directory, fileName, content);
@@ -561,7 +561,7 @@ namespace VelriRix.Business
                                                 {
                                                     foreach (JObject file in files)
                                                     {
-                                                        HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("https://api.connector.example/{0}", file["path"]));
+                                                        HttpResponseMessage downloadResponse = await client.GetAsync(string.Format("{0}{1}", Settings.Default.ConnectorApiUrl, file["path"]));
                                                         byte[] content = await downloadResponse.Content.ReadAsByteArrayAsync();
                                                         using MemoryStream stream = new MemoryStream(content);
                                                         sharePointManager.Upload(jobForUpload, serverRelativePath, stream, file["name"]?.ToString());
@@ -794,7 +794,7 @@ namespace VelriRix.Business
             };
             string errorHook = logic["errorHook"]?.ToString();
 
-            HttpResponseMessage resultPayload = await client.PostAsJsonAsync("https://api.connector.example/api/automationHook/hook/21302-Sync", payload);
+            HttpResponseMessage resultPayload = await client.PostAsJsonAsync(Settings.Default.ConnectorApiUrl + "api/automationHook/hook/21302-Sync", payload);
             JObject result = JObject.Parse(await resultPayload.Content.ReadAsStringAsync());
             DateTime lastModified = lastSync;
             logger.Info(string.Format("{0} invoice(s) found.", (result["results"] as JArray).Count));
@@ -842,7 +842,7 @@ namespace VelriRix.Business
                         };
 
                         logger.Debug(string.Format("find customer {0}", customerFilter));
-                        HttpResponseMessage customerPayload = await client.PostAsJsonAsync("https://api.connector.example/api/automationHook/hook/21754-Sync", customerFilter);
+                        HttpResponseMessage customerPayload = await client.PostAsJsonAsync(Settings.Default.ConnectorApiUrl + "api/automationHook/hook/21754-Sync", customerFilter);
                         string customerResult = await customerPayload.Content.ReadAsStringAsync();
                         JObject customer = JObject.Parse(customerResult)["result"] as JObject;
 
