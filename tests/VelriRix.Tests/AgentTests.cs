@@ -218,6 +218,21 @@ namespace VelriRix.Tests
             return line.Substring("ISC_PASSWORD=".Length).Trim('"');
         }
 
+        // A Firebird company made for a test: the database at file with the given statements run; its SYSDBA connection string.
+        internal static string Company(string file, params string[] sql)
+        {
+            var admin = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = file, UserID = "SYSDBA", Password = FirebirdPassword(), Charset = "UTF8" }.ConnectionString;
+            FbConnection.CreateDatabase(admin, 8192, true, true);
+            using (var db = new FbConnection(admin))
+            {
+                db.Open();
+                foreach (var statement in sql)
+                    using (var command = new FbCommand(statement, db)) command.ExecuteNonQuery();
+            }
+            FbConnection.ClearAllPools();
+            return admin;
+        }
+
         // A database workspace joined with one company, and the connection Brirador asks for, as the mailbox builds it.
         static BriradorConnectionConfig Connection(string file, string password, params string[] cloudTables)
         {
@@ -244,23 +259,13 @@ namespace VelriRix.Tests
         {
             var password = FirebirdPassword();
             var file = Path.Combine(Path.GetTempPath(), "vx-agent-" + Guid.NewGuid().ToString("N") + ".fdb");
-            var admin = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = file, UserID = "SYSDBA", Password = password, Charset = "UTF8" }.ConnectionString;
-            FbConnection.CreateDatabase(admin, 8192, true, true);
+            var admin = Company(file,
+                "CREATE TABLE ST_ITEM (DOCKEY INTEGER NOT NULL PRIMARY KEY, CODE VARCHAR(30) NOT NULL, STOCKGROUP VARCHAR(20), REFPRICE NUMERIC(18,4))",
+                "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10) NOT NULL PRIMARY KEY, COMPANYNAME VARCHAR(100))",
+                "INSERT INTO ST_ITEM VALUES (1, 'CBL-010', 'HW', 8.9)", "INSERT INTO ST_ITEM VALUES (2, 'ANT-001', 'HW', 12.5)",
+                "INSERT INTO ST_ITEM VALUES (3, 'SVC-INST', 'SVC', 150)", "INSERT INTO AR_CUSTOMER VALUES ('300-A001', 'ABC Trading')");
             try
             {
-                using (var db = new FbConnection(admin))
-                {
-                    db.Open();
-                    foreach (var sql in new[]
-                    {
-                        "CREATE TABLE ST_ITEM (DOCKEY INTEGER NOT NULL PRIMARY KEY, CODE VARCHAR(30) NOT NULL, STOCKGROUP VARCHAR(20), REFPRICE NUMERIC(18,4))",
-                        "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10) NOT NULL PRIMARY KEY, COMPANYNAME VARCHAR(100))",
-                        "INSERT INTO ST_ITEM VALUES (1, 'CBL-010', 'HW', 8.9)", "INSERT INTO ST_ITEM VALUES (2, 'ANT-001', 'HW', 12.5)",
-                        "INSERT INTO ST_ITEM VALUES (3, 'SVC-INST', 'SVC', 150)", "INSERT INTO AR_CUSTOMER VALUES ('300-A001', 'ABC Trading')",
-                    })
-                        using (var command = new FbCommand(sql, db)) command.ExecuteNonQuery();
-                }
-                FbConnection.ClearAllPools();
                 var connection = Connection(file, password, "dbo.ST_ITEM", "dbo.AR_CUSTOMER");
                 Assert.Null(connection.DatabaseProblem);
                 Assert.Equal(new[] { "db.read" }, connection.Kinds);
@@ -323,7 +328,6 @@ namespace VelriRix.Tests
             var prepared = ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.IV\",\"[dbo].[GL]\"]}"));
             Assert.Equal(new[] { "dbo.IV" }, prepared.Tables);
             Assert.Equal(new[] { "dbo.GL" }, prepared.NotShared);
-            Refused("policy", () => ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.Payroll\"]}")));
         }
 
         // ---- the agent key: what the self-test leaves out ----

@@ -104,19 +104,10 @@ namespace VelriRix.Tests
         [Fact]
         public void JoinSqlAccountCompanyPairsWithBriradorAndSavesTheDatabase()
         {
-            var password = FirebirdPassword();
-            if (password == null) return; // no Firebird server on this machine
+            var password = AgentTests.FirebirdPassword();
             var file = Path.Combine(dir, "ACC-0001.FDB");
-            var connection = "DataSource=127.0.0.1;Database=" + file + ";User=SYSDBA;Password=" + password + ";Charset=UTF8";
-            FbConnection.CreateDatabase(connection);
-            using (var db = new FbConnection(connection))
-            {
-                db.Open();
-                foreach (var sql in new[] { "CREATE TABLE SY_PROFILE (COMPANYNAME VARCHAR(100))", "CREATE TABLE SL_IV (DOCKEY INTEGER, DOCNO VARCHAR(20))",
-                    "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10))", "INSERT INTO SY_PROFILE VALUES ('Demo Trading')" })
-                    using (var command = new FbCommand(sql, db)) command.ExecuteNonQuery();
-            }
-            FbConnection.ClearAllPools();
+            AgentTests.Company(file, "CREATE TABLE SY_PROFILE (COMPANYNAME VARCHAR(100))", "CREATE TABLE SL_IV (DOCKEY INTEGER, DOCNO VARCHAR(20))",
+                "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10))", "INSERT INTO SY_PROFILE VALUES ('Demo Trading')");
 
             var listener = new HttpListener();
             var port = 40000 + new Random().Next(20000);
@@ -155,14 +146,6 @@ namespace VelriRix.Tests
                 if (keptKey == null) File.Delete(keyPath); else File.WriteAllBytes(keyPath, keptKey);
                 FbConnection.ClearAllPools();
             }
-        }
-
-        static string FirebirdPassword()
-        {
-            const string file = "/etc/firebird/3.0/SYSDBA.password";
-            if (!File.Exists(file)) return null;
-            var line = File.ReadAllLines(file).FirstOrDefault(l => l.StartsWith("ISC_PASSWORD=", StringComparison.Ordinal));
-            return line == null ? null : line.Substring("ISC_PASSWORD=".Length).Trim('"');
         }
 
         [Fact]

@@ -156,17 +156,15 @@ namespace VelriRix.Tests
             Assert.Equal("notFound", (string)results["stranger"]["error"]["kind"]);
         }
 
-        [Theory]
-        [InlineData("balanceBF", "balanceBF")]
-        public void DebtorStatementPrintsTheMonthFromTheBalanceBroughtForward(string statementType, string echoed)
+        [Fact]
+        public void DebtorStatementPrintsTheMonthFromTheBalanceBroughtForward()
         {
-            var result = Run(Connection(), "{\"report\":\"debtorStatement\",\"debtorCode\":\" 300-A001 \",\"toDate\":\"2026-09-30\""
-                + (statementType == null ? "" : ",\"statementType\":\"" + statementType + "\"") + "}");
+            var result = Run(Connection(), "{\"report\":\"debtorStatement\",\"debtorCode\":\" 300-A001 \",\"toDate\":\"2026-09-30\",\"statementType\":\"balanceBF\"}");
             var pdf = PdfText(result);
             Assert.StartsWith("%PDF-1.4", pdf);
             Assert.EndsWith("%%EOF\n", pdf);
             Assert.Equal("Statement A4", (string)result["template"]);
-            Assert.Equal(echoed, (string)result["statementType"]);
+            Assert.Equal("balanceBF", (string)result["statementType"]);
             Assert.Equal(3, (int)result["rows"]);
             Assert.Contains("300-A001 | ABC Trading", pdf);
             Assert.Contains("| B/F | Balance brought forward | 100 | 0 | 100", pdf);

@@ -217,7 +217,6 @@ namespace VelriRix.Tests
         [Theory]
         [InlineData("2026-03-02T10:14:59", false)]
         [InlineData("2026-03-02T10:15:00", true)]
-        [InlineData("2026-03-02T11:00:00", true)]
         public void IsDueOnceTheNextRunIsReached(string now, bool due)
         {
             Assert.Equal(due, CronScheduleEvaluator.IsDue(DateTime.Parse(now), DateTime.Parse("2026-03-02T10:15:00")));

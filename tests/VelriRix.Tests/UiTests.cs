@@ -171,14 +171,7 @@ namespace VelriRix.Tests
         {
             var password = AgentTests.FirebirdPassword();
             var file = Path.Combine(Path.GetTempPath(), "vx-ui-" + Guid.NewGuid().ToString("N") + ".fdb");
-            var admin = new FbConnectionStringBuilder { DataSource = "127.0.0.1", Database = file, UserID = "SYSDBA", Password = password, Charset = "UTF8" }.ConnectionString;
-            FbConnection.CreateDatabase(admin, 8192, true, true);
-            using (var db = new FbConnection(admin))
-            {
-                db.Open();
-                foreach (var table in new[] { "AR_CUSTOMER", "ST_ITEM", "SL_IV" })
-                    using (var command = new FbCommand("CREATE TABLE " + table + " (CODE VARCHAR(10))", db)) command.ExecuteNonQuery();
-            }
+            var admin = AgentTests.Company(file, "CREATE TABLE AR_CUSTOMER (CODE VARCHAR(10))", "CREATE TABLE ST_ITEM (CODE VARCHAR(10))", "CREATE TABLE SL_IV (CODE VARCHAR(10))");
             var beside = BriradorAgentConfig.DefaultSetupPath;
             var kept = File.Exists(beside) ? File.ReadAllText(beside) : null;
             var database = new JObject { ["engine"] = "firebird", ["product"] = "sqlaccount", ["host"] = "127.0.0.1", ["file"] = file, ["readTables"] = new JArray("dbo.AR_CUSTOMER") };
