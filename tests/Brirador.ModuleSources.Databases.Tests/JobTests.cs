@@ -69,7 +69,7 @@ namespace Brirador.ModuleSources.Databases.Tests
         [Fact]
         public void L4_PlansAndRequestsCrossTheWire()
         {
-            ReadPlan plan = Fixture.Rows(Fixture.Binding(), "{ 'Dynamic.Extension.Amount': { $gte: 100.5 }, 'Document.Date': { $lt: '2024-06-01T00:00:00Z' }, 'Dynamic.Extension.Lines.ItemCode': 'A' }");
+            ReadPlan plan = Fixture.Rows(Fixture.Binding(), "{ 'Dynamic.Extension.Amount': { $gte: 100.5 }, 'Document.Date': { $lt: '2024-06-01T00:00:00Z' }, 'Dynamic.Extension.Lines.ItemCode': 'A', 'Dynamic.Extension.Region': { $regex: 'north', $options: 'i' } }");
             JObject written = PlanJson.Write(plan);
 
             DbReadWire.Request request = DbReadWire.ReadBody(DbReadWire.Body(plan, 30, 100));
@@ -179,6 +179,13 @@ namespace Brirador.ModuleSources.Databases.Tests
 
             Assert.Equal(@"[{""_id"":""st-open"",""value"":300.0,""count"":2},{""_id"":null,""value"":5.0,""count"":1},{""_id"":""st-closed"",""value"":50.0,""count"":1}]",
                 answer["value"].ToString(Newtonsoft.Json.Formatting.None));
+
+            // More rows than the cap, all of one group (codes the source does not map): the group keeps every row.
+            set.Rows.Clear();
+            for (int i = 0; i <= PlanBuilder.SummaryMaxGroups; i++) set.Rows.Add(new object[] { "X" + i, 1L, 1m });
+            answer = SummaryFolder.Answer(SummaryFolder.Rows(binding, set, group, breakdown), "sum", group, breakdown);
+            Assert.Equal(@"[{""_id"":null,""value"":1001.0,""count"":1001}]", answer["value"].ToString(Newtonsoft.Json.Formatting.None));
+            Assert.True((bool)answer["groupsTruncated"]);
         }
     }
 }

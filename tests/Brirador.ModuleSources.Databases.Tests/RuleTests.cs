@@ -20,7 +20,7 @@ namespace Brirador.ModuleSources.Databases.Tests
         [InlineData("{ 'Document.DocumentId': { $in: ['a', null] } }", "([DocNo] IS NULL OR [DocNo] = @p0)", "a")]
         [InlineData("{ 'Document.DocumentId': { $nin: ['a', 'b'] } }", "([DocNo] IS NULL OR [DocNo] NOT IN (@p0, @p1))", "a|b")]
         [InlineData("{ 'Document.DocumentId': { $nin: ['a', null] } }", "([DocNo] IS NOT NULL AND NOT (([DocNo] IS NULL OR [DocNo] = @p0)))", "a")]
-        [InlineData("{ 'Dynamic.Extension.Region': { $regex: '^No_r.*th', $options: 'i' } }", "[Region] LIKE @p0 ESCAPE '\\'", "No\\_r%th%")]
+        [InlineData("{ 'Dynamic.Extension.Region': { $regex: '^No_r.*th', $options: 'i' } }", "UPPER([Region]) LIKE UPPER(@p0) ESCAPE '\\'", "No\\_r%th%")]
         [InlineData("{ 'Dynamic.Extension.Region': { $regex: '50\\\\%.$' } }", "[Region] LIKE @p0 ESCAPE '\\'", "%50\\%_")]
         [InlineData("{ 'Dynamic.Extension.Notes': { $not: { $regex: 'x' } } }", "NOT (([Notes] IS NOT NULL AND [Notes] LIKE @p0 ESCAPE '\\'))", "%x%")]
         [InlineData("{ 'Dynamic.Extension.Amount': { $exists: true } }", "[Amount] IS NOT NULL", "")]
@@ -78,7 +78,7 @@ namespace Brirador.ModuleSources.Databases.Tests
             Assert.Equal(new[] { "table:0", "table:0" }, plan.Parameters.Select(x => x.Scope));
             Assert.Equal("(EXISTS (SELECT 1 FROM [dbo].[OrderLines] AS [r] WHERE [r].[DocKey] = [src].[DocKey] AND [ItemCode] LIKE @p0 ESCAPE '\\')"
                 + " AND NOT (EXISTS (SELECT 1 FROM [dbo].[OrderLines] AS [r] WHERE [r].[DocKey] = [src].[DocKey] AND [Qty] = @p1)))", Fixture.Where(plan));
-            Assert.Contains("EXISTS (SELECT 1 FROM \"ORDERLINES\" \"R\" WHERE \"R\".\"DOCKEY\" = \"SRC\".\"DOCKEY\" AND UPPER(\"ITEMCODE\") LIKE UPPER(CAST(@p0 AS VARCHAR(3) CHARACTER SET UTF8)) ESCAPE '\\')",
+            Assert.Contains("EXISTS (SELECT 1 FROM \"ORDERLINES\" \"R\" WHERE \"R\".\"DOCKEY\" = \"SRC\".\"DOCKEY\" AND \"ITEMCODE\" LIKE CAST(@p0 AS VARCHAR(3) CHARACTER SET UTF8) ESCAPE '\\')",
                 FirebirdDialect.Instance.Render(plan, columns).Sql);
             Assert.Equal("decimal", SqlServerDialect.Instance.Render(plan, columns).Parameters[1].NativeType);
         }

@@ -33,7 +33,7 @@ public sealed class ComputedDefinition
                 continue;
             }
             var minus = item?["minus"] as JArray;
-            if (name == null || minus == null || minus.Count < 2)
+            if (name == null || minus == null || minus.Count < 2 || minus.Any(x => SourceDefinition.Text(x) == null))
                 throw new DatabaseSourceConfigurationException(
                     "each \"computed\" column needs \"name\" and \"minus\": [column, columns to subtract …] (at least two).");
             if (!names.Add(name)) throw new DatabaseSourceConfigurationException("\"computed\" names '" + name + "' twice.");

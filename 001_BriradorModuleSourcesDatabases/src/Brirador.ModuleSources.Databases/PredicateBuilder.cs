@@ -182,7 +182,7 @@ namespace Brirador.ModuleSources.Databases
                         throw unsupported(path, op);
                     }
 
-                    return new LikePredicate(column.Name, add(column, pattern, table));
+                    return new LikePredicate(column.Name, add(column, pattern, table), options.Contains('i'));
                 }
                 case "$exists":
                     if (value.Type != JTokenType.Boolean)

@@ -306,7 +306,7 @@ public static class SqlServerRenderer
                 return nullOr.Parameters.Count == 0
                     ? "1=1"
                     : "(" + nullable + " IS NULL OR " + nullable + " NOT IN (" + string.Join(", ", nullOr.Parameters) + "))";
-            case LikePredicate like:       return Quote(like.Column) + " LIKE " + like.Parameter + " ESCAPE '\\'";
+            case LikePredicate like:       return like.CaseInsensitive ? "UPPER(" + Quote(like.Column) + ") LIKE UPPER(" + like.Parameter + ") ESCAPE '\\'" : Quote(like.Column) + " LIKE " + like.Parameter + " ESCAPE '\\'";
             case ExistsPredicate reach:
                 if (reach.Table < 0 || reach.Table >= plan.Tables.Count)
                     throw new PlanRefusedException("validation", "An EXISTS names no table of the plan.");

@@ -251,7 +251,8 @@ namespace Brirador.ModuleSources.Databases
             }
             catch (ArgumentException)
             {
-                return DateTime.SpecifyKind(sourceLocal, DateTimeKind.Utc);
+                // A wall time the zone skips (a daylight-saving gap) is read at the zone's standard offset.
+                return DateTime.SpecifyKind(sourceLocal - TimeZone.BaseUtcOffset, DateTimeKind.Utc);
             }
         }
     }

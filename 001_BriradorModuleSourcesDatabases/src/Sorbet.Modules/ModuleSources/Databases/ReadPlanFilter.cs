@@ -69,9 +69,11 @@ namespace Brirador.ModuleSources.Databases
     /// </summary>
     public sealed class LikePredicate : Predicate
     {
-        public LikePredicate(string column, string parameter) { Column = column; Parameter = parameter; }
+        public LikePredicate(string column, string parameter, bool caseInsensitive = false) { Column = column; Parameter = parameter; CaseInsensitive = caseInsensitive; }
         public string Column { get; }
         public string Parameter { get; }
+        /// <summary>Matched without regard to case, whatever the column's collation.</summary>
+        public bool CaseInsensitive { get; }
     }
     /// <summary>
     /// Semi-join used for native embedded arrays. It is not caller SQL and can

@@ -368,8 +368,10 @@ namespace Brirador.ModuleSources.Databases
 
             if (predicate is LikePredicate like)
             {
-                // Matched without regard to case: both sides uppercased, with the backslash as the escape character.
-                return "UPPER(" + Quote(like.Column) + ") LIKE UPPER(" + context.Parameter(like.Parameter) + ") ESCAPE '\\'";
+                // With the backslash as the escape character; matched without regard to case with both sides uppercased.
+                return like.CaseInsensitive
+                    ? "UPPER(" + Quote(like.Column) + ") LIKE UPPER(" + context.Parameter(like.Parameter) + ") ESCAPE '\\'"
+                    : Quote(like.Column) + " LIKE " + context.Parameter(like.Parameter) + " ESCAPE '\\'";
             }
 
             if (predicate is ExistsPredicate exists)

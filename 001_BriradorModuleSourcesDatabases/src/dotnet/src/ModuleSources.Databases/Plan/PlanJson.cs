@@ -156,7 +156,9 @@ namespace Brirador.ModuleSources.Databases
                 case NullOrNotInPredicate x:
                     return new JObject { ["op"] = "nullOrNotIn", ["column"] = x.Column, ["params"] = new JArray(x.Parameters) };
                 case LikePredicate x:
-                    return new JObject { ["op"] = "like", ["column"] = x.Column, ["param"] = x.Parameter };
+                    var like = new JObject { ["op"] = "like", ["column"] = x.Column, ["param"] = x.Parameter };
+                    if (x.CaseInsensitive) like["ci"] = true;
+                    return like;
                 case ExistsPredicate x:
                     var exists = new JObject { ["op"] = "exists", ["table"] = x.Table };
                     if (x.Row != null) exists["row"] = PlanJson.predicate(x.Row);
@@ -391,8 +393,8 @@ namespace Brirador.ModuleSources.Databases
                     return new NullOrNotInPredicate(text(json["column"], "column"),
                         array(json["params"], "params", maxItems).Select(x => text(x, "params")));
                 case "like":
-                    only(json, "condition", "op", "column", "param");
-                    return new LikePredicate(text(json["column"], "column"), text(json["param"], "param"));
+                    only(json, "condition", "op", "column", "param", "ci");
+                    return new LikePredicate(text(json["column"], "column"), text(json["param"], "param"), json["ci"] != null && json["ci"].Type == JTokenType.Boolean && (bool)json["ci"]);
                 case "exists":
                     only(json, "condition", "op", "table", "row");
                     return new ExistsPredicate(integer(json["table"], "table", 0, 15),

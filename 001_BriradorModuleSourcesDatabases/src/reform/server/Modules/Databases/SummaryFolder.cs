@@ -42,17 +42,20 @@ namespace Brirador.ModuleSources.Databases {
     }
 
     /// <summary>
-    /// <paramref name="rows"/> folded into the answer - see the class remarks. A grouped summary
-    /// caps its rows at <see cref="PlanBuilder.SummaryCap"/>, flagging <c>groupsTruncated</c> when it cuts.
+    /// <paramref name="rows"/> folded into the answer - see the class remarks. A grouped summary with more
+    /// rows than <see cref="PlanBuilder.SummaryCap"/> keeps, once its rows are folded and ordered, the groups
+    /// (with a breakdown, the pairs) within the cap, whole, flagging <c>groupsTruncated</c>.
     /// </summary>
     public static JObject Answer(List<SummaryRow> rows, string aggregate,
       SummaryKeyInfo group, SummaryKeyInfo breakdown) {
       var groupCap = PlanBuilder.SummaryCap(breakdown);
       var truncated = group != null && rows.Count > groupCap;
-      if(truncated) rows.RemoveRange(groupCap, rows.Count - groupCap);
 
       var answer = Fold(rows, aggregate, group?.Field?.OptionSequence, group != null && group.IsTime,
         breakdown != null);
+      var groups = (JArray)answer["value"];
+      while(truncated && groups.Sum(x => breakdown == null ? 1 : ((JArray)x["values"]).Count) > groupCap)
+        groups.RemoveAt(groups.Count - 1);
       if(truncated) answer["groupsTruncated"] = true;
       return answer;
     }
