@@ -322,12 +322,34 @@ namespace VelriRix.Tests
             Refused("policy", () => SourceQueryHandler.Prepare(SqlConnection(), new JObject { ["sql"] = "" }));
         }
 
+        // The guard reads a statement as T-SQL does: each relation of a parenthesised join, statements with no semicolon between, comments to the line's end.
+        [Theory]
+        [InlineData("SELECT i.[DocNo] FROM ([dbo].[Payroll] g JOIN [dbo].[IV] i ON i.[DocKey] = g.[DocKey])", "policy")]
+        [InlineData("SELECT [DocNo] FROM [dbo].[IV] CHECKPOINT", "policy")]
+        [InlineData("SELECT [DocNo] FROM [dbo].[IV] -- page one\fit's the invoices\nWHERE [DocNo] = 'I-1'", null)]
+        public void SourceQueryGuardReadsTheStatementAsTheServerDoes(string sql, string refusal)
+        {
+            if (refusal == null) SourceQueryHandler.Prepare(SqlConnection(), new JObject { ["sql"] = sql });
+            else Refused(refusal, () => SourceQueryHandler.Prepare(SqlConnection(), new JObject { ["sql"] = sql }));
+        }
+
         [Fact]
         public void SourceProbeDescribesAllowlistedTablesAndNamesTheUnsharedOnes()
         {
             var prepared = ProbeHandler.Prepare(SqlConnection(), JObject.Parse("{\"tables\":[\"dbo.IV\",\"[dbo].[GL]\"]}"));
             Assert.Equal(new[] { "dbo.IV" }, prepared.Tables);
             Assert.Equal(new[] { "dbo.GL" }, prepared.NotShared);
+        }
+
+        // The check answer's workspace kind and product give the join; a database of either product joins as a database.
+        [Theory]
+        [InlineData("autocount", null, "autocount")]
+        [InlineData("database", "sqlaccount", "sqlaccount")]
+        [InlineData("database", "autocount", "database")]
+        [InlineData("database", "other", null)]
+        public void PairingCheckGivesTheJoinOfTheWorkspace(string kind, string product, string join)
+        {
+            Assert.Equal(join, PairingClient.ReadCheck(200, new JObject { ["workspaceName"] = "ABC", ["kind"] = kind, ["product"] = product }).JoinKind);
         }
 
         // ---- the agent key: what the self-test leaves out ----

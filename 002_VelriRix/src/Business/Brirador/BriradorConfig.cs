@@ -630,7 +630,7 @@ namespace VelriRix.Business.Brirador
                     return;
                 }
                 foreach (var entry in workspaces.OfType<JObject>()
-                    .Where(x => x["workspaceId"] != null && Convert.ToString(((JValue)x["workspaceId"]).Value, CultureInfo.InvariantCulture) == workspaceId).ToList())
+                    .Where(x => x["workspaceId"] != null && Convert.ToString(((JValue)x["workspaceId"]).Value, CultureInfo.InvariantCulture).Trim() == workspaceId.Trim()).ToList())
                 {
                     entry.Remove();
                     removed = true;

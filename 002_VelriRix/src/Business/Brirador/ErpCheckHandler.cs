@@ -190,7 +190,7 @@ namespace VelriRix.Business.Brirador
                     server["password"] == null ? null : server["password"].ToString());
                 return ok ? null : "AutoCount refused the sign-in of user " + user + ".";
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!IsMissingSdk(ex))
             {
                 return "AutoCount could not be signed in to as " + user + ": " + ex.Message;
             }

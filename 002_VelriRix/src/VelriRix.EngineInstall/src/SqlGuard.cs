@@ -23,6 +23,10 @@ namespace VelriRix.Business.Brirador
             "REVOKE", "DENY", "TRUNCATE", "INTO", "OPENROWSET", "OPENQUERY", "OPENDATASOURCE", "OPENXML",
             "WAITFOR", "SHUTDOWN", "DBCC", "BACKUP", "RESTORE", "KILL", "RECONFIGURE", "BULK", "USE",
             "DECLARE", "SET", "COMMIT", "ROLLBACK", "BEGIN", "SAVE", "TRAN", "TRANSACTION",
+            // T-SQL runs these after a SELECT without a semicolon between: reserved words that begin a statement that
+            // is not a read (TRIGGER, of ENABLE and DISABLE TRIGGER), never a name in a SELECT.
+            "ADD", "CHECKPOINT", "CLOSE", "DEALLOCATE", "DUMP", "LOAD", "OPEN", "RAISERROR", "REVERT", "SETUSER",
+            "TRIGGER", "UPDATETEXT", "WRITETEXT",
         };
 
         /// <summary>Keywords that end the comma-separated FROM list a second source may follow.</summary>
@@ -244,7 +248,9 @@ namespace VelriRix.Business.Brirador
             Token first = tokens[start];
             if (first.Is('('))
             {
-                return null; // A derived table or a function call.
+                // A derived table, or a parenthesised joined table whose first relation is checked like any other.
+                Token inner = start + 1 < tokens.Count ? tokens[start + 1] : null;
+                return inner == null || inner.IsWord("SELECT") || inner.IsWord("VALUES") ? null : CheckTableSource(tokens, start + 1, allowedTables);
             }
             if (!IsNamePart(first))
             {
@@ -577,10 +583,10 @@ namespace VelriRix.Business.Brirador
             return i;
         }
 
-        /// <summary>Line comments end at any of these newline characters.</summary>
+        /// <summary>Line comments end where T-SQL ends them: at a carriage return or a line feed.</summary>
         private static bool IsLineBreak(char c)
         {
-            return c == '\n' || c == '\r' || c == '\v' || c == '\f' || c == '\u0085' || c == '\u2028' || c == '\u2029';
+            return c == '\n' || c == '\r';
         }
 
         private static bool IsAsciiLetter(char c) { return (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z'); }

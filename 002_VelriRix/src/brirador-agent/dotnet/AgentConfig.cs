@@ -1355,6 +1355,8 @@ namespace VelriRix.Business.Brirador
                 typedKind = null;
                 databases = null;
                 chosenDatabase = null;
+                askKind = false;
+                connectNotice = null;
                 ShowConnect();
             };
             var close = Ui.Button("Close", false);

@@ -30,7 +30,7 @@ namespace VelriRix.Business.Brirador {
         // The window needs administrator rights; without them it starts itself again elevated.
         public static int RunWindow(string[] args) {
             if (!IsAdministrator() && !args.Any(a => string.Equals(a, "--no-elevate", StringComparison.OrdinalIgnoreCase))) {
-                return Elevated("--setup") ? 0 : 1;
+                return Elevated(args.Any(a => string.Equals(a, "--join", StringComparison.OrdinalIgnoreCase)) ? "--setup --join" : "--setup") ? 0 : 1;
             }
 
             return OnUiThread(delegate {

@@ -81,7 +81,7 @@ namespace VelriRix.Business.Brirador
                     {
                         return PairingCheck.JoinSqlAccount;
                     }
-                    if (Product == null)
+                    if (Product == null || Product == PairingCheck.JoinAutoCount)
                     {
                         return PairingCheck.JoinDatabase;
                     }
