@@ -229,6 +229,7 @@ namespace AutoCount.Document
             var item = book.Row("Item", "ItemCode", line.ItemCode);
             if (item == null) throw new AppException("Item Code " + line.ItemCode + " is not found in this account book.");
             if (line.Description == null) Book.Put(line.Row, "Description", Book.Get<string>(item, "Description"));
+            if (line.TaxCode == null && Book.Get<string>(item, "TaxCode") != null) Book.Put(line.Row, "TaxCode", Book.Get<string>(item, "TaxCode"));
             var group = book.Row("ItemGroup", "ItemGroup", Book.Get<string>(item, "ItemGroup"));
             var account = group == null ? null : Book.Get<string>(group, ItemAccount) ?? Book.Get<string>(group, "SalesCode");
             if (account != null) Book.Put(line.Row, "AccNo", account);

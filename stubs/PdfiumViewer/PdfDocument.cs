@@ -15,7 +15,7 @@ namespace PdfiumViewer
         ShrinkToMargin
     }
 
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         private readonly byte[] content;
         private readonly string name;
@@ -40,6 +40,11 @@ namespace PdfiumViewer
         public static PdfDocument Load(string path)
         {
             return new PdfDocument(File.ReadAllBytes(path), Path.GetFileName(path));
+        }
+
+        // The stand-in holds the PDF's bytes only: nothing native to release.
+        public void Dispose()
+        {
         }
 
         public PrintDocument CreatePrintDocument(PdfPrintMode printMode)

@@ -264,8 +264,10 @@ namespace Microsoft.SharePoint.Client
         public bool Overwrite { get; set; }
     }
 
-    public class FileInformation
+    public class FileInformation : IDisposable
     {
         public Stream Stream { get; internal set; }
+
+        public void Dispose() => Stream?.Dispose();
     }
 }

@@ -48,8 +48,9 @@ namespace VelriRix.Tests
         [Fact]
         public void ErpCommandSavesEachKindOfDocumentAndRefusesWhatItMayNot()
         {
-            var invoice = Erp("create", "ARInvoice", "{DebtorCode:'300-A001',details:[{ItemCode:'CEM-50',Qty:4},{AccNo:'500-1000',Description:'Delivery',UnitPrice:35}]}");
+            var invoice = Erp("create", "ARInvoice", "{DebtorCode:'300-A001',details:[{ItemCode:'CEM-50',Qty:4,FurtherDescription:'Bags {50 kg}',Note:'a line has no note'},{AccNo:'500-1000',Description:'Delivery',UnitPrice:35}]}");
             Assert.Equal("I-000001", (string)invoice["docNo"]);
+            Assert.Contains(@"Bags \{50 kg\}\par", (string)Sql("SELECT FurtherDescription FROM IVDTL WHERE DocKey=? AND Seq=?", (long)invoice["docKey"], 1));
             Assert.Equal(135m, Amount("SELECT NetTotal FROM IV WHERE DocKey=?", (long)invoice["docKey"]));
             Assert.Equal(2, Convert.ToInt32(Sql("SELECT COUNT(*) FROM IVDTL WHERE DocKey=?", (long)invoice["docKey"])));
             var cashSale = Erp("create", "CashSale", "{DebtorCode:'300-B001',paidBy:'CASH',details:[{ItemCode:'PVC-050',Qty:2}]}");
@@ -58,6 +59,7 @@ namespace VelriRix.Tests
             Erp("create", "ARPayment", "{DebtorCode:'300-A001',details:[{PaymentMethod:'CASH',PaymentAmt:50}],paymentDetails:[{DocNo:'I-000001',Amount:50}]}");
             Assert.Equal(65m, Amount("SELECT Outstanding FROM ARInvoice WHERE DocNo=?", "I-000001"));
             Assert.Equal("JV-000001", (string)Erp("create", "JournalEntry", "{details:[{AccNo:'900-1000',DR:100},{AccNo:'400-0000',CR:100}]}")["docNo"]);
+            Assert.Equal("OR-000001", (string)Erp("create", "ReceiptVoucher", "{docKey:'',details:[{AccNo:'500-1000',Amount:30}]}")["docNo"]);
             Assert.Equal("300-G001", (string)Erp("create", "ARDebtor", "{CompanyName:'Gamma Works'}")["docNo"]);
             Erp("update", "ItemPrice", "{docKey:101,Price:26.5}");
             Assert.Equal(26.5m, Amount("SELECT Price FROM ItemUOM WHERE AutoKey=?", 101));
@@ -139,6 +141,30 @@ namespace VelriRix.Tests
             else Assert.Contains(refusal, Assert.Throws<ConnectorException>(() => Erp("create", "ARPayment", payload)).Message);
             Assert.Equal(outstanding, Amount("SELECT Outstanding FROM ARInvoice WHERE DocNo=?", "I-000001"));
             Assert.Equal(10m, Amount("SELECT Outstanding FROM ARInvoice WHERE DocNo=?", "I-000002"));
+        }
+
+        [Theory]
+        [InlineData("ARPayment", "DebtorCode:'300-A001'")]
+        [InlineData("APPayment", "CreditorCode:'400-S001'")]
+        public void APaymentRefusesADocumentKeyThatSettlesNothing(string type, string party)
+        {
+            var payload = "{" + party + ",details:[{PaymentMethod:'CASH',PaymentAmt:5}],paymentDetails:[{DocKey:999999,Amount:5}]}";
+            Assert.Contains("no document of key 999999 to settle", Assert.Throws<ConnectorException>(() => Erp("create", type, payload)).Message);
+            Assert.Null(Sql("SELECT DocKey FROM " + type + " WHERE NetTotal=?", 5m));
+        }
+
+        [Theory]
+        [InlineData("ARDebtor", "SDC")]
+        [InlineData("APCreditor", "SCC")]
+        public void ANewPartyUnderAControlAccountWithNoCodePrefixIsRefusedWithAutoCountsReason(string type, string special)
+        {
+            var book = (string)server["database"];
+            var data = JObject.Parse(File.ReadAllText(book));
+            ((JArray)data["GLMast"]).Add(new JObject { ["AccNo"] = "-X", ["Description"] = "Control", ["AccType"] = "CA", ["SpecialAccType"] = special });
+            File.WriteAllText(book, data.ToString());
+            var refused = Assert.Throws<ConnectorException>(() => Erp("create", type, "{CompanyName:'Gamma Works',ControlAccount:'-X'}"));
+            Assert.Equal("validation", refused.Kind);
+            Assert.Contains("gives no code prefix", refused.Message);
         }
 
         [Theory]

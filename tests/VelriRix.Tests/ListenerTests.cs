@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
+using VelriRix.Business.Brirador;
 using VelriRix.HttpListeners;
 using VelriRix.Sharepoint;
 using Xunit;
@@ -213,6 +214,8 @@ namespace VelriRix.Tests
             {
                 manager.CreateFolder(job, folder);
                 manager.Upload(job, folder + "/2024/May", new MemoryStream(Pdf), "a.pdf");
+                manager.Upload(job, folder + "-new/2025", new MemoryStream(Pdf), "b.pdf"); // a top folder not there yet
+                Assert.True(manager.Exists(job, folder + "-new/2025", "b.pdf"));
                 Assert.False(manager.Exists(job, folder + "/2023", "a.pdf"));
                 Assert.True(manager.Exists(job, folder + "/2024/May", "A.PDF"));
                 Assert.Equal(Pdf, manager.Download(job, folder + "/2024/May", "a.pdf"));
@@ -227,6 +230,7 @@ namespace VelriRix.Tests
                 Assert.Equal("Documents", drives.Single(d => d.IsDefault).Name);
             }
             Directory.Delete(Path.Combine(Base, "sharepoint", "contoso.example", "sites", "finance", "Documents", folder), true);
+            Directory.Delete(Path.Combine(Base, "sharepoint", "contoso.example", "sites", "finance", "Documents", folder + "-new"), true);
         }
     
         private const string Book = @"{
@@ -235,7 +239,7 @@ namespace VelriRix.Tests
                 { ""AccNo"": ""500-0000"", ""Description"": ""Sales"", ""AccType"": ""SA"" }, { ""AccNo"": ""610-0000"", ""Description"": ""Purchases"", ""AccType"": ""CO"" } ],
             ""Debtor"": [ { ""AccNo"": ""300-A001"", ""CompanyName"": ""Alpha"", ""CurrencyCode"": ""MYR"", ""IsActive"": ""T"" } ],
             ""Creditor"": [ { ""AccNo"": ""400-S001"", ""CompanyName"": ""Sigma"", ""CurrencyCode"": ""MYR"", ""IsActive"": ""T"" } ],
-            ""Item"": [ { ""ItemCode"": ""CEM-50"", ""Description"": ""Cement"", ""BaseUOM"": ""BAG"", ""IsActive"": ""T"" } ],
+            ""Item"": [ { ""ItemCode"": ""CEM-50"", ""Description"": ""Cement"", ""BaseUOM"": ""BAG"", ""TaxCode"": ""SR"", ""IsActive"": ""T"" } ],
             ""ItemUOM"": [ { ""AutoKey"": 1, ""ItemCode"": ""CEM-50"", ""UOM"": ""BAG"", ""Rate"": 1, ""Price"": 25 } ],
             ""PO"": [ { ""DocKey"": 10, ""DocNo"": ""PO-7"", ""DocDate"": ""2026-12-01"", ""Cancelled"": ""F"", ""CreditorCode"": ""400-S001"" } ],
             ""PODTL"": [ { ""DtlKey"": 11, ""DocKey"": 10, ""Seq"": 1, ""ItemCode"": ""CEM-50"", ""UOM"": ""BAG"", ""AccNo"": ""610-0000"", ""Qty"": 10, ""TransferedQty"": 0 } ]
@@ -245,8 +249,10 @@ namespace VelriRix.Tests
         [InlineData("api/AutoCount", "{type:'ARDebtor',payload:{CompanyName:'Gamma Hardware',CurrencyCode:'MYR'}}", HttpStatusCode.OK, "\"docNo\":\"300-G001\"", "Gamma Hardware")]
         [InlineData("api/AutoCount", "{type:'Nope',payload:{}}", HttpStatusCode.BadRequest, "'Nope' is not a document", null)]
         [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-A001',details:[{itemCode:'CEM-50',uom:'BAG',quantity:4}]}", HttpStatusCode.OK, "{\"docNo\":\"I-000001\"}", "\"IVDTL\"")]
+        [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-A001',details:[{itemCode:'CEM-50',uom:'BAG',quantity:1}]}", HttpStatusCode.OK, "{\"docNo\":\"I-000001\"}", "\"TaxCode\": \"SR\"")]
         [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-ZZZ',details:[]}", HttpStatusCode.BadRequest, "AutoCount Error: DebtorCode 300-ZZZ", null)]
         [InlineData("api/AutoCount/GoodsReceivedNote", "{creditorCode:'400-S001',docDate:'2026-12-03',details:[{poDocNo:'PO-7',itemCode:'CEM-50',uom:'BAG',quantityToTransfer:6}]}", HttpStatusCode.OK, "{\"docNo\":\"GR-000001\"}", "\"TransferedQty\": 6.0")]
+        [InlineData("api/AutoCount/GoodsReceivedNote", "{creditorCode:'400-S001',docDate:'2026-12-03',details:[{poDocNo:'PO-9',itemCode:'CEM-50',uom:'BAG',quantityToTransfer:6}]}", HttpStatusCode.BadRequest, "could not be received against PO-9", null)]
         public async Task AutoCountRoutesWriteToTheFirstServerOfSetupJson(string path, string body, HttpStatusCode status, string answer, string saved)
         {
             var book = Path.Combine(Base, "listener-book.json");
@@ -255,7 +261,7 @@ namespace VelriRix.Tests
             File.WriteAllText(book, Book);
             File.WriteAllText(setup, new JObject { ["AutoCountServers"] = new JArray(new JObject
             {
-                ["server"] = "(local)", ["database"] = book, ["dbUsername"] = "sa", ["dbPassword"] = "x", ["user"] = "ADMIN", ["password"] = "pw"
+                ["server"] = "(local)", ["database"] = book, ["dbUsername"] = "sa", ["dbPassword"] = SecretProtector.Protect("x"), ["user"] = "ADMIN", ["password"] = SecretProtector.Protect("pw")
             }) }.ToString());
             try
             {
@@ -263,6 +269,7 @@ namespace VelriRix.Tests
                 Assert.Equal(status, response.StatusCode);
                 Assert.Contains(answer, await response.Content.ReadAsStringAsync());
                 if (saved != null) Assert.Contains(saved, File.ReadAllText(book));
+                if (saved != null && path != "api/AutoCount") Assert.Contains("\"LastModifiedUserID\": \"ADMIN\"", File.ReadAllText(book)); // signed in with setup.json's protected password
             }
             finally
             {

@@ -14,6 +14,7 @@ using VelriRix.Properties;
 using AutoCount.Invoicing.Sales.Invoice;
 using AutoCount.Invoicing.Purchase.PurchaseInvoice;
 using VelriRix.Business.AutoCount;
+using VelriRix.Business.Brirador;
 
 namespace VelriRix.HttpListeners
 {
@@ -153,9 +154,9 @@ namespace VelriRix.HttpListeners
             var server = setup["server"].ToString();
             var database = setup["database"].ToString();
             var dbUsername = setup["dbUsername"].ToString();
-            var dbPassword = setup["dbPassword"].ToString();
+            var dbPassword = SecretProtector.Reveal(setup["dbPassword"].ToString());
             var user = setup["user"].ToString();
-            var password = setup["password"].ToString();
+            var password = SecretProtector.Reveal(setup["password"].ToString());
             
             AutoCount.Authentication.UserSession uss = new AutoCount.Authentication.UserSession(new AutoCount.Data.DBSetting(AutoCount.Data.DBServerType.SQL2000, server, dbUsername, dbPassword, database));
 
@@ -190,9 +191,9 @@ namespace VelriRix.HttpListeners
             var server = setup["server"].ToString();
             var database = setup["database"].ToString();
             var dbUsername = setup["dbUsername"].ToString();
-            var dbPassword = setup["dbPassword"].ToString();
+            var dbPassword = SecretProtector.Reveal(setup["dbPassword"].ToString());
             var user = setup["user"].ToString();
-            var password = setup["password"].ToString();
+            var password = SecretProtector.Reveal(setup["password"].ToString());
 
             AutoCount.Authentication.UserSession uss = new AutoCount.Authentication.UserSession(new AutoCount.Data.DBSetting(AutoCount.Data.DBServerType.SQL2000, server, dbUsername, dbPassword, database));
 

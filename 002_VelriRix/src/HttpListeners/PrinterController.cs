@@ -45,10 +45,14 @@ namespace VelriRix.HttpListeners
         [Route("Print")]
         public async Task<object> Post(PrintModel model)
         {
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("authorization", "bearer " + model.Token);
             using (var response = await httpClient.GetAsync(model.Url))
             {
+                if (!response.IsSuccessStatusCode)
+                {
+                    return BadRequest("The document could not be fetched: " + (int)response.StatusCode + " " + response.ReasonPhrase + ".");
+                }
                 using (var contentStream = await response.Content.ReadAsStreamAsync())
                 {
                     if (model.Copy == 0)
@@ -83,7 +87,8 @@ namespace VelriRix.HttpListeners
                         printerSettings.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
                         printerSettings.Copies = (short)model.Copy;
 
-                        var printDocument = PdfDocument.Load(contentStream).CreatePrintDocument(PdfPrintMode.CutMargin);
+                        using var pdfDocument = PdfDocument.Load(contentStream);
+                        using var printDocument = pdfDocument.CreatePrintDocument(PdfPrintMode.CutMargin);
                         printDocument.PrinterSettings = printerSettings;
                         printDocument.Print();
 
@@ -144,7 +149,8 @@ namespace VelriRix.HttpListeners
                 filePath = "QR.pdf";
             }
 
-            var printDocument = PdfDocument.Load(filePath).CreatePrintDocument(PdfPrintMode.CutMargin);
+            using var pdfDocument = PdfDocument.Load(filePath);
+            using var printDocument = pdfDocument.CreatePrintDocument(PdfPrintMode.CutMargin);
             printDocument.PrinterSettings = printerSettings;
             printDocument.Print();
 

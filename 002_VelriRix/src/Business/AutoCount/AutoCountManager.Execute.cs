@@ -51,12 +51,13 @@ namespace VelriRix.Business.AutoCount
             var clock = Stopwatch.StartNew();
             running = Timings;
             runningClock = clock;
-            var dbSetting = NewDBSetting(server["server"]?.ToString(), server["dbUsername"]?.ToString(), server["dbPassword"]?.ToString(), server["database"]?.ToString());
+            // The listener and the push hand setup.json's servers on as they are, passwords protected or plain.
+            var dbSetting = NewDBSetting(server["server"]?.ToString(), server["dbUsername"]?.ToString(), Brirador.SecretProtector.Reveal(server["dbPassword"]?.ToString()), server["database"]?.ToString());
             try
             {
                 var session = new UserSession(dbSetting);
                 var user = server["user"]?.ToString();
-                if (!session.Login(user, server["password"]?.ToString()))
+                if (!session.Login(user, Brirador.SecretProtector.Reveal(server["password"]?.ToString())))
                 {
                     throw new Brirador.ConnectorException("unavailable", "AutoCount refused the sign-in of user " + user + "; check the book's AutoCount login on the connector's PC.");
                 }

@@ -27,9 +27,11 @@ namespace VelriRix.Business.AutoCount
             }
             catch (InvalidAutoDebtorCodeFormatException ex)
             {
+                throw;
             }
             catch (DataAccessException ex)
             {
+                throw;
             }
 
             return strNewCode;
@@ -49,9 +51,11 @@ namespace VelriRix.Business.AutoCount
             }
             catch (global::AutoCount.GL.InvalidAutoDebtorCodeFormatException ex)
             {
+                throw;
             }
             catch (global::AutoCount.Data.DataAccessException ex)
             {
+                throw;
             }
 
             return strNewCode;

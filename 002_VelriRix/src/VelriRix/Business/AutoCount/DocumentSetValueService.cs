@@ -425,11 +425,12 @@ namespace VelriRix.Business.AutoCount
                                         {
                                             ARPaymentDetails detail = new ARPaymentDetails();
                                             setValue(detail, item as JObject);
+                                            // KnockOff returns false when no outstanding document matches the key or number and the type sent.
                                             if (detail.DocKey.HasValue && detail.DocKey.Value > 0)
                                             {
-                                                arPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "RI" : detail.DocType, detail.DocKey.Value, detail.Amount, detail.KnockOffDate);
+                                                if (!arPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "RI" : detail.DocType, detail.DocKey.Value, detail.Amount, detail.KnockOffDate))
+                                                    throw new ConnectorException("validation", NothingToSettle(detail), "paymentDetails.DocKey");
                                             }
-                                            // KnockOff returns false when no outstanding document matches the number and type sent.
                                             else if (!arPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "RI" : detail.DocType, detail.DocNo, detail.Amount, detail.KnockOffDate))
                                             {
                                                 throw new ConnectorException("validation", NothingToSettle(detail), "paymentDetails.DocNo");
@@ -449,7 +450,8 @@ namespace VelriRix.Business.AutoCount
                                             setValue(detail, item as JObject);
                                             if (detail.DocKey.HasValue && detail.DocKey.Value > 0)
                                             {
-                                                apPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "PB" : detail.DocType, detail.DocKey.Value, detail.Amount, detail.KnockOffDate);
+                                                if (!apPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "PB" : detail.DocType, detail.DocKey.Value, detail.Amount, detail.KnockOffDate))
+                                                    throw new ConnectorException("validation", NothingToSettle(detail), "paymentDetails.DocKey");
                                             }
                                             else if (!apPayment.KnockOff(string.IsNullOrEmpty(detail.DocType) ? "PB" : detail.DocType, detail.DocNo, detail.Amount, detail.KnockOffDate))
                                             {
@@ -462,7 +464,7 @@ namespace VelriRix.Business.AutoCount
                         }
                     }
                     // Rich text fields
-                    if (property.Value.Type == JTokenType.String && (property.Name.ToLower() == "furtherdescription" || property.Name.ToLower() == "note"))
+                    if (propertyInfo != null && property.Value.Type == JTokenType.String && (property.Name.ToLower() == "furtherdescription" || property.Name.ToLower() == "note"))
                     {
                         RTFManager rtfManager = new RTFManager();
                         string rtf = rtfManager.GenerateRTF(((object)property.Value).ToString());
@@ -481,7 +483,7 @@ namespace VelriRix.Business.AutoCount
                             err.Data["brirador.column"] = property.Name;
                     }
                     catch (Exception) { }
-                    throw err;
+                    throw;
                 }
             }
 
@@ -677,6 +679,9 @@ namespace VelriRix.Business.AutoCount
 
         public static string NothingToSettle(ARPaymentDetails detail)
         {
+            if (detail.DocKey.HasValue && detail.DocKey.Value > 0)
+                return "AutoCount found no " + (string.IsNullOrEmpty(detail.DocType) ? "" : detail.DocType + " ") + "document of key " + detail.DocKey.Value + " to settle, so the payment was not saved.";
+
             if (!string.IsNullOrWhiteSpace(detail.DocNo))
                 return "AutoCount found no " + (string.IsNullOrEmpty(detail.DocType) ? "" : detail.DocType + " ") + "document " + detail.DocNo.Trim() + " to settle, so the payment was not saved.";
 

@@ -46,7 +46,7 @@ namespace VelriRix.Business.AutoCount
                 if (line.UnitPrice.HasValue) detail.UnitPrice = line.UnitPrice;
                 if (line.Discount != null) detail.Discount = line.Discount;
                 if (line.Amount.HasValue) detail.SubTotal = line.Amount;
-                detail.TaxCode = line.GSTCode;
+                if (line.GSTCode != null) detail.TaxCode = line.GSTCode;
                 detail.TaxAdjustment = line.GSTAdjustment;
             }
 

@@ -44,7 +44,7 @@ namespace VelriRix.Business.AutoCount {
                     doc = create(type);
                 }
             }
-            else if(docKey == null || docKey.Type == JTokenType.Null ) {
+            else if(docKey == null || docKey.Type == JTokenType.Null || docKey.ToString() == "") {
                 logger.Debug("create document");
                 doc = create(type);
             } else {

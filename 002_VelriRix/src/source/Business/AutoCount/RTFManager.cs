@@ -42,10 +42,9 @@ namespace VelriRix.Business.AutoCount {
             return bytes;
         }
 
+        // GDI+ reads the stream as long as the image lives, so the stream stays open with it.
         private static Image ByteArrayToImage(byte[] byteArray) {
-            using (MemoryStream ms = new MemoryStream(byteArray)) {
-                return Image.FromStream(ms);
-            }
+            return Image.FromStream(new MemoryStream(byteArray));
         }
 
         private static string convertImageToWmfHex(Image image) {
@@ -75,12 +74,15 @@ namespace VelriRix.Business.AutoCount {
             IntPtr hmf = SetMetaFileBitsEx(bSize, buffer);
 
             string tempName = System.IO.Path.GetTempFileName();
-            CopyMetaFile(hmf, tempName);
+            DeleteMetaFile(CopyMetaFile(hmf, tempName));
             DeleteMetaFile(hmf);
             DeleteEnhMetaFile(henh);
+            metafile.Dispose();
+            bitmap.Dispose();
 
             MemoryStream m = new MemoryStream();
             byte[] data = File.ReadAllBytes(tempName);
+            File.Delete(tempName);
             int len = data.Length;
             m.Write(data, 0, len);
 
@@ -103,8 +105,9 @@ namespace VelriRix.Business.AutoCount {
             if (!IsHexEncodedImage(input)) {
                 return GenerateTextRTF(input);
             }
-            Image image = ByteArrayToImage(HexStringToByteArray(input));
-            string picture = ConvertImageToWmfRtf2(image);
+            string picture;
+            using (Image image = ByteArrayToImage(HexStringToByteArray(input)))
+                picture = ConvertImageToWmfRtf2(image);
             StringBuilder rtfContent = new StringBuilder();
             rtfContent.AppendLine(@"{\rtf1\ansi\deff0");
             rtfContent.AppendLine(@"{\fonttbl{\f0 Arial;}}");
@@ -154,7 +157,7 @@ namespace VelriRix.Business.AutoCount {
 
             // Add text with line breaks
             foreach (var line in lines) {
-                rtfContent.Append(line.Replace(@"\", @"\\")); // Escape backslashes
+                rtfContent.Append(line.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}")); // Escape backslashes and braces
                 rtfContent.Append(@"\par" + "\r\n"); // \par creates a new line in RTF
             }
 

@@ -33,8 +33,12 @@ namespace VelriRix.Business.AutoCount
 
             foreach (GoodsReceivedNoteDetailModel line in grn.Details)
             {
-                document.PartialTransfer(TransferFrom.PurchaseOrder, line.PODocNo, line.ItemCode,
-                    line.UOM, line.QuantityToTransfer, line.FOCQuantityToTransfer);
+                if (!document.PartialTransfer(TransferFrom.PurchaseOrder, line.PODocNo, line.ItemCode,
+                    line.UOM, line.QuantityToTransfer, line.FOCQuantityToTransfer))
+                {
+                    throw new ConnectorException("validation", line.ItemCode + " (" + line.UOM + ") could not be received against " + line.PODocNo +
+                        ": check that the order is this supplier's, is not cancelled, and still has it to come.", "details");
+                }
             }
 
             document.Save();
