@@ -100,11 +100,26 @@ namespace VelriRix.Tests
         public async Task LocalFolderJobDownloadsEachAttachmentFromTheConnectorApiUrl()
         {
             Properties.Settings.Default["ConnectorApiUrl"] = hooks.Url;
-            hooks.Reply = path => (200, path == "/attachments" ? "{results:[{directory:'INV-1',items:[{attachments:[{path:'files/a.txt',name:'a.txt'}]}]}]}" : "got " + path);
+            hooks.Reply = path => (200, path == "/attachments" ? "{results:[{directory:'INV-1',items:[{attachments:[{path:'files/a.txt',name:'a.txt'}]}]},{directory:'../up',items:[{attachments:[{path:'files/b.txt',name:'b.txt'}]}]}]}" : "got " + path);
             string root = Path.Combine(Base, "sync-tests", "local");
             await RunJob(new JObject { ["name"] = "local", ["to"] = "localfolder", ["hook"] = hooks.Url + "attachments", ["rootFolder"] = root });
 
             Assert.Equal("got /files/a.txt", File.ReadAllText(Path.Combine(root, "INV-1", "a.txt")));
+            // A directory of parent segments stays inside the root folder.
+            Assert.Equal("got /files/b.txt", File.ReadAllText(Path.Combine(root, "__", "up", "b.txt")));
+            Assert.False(Directory.Exists(Path.Combine(Base, "sync-tests", "up")));
+        }
+
+        [Fact]
+        public async Task LogicJobToAutoCountHandsEachDocumentToAutoCount()
+        {
+            JObject logic = AutoCountJob("{type:'ARDebtor',LastModified:'2026-05-02T09:00:00',payload:{CompanyName:'Gamma Works'}}");
+            File.WriteAllText(Path.Combine(Base, "jobs.json"), new JObject { ["Logic"] = new JArray(logic) }.ToString());
+            await new SQLDataSynchronizer().Run();
+
+            Assert.Equal("300-G001", (string)hooks.Bodies("/done").Single()["result"]["docNo"]);
+            JObject saved = (JObject)JObject.Parse(File.ReadAllText(Path.Combine(Base, "jobs.json")))["Logic"][0];
+            Assert.Equal(new DateTime(2026, 5, 2, 9, 0, 0), saved.Value<DateTime>("lastSync"));
         }
 
         [Fact]
@@ -188,6 +203,7 @@ namespace VelriRix.Tests
         [InlineData("{\"enabled\":false}", false)]
         [InlineData("{\"interval\":60,\"lastSync\":\"2000-01-01T00:00:00\"}", true)]
         [InlineData("{\"interval\":60,\"lastSync\":\"2999-01-01T00:00:00\"}", false)]
+        [InlineData("{\"interval\":60}", true)]
         [InlineData("{\"cron\":{}}", false)]
         [InlineData("{\"cron\":{\"schedule\":\"not a schedule\"}}", false)]
         [InlineData("{\"cron\":{\"schedule\":\"0 0 * * * ?\",\"nextRun\":\"2999-01-01T00:00:00\"}}", false)]
@@ -272,6 +288,13 @@ namespace VelriRix.Tests
             // Execute keeps the compiled script; each call still reads its own values.
             Assert.Equal("2 rows", engine.Execute<string>("str(len(rows)) + ' rows'", new Dictionary<string, object> { ["rows"] = rows }));
             Assert.Equal("0 rows", engine.Execute<string>("str(len(rows)) + ' rows'", new Dictionary<string, object> { ["rows"] = new JArray() }));
+
+            // The script prefix's helpers over JSON objects: group nests one level per field; getInt reads a JSON number.
+            string helpers = "import clr\nclr.AddReference('Newtonsoft.Json')\nclr.AddReference('VelriRix')\nfrom System import *\nfrom Newtonsoft.Json.Linq import *\n"
+                + "from SOLRILOR.Business.Engine import JObjectExtensions\n" + engine.prefixScript.Substring(engine.prefixScript.IndexOf("from itertools"));
+            JArray lines = JArray.Parse("[{\"A\":\"x\",\"B\":1,\"C\":\"p\",\"Q\":5},{\"A\":\"x\",\"B\":2,\"C\":\"q\"},{\"A\":\"y\",\"B\":1,\"C\":\"p\"},{\"A\":\"x\",\"B\":1,\"C\":\"q\"}]");
+            Assert.Equal("x:1[p=1,q=1],2[q=1];y:1[p=1] 5", engine.RunScript<string>(helpers + "\n';'.join(str(a['Key']) + ':' + ','.join(str(b['Key']) + '[' + ','.join(str(c['Key']) + '=' + str(len(c['List'])) for c in b['Group']) + ']' for b in a['Group']) for a in group(list(lines), 'A', 'B', 'C')) + ' ' + str(getInt(lines[0], 'Q'))",
+                new Dictionary<string, object> { ["lines"] = lines }));
         }
 
 

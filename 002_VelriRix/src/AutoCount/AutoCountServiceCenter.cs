@@ -26,6 +26,8 @@ namespace VelriRix
 
         private IScheduler scheduler;
 
+        private Task schedulerStart;
+
         private AgentHost brirador;
 
         protected override void OnStart(string[] args)
@@ -57,6 +59,8 @@ namespace VelriRix
 
                 logger.Info("WebAPI stopped", "Service");
 
+                // A scheduler still being started is started before it is shut down.
+                if (schedulerStart != null) schedulerStart.Wait();
                 if (scheduler != null)
                 {
                     logger.Info("scheduler stopping", "Service");
@@ -104,7 +108,7 @@ namespace VelriRix
                 {
                     logger.Info("run scheduler");
 
-                    Task.Run(() =>
+                    schedulerStart = Task.Run(() =>
                     {
                         logger.Info("another thread");
                         try

@@ -10,7 +10,7 @@ namespace VelriRix.Sharepoint
     {
         private List<SharePointItemInfo> CsomListFiles(JObject payload, string siteUrl, string documentLibraryName, string directory, int top)
         {
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             Folder folder = CsomFolder(context, documentLibraryName, directory);
             context.Load(folder.Folders);
             context.Load(folder.Files);
@@ -25,7 +25,7 @@ namespace VelriRix.Sharepoint
 
         private bool CsomExists(JObject payload, string siteUrl, string documentLibraryName, string directory, string name)
         {
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             Folder folder = CsomFolder(context, documentLibraryName, directory);
             context.Load(folder.Folders);
             context.Load(folder.Files);
@@ -50,7 +50,7 @@ namespace VelriRix.Sharepoint
 
         private List<SharePointDriveInfo> CsomListDrives(JObject payload, string siteUrl)
         {
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             ListCollection lists = context.Web.Lists;
             List defaultLibrary = context.Web.DefaultDocumentLibrary();
             context.Load(lists);

@@ -43,7 +43,7 @@ namespace VelriRix.Sharepoint
         private void CsomUpload(JObject payload, string siteUrl, string documentLibraryName, string directory, System.IO.Stream fileStream, string fileName)
         {
             // Get the SharePoint site and list
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             if (context == null)
             {
                 return;
@@ -51,16 +51,16 @@ namespace VelriRix.Sharepoint
             List oDocumentLibrary = context.Web.Lists.GetByTitle(documentLibraryName);
 
             // Split directory path into segments e.g. ["parent_folder", "sub_folder", "chapter1"]
-            string[] ulDirectory = directory.Split('/');
+            string[] ulDirectory = directory.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // set the last know directory as base before start creating folders
-            Folder folderDocLibrary = oDocumentLibrary.RootFolder.Folders.GetByUrl(ulDirectory[0]);
+            // set the library's root as base before start creating folders
+            Folder folderDocLibrary = oDocumentLibrary.RootFolder;
 
             // to keep track of last create directory
             Folder previousFolder = folderDocLibrary;
 
             // lets create folders if it doesn't exist
-            for (int i = 1; i < ulDirectory.Length; i++)
+            for (int i = 0; i < ulDirectory.Length; i++)
             {
                 //check if folder exist, if not create it
                 try
@@ -287,14 +287,14 @@ namespace VelriRix.Sharepoint
 
         private byte[] CsomDownload(JObject payload, string siteUrl, string documentLibraryName, string directory, string fileName)
         {
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             Folder folder = CsomFolder(context, documentLibraryName, directory);
 
             context.Load(folder, f => f.ServerRelativeUrl);
             context.ExecuteQuery();
 
             string fileUrl = folder.ServerRelativeUrl.TrimEnd('/') + "/" + fileName;
-            FileInformation fileInfo = File.OpenBinaryDirect(context, fileUrl);
+            using FileInformation fileInfo = File.OpenBinaryDirect(context, fileUrl);
 
             using (var ms = new System.IO.MemoryStream())
             {
@@ -374,7 +374,7 @@ namespace VelriRix.Sharepoint
 
         private void CsomCreateFolder(JObject payload, string siteUrl, string documentLibraryName, string directory)
         {
-            ClientContext context = BuildContext(payload, siteUrl, out _);
+            using ClientContext context = BuildContext(payload, siteUrl, out _);
             List docLibrary = context.Web.Lists.GetByTitle(documentLibraryName);
 
             string[] segments = (directory ?? string.Empty).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -520,7 +520,7 @@ namespace VelriRix.Sharepoint
         {
             try
             {
-                ClientContext context = BuildContext(payload, siteUrl, out _);
+                using ClientContext context = BuildContext(payload, siteUrl, out _);
                 Microsoft.SharePoint.Client.Web web = context.Web;
                 context.Load(web, w => w.Title);
                 context.ExecuteQuery();

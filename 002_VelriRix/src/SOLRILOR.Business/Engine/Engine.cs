@@ -47,8 +47,7 @@ def debug(message, payload=None):
     if payload is None:
         payload = message
         message = message.__class__.__name__
-    else:
-        scriptDebugService.Submit(ScriptDebug(Message=message,Payload=payload))
+    scriptDebugService.Submit(ScriptDebug(Message=message,Payload=payload))
 
 def iif(predicate, trueValue, falseValue):
     if predicate:
@@ -60,15 +59,18 @@ def summ(exp, list):
 
 def group(itemList, *fields):
     primerList = groupInternal(itemList, fields[0])
+    level = primerList
     for fieldName in fields[1:]:
-        for primer in primerList:
+        nextLevel = []
+        for primer in level:
             primer['Group'] = groupInternal(primer['List'], fieldName)
-            primer = primer['Group']
+            nextLevel.extend(primer['Group'])
+        level = nextLevel
     return primerList
         
 def groupInternal(itemList, fieldName):
-    listSort = sorted(itemList, key=lambda x: x.field(fieldName))
-    listGroup = [dict(Key=ckey, List=list(cgroup)) for ckey, cgroup in groupby(listSort, lambda x: x.field(fieldName))]
+    listSort = sorted(itemList, key=lambda x: JObjectExtensions.Field(x, fieldName))
+    listGroup = [dict(Key=ckey, List=list(cgroup)) for ckey, cgroup in groupby(listSort, lambda x: JObjectExtensions.Field(x, fieldName))]
     return listGroup
 ";
 
@@ -126,14 +128,18 @@ def getValue(value, paths):
 def getInt(item, field):
     v = getattr(item, field, None)
     result = v if v is not None and (getattr(v, 'Type', None) is None or v.Type.ToString() != 'Null') else 0
+    if isinstance(result, JValue):
+        result = JObjectExtensions.GetValue(result)
 
-    if isinstance(result, (int, float)):
+    if isinstance(result, (int, float, Int64)):
         return result
     return 0
 
 def getNumber(item, field):
     v = getattr(item, field, None)
     result = v if v is not None and (getattr(v, 'Type', None) is None or v.Type.ToString() != 'Null') else 0.0
+    if isinstance(result, JValue):
+        result = JObjectExtensions.GetValue(result)
     
     if isinstance(result, (Int32, Int64, Double, Decimal)):
         return result
@@ -149,15 +155,18 @@ def summ(exp, list):
 
 def group(itemList, *fields):
     primerList = groupInternal(itemList, fields[0])
+    level = primerList
     for fieldName in fields[1:]:
-        for primer in primerList:
+        nextLevel = []
+        for primer in level:
             primer['Group'] = groupInternal(primer['List'], fieldName)
-            primer = primer['Group']
+            nextLevel.extend(primer['Group'])
+        level = nextLevel
     return primerList
         
 def groupInternal(itemList, fieldName):
-    listSort = sorted(itemList, key=lambda x: x.field(fieldName))
-    listGroup = [dict(Key=ckey, List=list(cgroup)) for ckey, cgroup in groupby(listSort, lambda x: x.field(fieldName))]
+    listSort = sorted(itemList, key=lambda x: JObjectExtensions.Field(x, fieldName))
+    listGroup = [dict(Key=ckey, List=list(cgroup)) for ckey, cgroup in groupby(listSort, lambda x: JObjectExtensions.Field(x, fieldName))]
     return listGroup
 ";
 
@@ -224,11 +233,17 @@ from Newtonsoft.Json.Linq import *
             return value.Value;
         }
 
+        private readonly object engineLock = new object();
+
         private void preparePythonEngine()
         {
-            if (this.ScriptEngine == null)
+            // One engine for every caller: code compiled on it runs only in its own scopes.
+            lock (engineLock)
             {
-                this.ScriptEngine = Python.CreateEngine();
+                if (this.ScriptEngine == null)
+                {
+                    this.ScriptEngine = Python.CreateEngine();
+                }
             }
         }
     }

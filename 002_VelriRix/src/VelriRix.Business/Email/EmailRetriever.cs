@@ -31,7 +31,7 @@ namespace VelriRix.Business.Email
             .Replace("*", "")
             .Replace("/", "")
             .Replace(@"\", "");
-            return filename;
+            return string.Concat(filename.Split(Path.GetInvalidFileNameChars()));
         }
         private static bool MySslCertificateValidationCallback(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
@@ -107,7 +107,11 @@ namespace VelriRix.Business.Email
                             }
                             catch (Exception e)
                             {
+                                // The message is fetched again next run: its partial file goes, and the UID returned is the one before it.
                                 logger.Error(e);
+                                if (File.Exists(Path.Combine(path, folderName, filename))) File.Delete(Path.Combine(path, folderName, filename));
+                                client.Disconnect(true);
+                                return (int)summary.UniqueId.Id - 1;
                             }
                         }
                     }

@@ -56,7 +56,8 @@ namespace VelriRix.Business
                 return;
             }
             var content = new StringContent(new JObject { ["list"] = JArray.FromObject(table) }.ToString(), Encoding.UTF8, "application/json");
-            HttpResponseMessage response = await new HttpClient().PostAsync(hook, content);
+            using var client = new HttpClient();
+            using HttpResponseMessage response = await client.PostAsync(hook, content);
             if (!response.IsSuccessStatusCode)
             {
                 throw new ApplicationException(await response.Content.ReadAsStringAsync());

@@ -221,7 +221,8 @@ namespace VelriRix.Business
                         else if (job["interval"] != null && job["interval"].Type == JTokenType.Integer)
                         {
                             int interval = job.Value<int>("interval");
-                            var timeSpan = DateTime.Now - lastSync;
+                            // A job that has never run is due at once.
+                            var timeSpan = DateTime.Now - JTokenValueReaders.GetDateTime(job, "lastSync", DateTime.MinValue);
                             if (timeSpan.TotalSeconds / 60 < interval)
                             {
                                 continue;
@@ -419,7 +420,7 @@ namespace VelriRix.Business
 
                                 payload["document"] = document;
 
-                                var client = new HttpClient();
+                                using var client = new HttpClient();
                                 var data = new StringContent(payload.ToString(), Encoding.UTF8, "application/json");
                                 logger.Debug(payload.ToString());
                                 var response = await client.PostAsync(job["hook"]?.ToString(), data);
@@ -527,7 +528,7 @@ namespace VelriRix.Business
                         {
                             await processLormeRen(jobLogic, lastSync);
                         }
-                        else if ( ((string)jobLogic["to"]) == "autocount")
+                        else if ( ((string)jobLogic["to"]) == "sharepoint")
                         {
                             using (SharePointManager sharePointManager = new SharePointManager())
                             {
@@ -972,7 +973,7 @@ namespace VelriRix.Business
         }
         private async Task PostDataToBrirador(JObject job, JArray data, JObject jobsJSON)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             bool sendOnlyWhenDifferent = JTokenValueReaders.GetBool(job, "sendOnlyWhenDifferent", false);
             var input = new JObject();
             input["list"] = data;
@@ -1214,10 +1215,7 @@ namespace VelriRix.Business
                             job["lastCursor"] = lastRow[cursorKey];
                             logger.Debug(string.Format("Cursor updated: {0} = {1}", cursorKey, job["lastCursor"]));
                         }
-                        if (job["pageSize"]?.Type == JTokenType.Integer)
-                        {
-                            isCompleted = data.Count < job.Value<int>("pageSize");
-                        }
+                        isCompleted = data.Count < (job["pageSize"]?.Type == JTokenType.Integer ? job.Value<int>("pageSize") : 100);
                     }
                 }
 
@@ -1251,20 +1249,21 @@ namespace VelriRix.Business
 
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
-                    if (itemToBeSync["payload"].Type == JTokenType.Object && itemToBeSync["payload"].HasValues)
-                    {
-                        foreach (JProperty property in (itemToBeSync["payload"] as JObject).Properties())
-                        {
-                            if (property.Value.Type == JTokenType.String)
-                            {
-                                sqlSync = sqlSync.Replace("@" + property.Name, property.Value.ToString());
-                            }
-                        }
-                    }
-
                     connection.Open();
                     using (SqlCommand command = new SqlCommand(sqlSync, connection))
                     {
+                        // Each string of the payload is the value of the query's parameter of its name.
+                        if (itemToBeSync["payload"].Type == JTokenType.Object && itemToBeSync["payload"].HasValues)
+                        {
+                            foreach (JProperty property in (itemToBeSync["payload"] as JObject).Properties())
+                            {
+                                if (property.Value.Type == JTokenType.String)
+                                {
+                                    command.Parameters.AddWithValue("@" + property.Name, property.Value.ToString());
+                                }
+                            }
+                        }
+
                         using (SqlDataReader reader = command.ExecuteReader())
                         {
                             DataTable schemaTable = reader.GetSchemaTable();

@@ -107,9 +107,9 @@ namespace VelriRix.Business
                                 }
 
                                 // 4) Send
-                                var client = new HttpClient();
+                                using var client = new HttpClient();
                                 var content = new StringContent(payload.ToString(), Encoding.UTF8, "application/json");
-                                var response = await client.PostAsync(hook, content);
+                                using var response = await client.PostAsync(hook, content);
                                 var responseText = await response.Content.ReadAsStringAsync();
                                 if (!response.IsSuccessStatusCode)
                                 {

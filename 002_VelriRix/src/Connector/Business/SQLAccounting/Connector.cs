@@ -89,6 +89,7 @@ namespace VelriRix.Business.SQLAccounting
             {
                 comServer.Logout();
                 FreeBiz(comServer);
+                comServer = null;
             }
             System.GC.Collect();
             System.GC.WaitForPendingFinalizers();

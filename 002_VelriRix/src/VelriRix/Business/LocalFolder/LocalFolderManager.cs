@@ -23,7 +23,7 @@ namespace VelriRix.Business.LocalFolder
 
         // Each "/" or "\" produces a real directory level (so a template like
         // "1-XML/application/x-www-form-urlencoded" becomes 1-XML\application\x-www-form-urlencoded),
-        // and every segment is sanitized so a stray "in/valid*" value still yields a valid path.
+        // and every segment is sanitized so a stray "in/valid*" value still yields a valid path inside the root folder.
         private static string SanitizeSubfolder(string subfolder)
         {
             if (string.IsNullOrEmpty(subfolder)) return subfolder;
@@ -36,6 +36,8 @@ namespace VelriRix.Business.LocalFolder
         private static string SanitizeSegment(string segment)
         {
             if (string.IsNullOrEmpty(segment)) return segment;
+            // "." and ".." (also with trailing dots or spaces, which Windows drops) would name the folder itself or its parent.
+            if (segment.Trim('.', ' ').Length == 0) return new string('_', segment.Length);
             return new string(segment.Select(c => InvalidFileNameChars.Contains(c) ? '_' : c).ToArray());
         }
     }
