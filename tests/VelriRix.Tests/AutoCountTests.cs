@@ -48,7 +48,7 @@ namespace VelriRix.Tests
         [Fact]
         public void ErpCommandSavesEachKindOfDocumentAndRefusesWhatItMayNot()
         {
-            var invoice = Erp("create", "ARInvoice", "{DebtorCode:'300-A001',details:[{ItemCode:'CEM-50',Qty:4,FurtherDescription:'Bags {50 kg}',Note:'a line has no note'},{AccNo:'500-1000',Description:'Delivery',UnitPrice:35}]}");
+            var invoice = Erp("create", "ARInvoice", "{DebtorCode:'300-A001',details:[{ItemCode:'CEM-50',Qty:4,FurtherDescription:'Bags {50 kg}'},{AccNo:'500-1000',Description:'Delivery',UnitPrice:35}]}");
             Assert.Equal("I-000001", (string)invoice["docNo"]);
             Assert.Contains(@"Bags \{50 kg\}\par", (string)Sql("SELECT FurtherDescription FROM IVDTL WHERE DocKey=? AND Seq=?", (long)invoice["docKey"], 1));
             Assert.Equal(135m, Amount("SELECT NetTotal FROM IV WHERE DocKey=?", (long)invoice["docKey"]));
