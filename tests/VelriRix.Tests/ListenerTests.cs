@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Newtonsoft.Json.Linq;
+using VelriRix.Business.AutoCount;
 using VelriRix.Business.Brirador;
 using VelriRix.HttpListeners;
 using VelriRix.Sharepoint;
@@ -249,7 +250,6 @@ namespace VelriRix.Tests
         [InlineData("api/AutoCount", "{type:'ARDebtor',payload:{CompanyName:'Gamma Hardware',CurrencyCode:'MYR'}}", HttpStatusCode.OK, "\"docNo\":\"300-G001\"", "Gamma Hardware")]
         [InlineData("api/AutoCount", "{type:'Nope',payload:{}}", HttpStatusCode.BadRequest, "'Nope' is not a document", null)]
         [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-A001',details:[{itemCode:'CEM-50',uom:'BAG',quantity:4}]}", HttpStatusCode.OK, "{\"docNo\":\"I-000001\"}", "\"IVDTL\"")]
-        [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-A001',details:[{itemCode:'CEM-50',uom:'BAG',quantity:1}]}", HttpStatusCode.OK, "{\"docNo\":\"I-000001\"}", "\"TaxCode\": \"SR\"")]
         [InlineData("api/AutoCount/SalesInvoice", "{customerCode:'300-ZZZ',details:[]}", HttpStatusCode.BadRequest, "AutoCount Error: DebtorCode 300-ZZZ", null)]
         [InlineData("api/AutoCount/GoodsReceivedNote", "{creditorCode:'400-S001',docDate:'2026-12-03',details:[{poDocNo:'PO-7',itemCode:'CEM-50',uom:'BAG',quantityToTransfer:6}]}", HttpStatusCode.OK, "{\"docNo\":\"GR-000001\"}", "\"TransferedQty\": 6.0")]
         [InlineData("api/AutoCount/GoodsReceivedNote", "{creditorCode:'400-S001',docDate:'2026-12-03',details:[{poDocNo:'PO-9',itemCode:'CEM-50',uom:'BAG',quantityToTransfer:6}]}", HttpStatusCode.BadRequest, "could not be received against PO-9", null)]
@@ -270,6 +270,8 @@ namespace VelriRix.Tests
                 Assert.Contains(answer, await response.Content.ReadAsStringAsync());
                 if (saved != null) Assert.Contains(saved, File.ReadAllText(book));
                 if (saved != null && path != "api/AutoCount") Assert.Contains("\"LastModifiedUserID\": \"ADMIN\"", File.ReadAllText(book)); // signed in with setup.json's protected password
+                if (saved != null && path == "api/AutoCount/SalesInvoice") // a line that names no tax code keeps its item's
+                    Assert.Equal("SR", AutoCountManager.NewDBSetting("(local)", "sa", "x", book).ExecuteScalar("SELECT TaxCode FROM IVDTL"));
             }
             finally
             {
