@@ -212,15 +212,15 @@ namespace VelriRix.Tests
         }
 
         // Answers the tray's status asks, one line each, as the service's pipe does: dates as strings.
-        static Task Serve(params JObject[] replies)
+        // Answers the status pipe once per reply; listening is released as each answer's pipe is up.
+        static Task Serve(SemaphoreSlim listening, params JObject[] replies)
         {
-            var ready = new ManualResetEventSlim();
             var serving = Task.Run(delegate
             {
                 foreach (var reply in replies)
                     using (var pipe = new NamedPipeServerStream(StatusPipeServer.PipeName, PipeDirection.InOut, 1))
                     {
-                        ready.Set();
+                        listening.Release();
                         pipe.WaitForConnection();
                         new StreamReader(pipe).ReadLine();
                         var bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None) + "\n");
@@ -228,7 +228,7 @@ namespace VelriRix.Tests
                         pipe.Flush();
                     }
             });
-            ready.Wait(5000);
+            listening.Wait(5000);
             return serving;
         }
 
@@ -243,7 +243,8 @@ namespace VelriRix.Tests
                     new JObject { ["workspaceId"] = "134", ["workspaceName"] = "ABC Trading", ["state"] = "online", ["pausedUntilUtc"] = null },
                     new JObject { ["workspaceId"] = "136", ["workspaceName"] = "ABC Logistics", ["state"] = "paused", ["pausedUntilUtc"] = until })
             };
-            var serving = Serve(status(null), status(until));
+            var listening = new SemaphoreSlim(0);
+            var serving = Serve(listening, status(null), status(until));
             OnUi(delegate
             {
                 var type = typeof(ConnectorApp).Assembly.GetType("VelriRix.Business.Brirador.TrayApp");
@@ -257,6 +258,7 @@ namespace VelriRix.Tests
                     Assert.Equal("Pause ABC Trading for an hour", one.DropDownItems[0].Text);
                     Assert.StartsWith("Resume ABC Logistics (paused until ", one.DropDownItems[1].Text);
                     Assert.Contains(items, i => i.Text == "Pause every workspace for an hour");
+                    Assert.True(listening.Wait(5000));
                     Call(type, tray, "Refresh");
                     Assert.Equal("VelriRix · paused", items[0].Text);
                     Assert.Contains(items, i => i.Text == "Resume every workspace now");
