@@ -40,11 +40,11 @@ namespace VelriRix.Business.SQLAccounting
 
             var dataSet = BizObject.DBManager.NewDataSet(sql);
 
-            dynamic v = prepareJSON(dataSet, "Master");
+            dynamic json = prepareJSON(dataSet, "Master");
 
             connector.FreeBiz(dataSet);
 
-            return v["Master"] as JArray;
+            return json["Master"] as JArray;
 
         }
 
@@ -58,28 +58,26 @@ namespace VelriRix.Business.SQLAccounting
 
             var dataSet = BizObject.DBManager.NewDataSet(sql);
 
-            dynamic v = prepareJSON(dataSet, "Master");
+            dynamic json = prepareJSON(dataSet, "Master");
 
             connector.FreeBiz(dataSet);
 
-            return v["Master"] as JArray;
+            return json["Master"] as JArray;
 
         }
 
-        public JArray RetrieveTable(string lSQL)
+        public JArray RetrieveTable(string sql)
         {
 
             dynamic BizObject = connector.Connect();
 
-            string sql = lSQL;
-
             var dataSet = BizObject.DBManager.NewDataSet(sql);
 
-            dynamic v = prepareJSON(dataSet, "Master");
+            dynamic json = prepareJSON(dataSet, "Master");
 
             connector.FreeBiz(dataSet);
 
-            return v["Master"] as JArray;
+            return json["Master"] as JArray;
 
         }
 
@@ -100,16 +98,16 @@ namespace VelriRix.Business.SQLAccounting
                 fields.Add(n, ADataset.Fields.Items(n));
             }
 
-            dynamic f;
+            dynamic field;
 
 
-            JArray theArray11 = new JArray();
+            JArray fieldNames = new JArray();
             // collect the name of each field
             for (int n = 0; n <= ADataset.Fields.Count - 1; n++)
             {
-                f = fields[n];
-                string s = f.FieldName;
-                theArray11.Add(s);
+                field = fields[n];
+                string fieldName = field.FieldName;
+                fieldNames.Add(fieldName);
             }
 
             ADataset.RecordCount();
@@ -124,9 +122,9 @@ namespace VelriRix.Business.SQLAccounting
 
                 for (int n = 0; n <= ADataset.Fields.Count - 1; n++)
                 {
-                    f = fields[n];
-                    string s = f.FieldName();
-                    theObject[s] = f.Value is DBNull ? null : f.Value;
+                    field = fields[n];
+                    string fieldName = field.FieldName();
+                    theObject[fieldName] = field.Value is DBNull ? null : field.Value;
                 }
 
                 ADataset.Next();
@@ -153,11 +151,11 @@ namespace VelriRix.Business.SQLAccounting
 
                     var dataSet = BizObject.DBManager.NewDataSet(sql);
 
-                    var cnt = dataSet.RecordCount() > 0 ? true : false;
+                    var exists = dataSet.RecordCount() > 0 ? true : false;
 
                     connector.FreeBiz(dataSet);
 
-                    return cnt;
+                    return exists;
 
                 }
                 else
@@ -264,7 +262,7 @@ namespace VelriRix.Business.SQLAccounting
 
             dynamic ds = biz.DataSets.Find("MainDataSet");
 
-            var ADDF = payload.Properties().Where(x => x.Value.Type == JTokenType.Array).Select(x => x.Name).ToList().Select(x =>
+            var childDataSets = payload.Properties().Where(x => x.Value.Type == JTokenType.Array).Select(x => x.Name).ToList().Select(x =>
             {
                 return x;
             }).ToDictionary(x => x, x => biz.DataSets.Find(x));
@@ -275,7 +273,7 @@ namespace VelriRix.Business.SQLAccounting
             var DOCNOString = payload.Properties().FirstOrDefault(x => x.Name.ToUpperInvariant().Equals(DOCNO))?.Name;
             var DOCKEYSqlString = DOCKEY;
 
-            var new_Generate = false;
+            var foundByDocNo = false;
             dynamic existingDOCKEY = null;
 
 
@@ -288,7 +286,7 @@ namespace VelriRix.Business.SQLAccounting
             }
 
             if (string.IsNullOrEmpty(DOCKEYString) || string.IsNullOrEmpty(payload[DOCKEYString]?.ToString()) ||
-                (payload[DOCKEYString].Type == JTokenType.Integer && ((JToken)payload).Value<int>(DOCKEYString) == 0))
+                (payload[DOCKEYString].Type == JTokenType.Integer && payload.Value<int>(DOCKEYString) == 0))
             {
 
                 if (!string.IsNullOrEmpty(DOCNOString))
@@ -302,13 +300,13 @@ namespace VelriRix.Business.SQLAccounting
                             biz.Params.Find(DOCKEYSqlString).Value = lDOCKEY;
                             biz.Open();
                             biz.Edit();
-                            new_Generate = true;
+                            foundByDocNo = true;
                             existingDOCKEY = lDOCKEY;
                         }
                     }
                 }
 
-                if (!new_Generate)
+                if (!foundByDocNo)
                 {
                     biz.New();
 
@@ -345,7 +343,7 @@ namespace VelriRix.Business.SQLAccounting
                 {
                     if (prop.Value is JArray newChild)
                     {
-                        dynamic childds = ADDF[prop.Name];
+                        dynamic childds = childDataSets[prop.Name];
                         while (childds.RecordCount != 0)
                         {
                             childds.First();
@@ -354,13 +352,13 @@ namespace VelriRix.Business.SQLAccounting
 
                         foreach (JObject childObj in newChild)
                         {
-                            if (new_Generate && existingDOCKEY != null)
+                            if (foundByDocNo && existingDOCKEY != null)
                             {
                                 childObj[DOCKEY] = existingDOCKEY.ToString();
                             }
                             else if (!string.IsNullOrEmpty(payload[DOCKEY]?.ToString()))
                             {
-                                if (payload[DOCKEY].Type == JTokenType.Integer && ((JToken)payload).Value<int>(DOCKEY) != 0)
+                                if (payload[DOCKEY].Type == JTokenType.Integer && payload.Value<int>(DOCKEY) != 0)
                                 {
                                     childObj[DOCKEY] = payload[DOCKEY]?.ToString();
                                 }
