@@ -40,9 +40,9 @@ namespace VelriRix.Business.SQLAccounting {
       this.prepareData(VDataSet, VDataset, "Master");
       this.prepareData(VDataSet, VDetailDataset, "Detail");
 
-      var dataColumn = VDataSet.Tables["Master"].Columns["Code"];
-      var dataColumn1 = VDataSet.Tables["Detail"].Columns["Code"];
-      var dataRelation = new DataRelation("relation", dataColumn, dataColumn1);
+      var masterCodeColumn = VDataSet.Tables["Master"].Columns["Code"];
+      var detailCodeColumn = VDataSet.Tables["Detail"].Columns["Code"];
+      var dataRelation = new DataRelation("relation", masterCodeColumn, detailCodeColumn);
       VDataSet.Relations.Add(dataRelation);
 
       connector.FreeBiz(VDataset);

@@ -69,14 +69,14 @@ namespace VelriRix.Business.SQLAccounting
                 SQLAccountingServiceBase sqlAccounting = new SQLAccountingServiceBase(asc);
                 if (job["options"]?["bigIntLastSync"] is JValue && job["options"]["bigIntLastSync"].Type == JTokenType.Boolean && (bool)job["options"]["bigIntLastSync"])
                 {
-                    long lastModifiedUnixTimeMilliseconds = new DateTimeOffset(lastModified).ToUnixTimeSeconds();
-                    sql = sql.Replace("@date", string.Format("'{0}'", lastModifiedUnixTimeMilliseconds));
+                    long lastModifiedUnixTimeSeconds = new DateTimeOffset(lastModified).ToUnixTimeSeconds();
+                    sql = sql.Replace("@date", string.Format("'{0}'", lastModifiedUnixTimeSeconds));
                 } else
                 {
                     sql = sql.Replace("@date", string.Format("'{0}'", lastModified.ToString("yyyy-MM-dd HH:mm:ss.fff")));
                 }
-                JArray rt = sqlAccounting.RetrieveTable(sql);
-                foreach (JObject row in rt)
+                JArray rows = sqlAccounting.RetrieveTable(sql);
+                foreach (JObject row in rows)
                 {
                     foreach (var prop in row.Properties())
                     {
@@ -106,7 +106,7 @@ namespace VelriRix.Business.SQLAccounting
                     }
                 }
                 asc.Kill();
-                return (rt, true, lastModified);
+                return (rows, true, lastModified);
             }
             catch (Exception ex)
             {
