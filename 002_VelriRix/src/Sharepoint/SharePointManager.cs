@@ -579,9 +579,9 @@ namespace VelriRix.Sharepoint
             var username = payload["username"]?.ToString();
             var passwordString = payload["password"]?.ToString();
             var passwordSecure = new SecureString();
-            foreach (char char1 in passwordString)
+            foreach (char passwordChar in passwordString)
             {
-                passwordSecure.AppendChar(char1);
+                passwordSecure.AppendChar(passwordChar);
             }
 
             var context = new ClientContext(siteUrl);

@@ -91,17 +91,17 @@ namespace VelriRix.Business.Email
                         {
                             try
                             {
-                                using (var s = File.Create(Path.Combine(path, folderName, filename)))
+                                using (var stream = File.Create(Path.Combine(path, folderName, filename)))
                                 {
                                     if (attachment is MimeKit.MessagePart)
                                     {
                                         var rfc822 = (MimeKit.MessagePart)attachment;
-                                        rfc822.Message.WriteTo(s);
+                                        rfc822.Message.WriteTo(stream);
                                     }
                                     else
                                     {
                                         var part = (MimeKit.MimePart)attachment;
-                                        part.Content.DecodeTo(s);
+                                        part.Content.DecodeTo(stream);
                                     }
                                 }
                             }

@@ -195,8 +195,8 @@ from Newtonsoft.Json.Linq import *
         public T RunScript<T>(string script, Dictionary<string, object> payloads)
         {
             this.preparePythonEngine();
-            var task = this.ScriptEngine.CreateScriptSourceFromString(script, Microsoft.Scripting.SourceCodeKind.AutoDetect);
-            var compiled = task.Compile();
+            var source = this.ScriptEngine.CreateScriptSourceFromString(script, Microsoft.Scripting.SourceCodeKind.AutoDetect);
+            var compiled = source.Compile();
             var scope = this.ScriptEngine.Runtime.CreateScope();
 
             foreach (var payload in payloads)
@@ -213,8 +213,8 @@ from Newtonsoft.Json.Linq import *
 
             if (!compiledCodes.ContainsKey(script))
             {
-                var task = this.ScriptEngine.CreateScriptSourceFromString(script, Microsoft.Scripting.SourceCodeKind.AutoDetect);
-                var compiled = task.Compile();
+                var source = this.ScriptEngine.CreateScriptSourceFromString(script, Microsoft.Scripting.SourceCodeKind.AutoDetect);
+                var compiled = source.Compile();
                 compiledCodes.TryAdd(script, compiled);
             }
 
