@@ -398,7 +398,7 @@ namespace VelriRix.Business
                             await processSQLExecution(job, lastSync);
                             SaveJobs(jobsJSON);
                         }
-                        else if (((string)job["to"])?.ToString().ToLowerInvariant() == "sqlaccounting".ToLowerInvariant())
+                        else if (((string)job["to"])?.ToLowerInvariant() == "sqlaccounting".ToLowerInvariant())
                         {
                             await ProcessSyncLogicForSQLAccounting(job, lastSync);
                             SaveJobs(jobsJSON);
@@ -442,7 +442,7 @@ namespace VelriRix.Business
                             }
 
                         }
-                        else if (((string)job["from"])?.ToString().ToLowerInvariant() == "sqlaccounting".ToLowerInvariant())
+                        else if (((string)job["from"])?.ToLowerInvariant() == "sqlaccounting".ToLowerInvariant())
                         {
                             DateTime currentLastModified = lastSync;
                             logger.Debug(string.Format("SQL Accounting hook {0} start from {1}", job["name"], currentLastModified));
@@ -1290,7 +1290,7 @@ namespace VelriRix.Business
                     }
                 }
 
-                return (data, true, new DateTime?());
+                return (data, true, null);
             }
             catch (Exception ex)
             {
