@@ -247,8 +247,7 @@ namespace VelriRix.Business.Brirador
             IWebProxy chosen;
             if (!string.IsNullOrWhiteSpace(proxy))
             {
-                IWebProxy explicitProxy = new WebProxy(proxy) { BypassProxyOnLocal = true };
-                chosen = explicitProxy;
+                chosen = new WebProxy(proxy) { BypassProxyOnLocal = true };
             }
             else
             {
@@ -454,7 +453,7 @@ namespace VelriRix.Business.Brirador
         /// <summary>Starts every command object as its own task and returns how many were started.</summary>
         private int Dispatch(JArray commands)
         {
-            int announced = 0;
+            int started = 0;
             foreach (var entry in commands)
             {
                 var command = entry as JObject;
@@ -467,9 +466,9 @@ namespace VelriRix.Business.Brirador
                 var task = Task.Run(() => HandleCommandAsync(command, received));
                 inflight[id] = task;
                 task.ContinueWith(_ => { Task removed; inflight.TryRemove(id, out removed); }, TaskScheduler.Default);
-                announced++;
+                started++;
             }
-            return announced;
+            return started;
         }
 
         private async Task HandleCommandAsync(JObject command, DateTime receivedUtc)
@@ -986,12 +985,12 @@ namespace VelriRix.Business.Brirador
                 Version bestVersion = null;
                 foreach (var root in roots)
                 {
-                    var dataFolder = Path.Combine(root, "AutoCount");
-                    if (!Directory.Exists(dataFolder))
+                    var autoCountFolder = Path.Combine(root, "AutoCount");
+                    if (!Directory.Exists(autoCountFolder))
                     {
                         continue;
                     }
-                    foreach (var folder in Directory.GetDirectories(dataFolder, "Accounting*"))
+                    foreach (var folder in Directory.GetDirectories(autoCountFolder, "Accounting*"))
                     {
                         var exe = Path.Combine(folder, "Accounting.exe");
                         if (!File.Exists(exe))
@@ -1118,7 +1117,7 @@ namespace VelriRix.Business.Brirador
                     var error = parsed == null ? null : parsed["error"];
                     if (error != null && error.Type == JTokenType.String && ServerErrorCode.IsMatch((string)error))
                     {
-                        return text + (((string)error) == "agent_key_changed"
+                        return text + ((string)error == "agent_key_changed"
                             ? " agent_key_changed: Brirador knows this agent by another key; a workspace admin must forget the old key"
                             : " " + (string)error);
                     }
