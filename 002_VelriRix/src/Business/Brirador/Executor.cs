@@ -122,9 +122,9 @@ namespace VelriRix.Business.Brirador
 
             var rendered = dialect.Render(PlanBuilder.Describe(missing), null);
             var found = new Dictionary<ObjectName, List<SourceColumn>>();
-            foreach (var command in rendered.Statements)
-                using (var cmd = Command(db, transaction, command, timeoutSeconds))
-                using (var reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+            foreach (var statement in rendered.Statements)
+                using (var command = Command(db, transaction, statement, timeoutSeconds))
+                using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                     while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                     {
                         var target = new ObjectName(Text(reader, 0), Text(reader, 1));
@@ -258,9 +258,9 @@ namespace VelriRix.Business.Brirador
                 {
                     // A SQL Server decimal beyond System.Decimal's range is sent as its
                     // exact string form.
-                    var sqlDecimal = reader as SqlDataReader;
-                    if (sqlDecimal != null)
-                        return new JValue(sqlDecimal.GetSqlDecimal(ordinal).ToString());
+                    var sqlReader = reader as SqlDataReader;
+                    if (sqlReader != null)
+                        return new JValue(sqlReader.GetSqlDecimal(ordinal).ToString());
                     throw;
                 }
             }
@@ -285,8 +285,8 @@ namespace VelriRix.Business.Brirador
 
         public override async Task<JObject> ExecuteAsync(BriradorConnectionConfig connection, DbReadWire.Request request, CancellationToken cancellationToken)
         {
-            var @database = connection == null || connection.Database == null ? string.Empty : connection.Database.Key;
-            var slots = Slots.GetOrAdd(@database, _ => new SemaphoreSlim(MaxReadsPerDatabase, MaxReadsPerDatabase));
+            var database = connection == null || connection.Database == null ? string.Empty : connection.Database.Key;
+            var slots = Slots.GetOrAdd(database, _ => new SemaphoreSlim(MaxReadsPerDatabase, MaxReadsPerDatabase));
             await slots.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
@@ -307,7 +307,7 @@ namespace VelriRix.Business.Brirador
             return new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.NoWait | FbTransactionBehavior.Read | FbTransactionBehavior.ReadCommitted | FbTransactionBehavior.RecVersion };
         }
 
-        protected override System.Data.Common.DbTransaction BeginReadTransaction(System.Data.Common.DbConnection connection)
+        protected override DbTransaction BeginReadTransaction(DbConnection connection)
         {
             return ((FbConnection)connection).BeginTransaction(ReadOnlyOptions());
         }
