@@ -213,7 +213,7 @@ namespace VelriRix.Business.Brirador
                      ? LostWhileSaving()
                      : new ConnectorException("unavailable", "The database server is unavailable.");
 
-            System.Exception auto = FindAutoCountError(ex);
+            Exception auto = FindAutoCountError(ex);
             if (auto != null)
                 return new ConnectorException("validation", UserMessage(ForeignKeyMessage(auto.Message)), column ?? ForeignKeyColumn(auto.Message));
 
@@ -232,7 +232,7 @@ namespace VelriRix.Business.Brirador
         // method, so a missing or unloadable SDK assembly fails inside the
         // caller's try and is treated as "not that kind of error".
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static System.Exception FindAutoCountError(Exception ex)
+        static Exception FindAutoCountError(Exception ex)
         {
             try { return FindAppException(ex); }
             catch (System.IO.FileNotFoundException) { return null; }
@@ -240,13 +240,13 @@ namespace VelriRix.Business.Brirador
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static System.Exception FindAppException(Exception ex)
+        static Exception FindAppException(Exception ex)
         {
             return Find<global::AutoCount.AppException>(ex);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static System.Exception FindAutoCountConnectionError(Exception ex)
+        static Exception FindAutoCountConnectionError(Exception ex)
         {
             try { return FindCriticalSqlException(ex); }
             catch (System.IO.FileNotFoundException) { return null; }
@@ -254,7 +254,7 @@ namespace VelriRix.Business.Brirador
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static System.Exception FindCriticalSqlException(Exception ex)
+        static Exception FindCriticalSqlException(Exception ex)
         {
             return Find<global::AutoCount.Data.CriticalSqlException>(ex);
         }
