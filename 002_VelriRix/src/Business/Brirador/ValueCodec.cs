@@ -141,7 +141,7 @@ namespace VelriRix.Business.Brirador
                     return (bool)token;
 
                 case SqlDbType.TinyInt:
-                    return (byte)ReadInteger(token, name, 0, 255);
+                    return (byte)ReadInteger(token, name, byte.MinValue, byte.MaxValue);
                 case SqlDbType.SmallInt:
                     return (short)ReadInteger(token, name, short.MinValue, short.MaxValue);
                 case SqlDbType.Int:
