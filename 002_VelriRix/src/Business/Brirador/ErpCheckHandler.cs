@@ -47,8 +47,8 @@ namespace VelriRix.Business.Brirador
         {
             var documents = new List<CheckedDocument>();
 
-            IEnumerable<JToken> query = (body == null ? null : body["documents"] as JArray) ?? new JArray();
-            foreach (JToken entry in query)
+            IEnumerable<JToken> entries = (body == null ? null : body["documents"] as JArray) ?? new JArray();
+            foreach (JToken entry in entries)
             {
                 JObject item = entry as JObject;
                 string type = item != null && item["type"] != null && item["type"].Type == JTokenType.String
@@ -92,12 +92,12 @@ namespace VelriRix.Business.Brirador
 
             if (connection.AutoCount == null)
             {
-                result["signIn"] = signIn(false, "This PC has no AutoCount sign-in for the book: join the connector again with the book's AutoCount user, or enter it in Brirador.");
+                result["signIn"] = SignInResult(false, "This PC has no AutoCount sign-in for the book: join the connector again with the book's AutoCount user, or enter it in Brirador.");
                 return result;
             }
             if (!connection.WritesAllowedHere)
             {
-                result["signIn"] = signIn(null, "Not tried: writing is turned off for this book in the VelriRix window.");
+                result["signIn"] = SignInResult(null, "Not tried: writing is turned off for this book in the VelriRix window.");
                 return result;
             }
 
@@ -109,11 +109,11 @@ namespace VelriRix.Business.Brirador
             try
             {
                 string user = connection.AutoCount["user"] == null ? null : connection.AutoCount["user"].ToString();
-                string refused = Refusal((JObject)((JToken)connection.AutoCount).DeepClone());
+                string refused = Refusal((JObject)connection.AutoCount.DeepClone());
 
                 result["signIn"] = refused == null
-                    ? signIn(true, "AutoCount accepted the sign-in of user " + user + ".")
-                    : signIn(false, refused);
+                    ? SignInResult(true, "AutoCount accepted the sign-in of user " + user + ".")
+                    : SignInResult(false, refused);
             }
             finally
             {
@@ -123,7 +123,7 @@ namespace VelriRix.Business.Brirador
             return result;
         }
 
-        static JObject signIn(bool? ok, string message) => new JObject
+        static JObject SignInResult(bool? ok, string message) => new JObject
         {
             ["ok"]      = ok,
             ["message"] = message

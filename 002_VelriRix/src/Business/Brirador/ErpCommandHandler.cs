@@ -68,7 +68,7 @@ namespace VelriRix.Business.Brirador
             if (!warmedUp.TryAdd(key, true)) return Task.FromResult(false);
 
             // Only the AutoCount block, never the whole configuration.
-            JObject server = (JObject)((JToken)connection.AutoCount).DeepClone();
+            JObject server = (JObject)connection.AutoCount.DeepClone();
 
             return Task.Run(async () =>
             {
@@ -137,7 +137,7 @@ namespace VelriRix.Business.Brirador
             string type = ReadString(model, "type");
             if (string.IsNullOrEmpty(type)) throw new ConnectorException("validation", "model.type is required.");
 
-            if (!AutoCount.AutoCountManager.Documents.Contains(type))
+            if (!AutoCountManager.Documents.Contains(type))
                 throw new ConnectorException("policy", "'" + type + "' is not a document this connector writes to AutoCount.");
 
             if (!connection.IsOperationAllowed(type, operation))
@@ -234,12 +234,12 @@ namespace VelriRix.Business.Brirador
                 if (DateTime.UtcNow >= deadlineUtc)
                     throw new ConnectorException("unavailable", "The command expired before it could run.");
 
-                var manager = new AutoCount.AutoCountManager();
+                var manager = new AutoCountManager();
 
                 object result;
                 try
                 {
-                    result = await manager.Execute((JObject)((JToken)connection.AutoCount).DeepClone(), plan.Model).ConfigureAwait(false);
+                    result = await manager.Execute((JObject)connection.AutoCount.DeepClone(), plan.Model).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -254,18 +254,18 @@ namespace VelriRix.Business.Brirador
                                 + manager.Timings?.ToString() + ".");
                 }
 
-                JObject application = result == null ? new JObject() : JObject.FromObject(result);
+                JObject answer = result == null ? new JObject() : JObject.FromObject(result);
 
                 // A null docKey after a cancel is AutoCount's not-found.
                 JToken docKey;
                 if (plan.Operation == "cancel"
-                    && application.TryGetValue("docKey", out docKey)
+                    && answer.TryGetValue("docKey", out docKey)
                     && docKey.Type == JTokenType.Null)
                 {
                     throw new ConnectorException("notFound", "Document not found.");
                 }
 
-                return application;
+                return answer;
             }
             finally
             {
