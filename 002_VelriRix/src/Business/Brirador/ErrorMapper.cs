@@ -100,14 +100,14 @@ namespace VelriRix.Business.Brirador
         /// </summary>
         public static string ForeignKeyMessage(string message)
         {
-            Match m = message == null ? null : ForeignKeyError.Match(message.Trim());
-            if (m == null || !m.Success) return message;
+            Match match = message == null ? null : ForeignKeyError.Match(message.Trim());
+            if (match == null || !match.Success) return message;
 
             // "FK_ARInvoice_AgentID" -> name the column and the list it must
             // have been chosen from.
-            string column = Regex.Replace(m.Groups[3].Value, @"(?<=[a-z])(?=[A-Z])", " ");
+            string column = Regex.Replace(match.Groups[3].Value, @"(?<=[a-z])(?=[A-Z])", " ");
             return "A value given is not in this account book's " + column
-                 + " list (AutoCount's " + m.Groups[1].Value + "), so nothing was saved.";
+                 + " list (AutoCount's " + match.Groups[1].Value + "), so nothing was saved.";
         }
 
         /// <summary>
@@ -115,8 +115,8 @@ namespace VelriRix.Business.Brirador
         /// </summary>
         public static string ForeignKeyColumn(string message)
         {
-            Match m = message == null ? null : ForeignKeyError.Match(message.Trim());
-            return m == null || !m.Success ? null : m.Groups[3].Value;
+            Match match = message == null ? null : ForeignKeyError.Match(message.Trim());
+            return match == null || !match.Success ? null : match.Groups[3].Value;
         }
 
         static string UserMessage(string message)
