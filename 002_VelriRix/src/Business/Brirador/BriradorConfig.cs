@@ -199,8 +199,8 @@ namespace VelriRix.Business.Brirador
                 return null;
             }
 
-            using (var string_reader = new StringReader(text))
-            using (var reader = new JsonTextReader(string_reader) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Double })
+            using (var stringReader = new StringReader(text))
+            using (var reader = new JsonTextReader(stringReader) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Double })
             {
                 return JToken.ReadFrom(reader, new JsonLoadSettings
                 {
@@ -889,7 +889,7 @@ namespace VelriRix.Business.Brirador
                 else
                 {
                     var usable = true;
-                    var sealed_ = new JObject();
+                    var revealed = new JObject();
                     foreach (var field in BriradorConnectionConfig.AutoCountFields)
                     {
                         if (autocount[field] == null || autocount[field].Type != JTokenType.String)
@@ -905,12 +905,12 @@ namespace VelriRix.Business.Brirador
                                 usable = false;
                             }
                         }
-                        sealed_[field] = value;
+                        revealed[field] = value;
                     }
                     if (usable)
                     {
-                        connection.AutoCount = sealed_;
-                        connection.DatabaseName = (string)sealed_["database"];
+                        connection.AutoCount = revealed;
+                        connection.DatabaseName = (string)revealed["database"];
                     }
                     else
                     {
@@ -930,10 +930,10 @@ namespace VelriRix.Business.Brirador
                     {
                         foreach (var operation in operations)
                         {
-                            var name2 = operation != null && operation.Type == JTokenType.String ? ((string)operation).Trim().ToLowerInvariant() : null;
-                            if (name2 != null && KnownOperations.Contains(name2))
+                            var operationName = operation != null && operation.Type == JTokenType.String ? ((string)operation).Trim().ToLowerInvariant() : null;
+                            if (operationName != null && KnownOperations.Contains(operationName))
                             {
-                                allowed.Add(name2);
+                                allowed.Add(operationName);
                             }
                             else
                             {
@@ -969,10 +969,10 @@ namespace VelriRix.Business.Brirador
             {
                 foreach (var item in reports)
                 {
-                    var name2 = item != null && item.Type == JTokenType.String ? ((string)item).Trim() : null;
-                    if (name2 != null && connection.FindReport(name2) != null)
+                    var reportName = item != null && item.Type == JTokenType.String ? ((string)item).Trim() : null;
+                    if (reportName != null && connection.FindReport(reportName) != null)
                     {
-                        connection.Reports.Add(name2);
+                        connection.Reports.Add(reportName);
                     }
                     else
                     {
