@@ -1592,12 +1592,12 @@ namespace VelriRix.Business.Brirador
         public static int PauseWorkspace(string[] args, bool pause, string setupPath, string pausePath)
         {
             var workspaceId = args.Length > 1 ? args[1].Trim() : null;
-            var minutes = 60;
+            var minutes = WorkspacePause.DefaultMinutes;
             if (string.IsNullOrEmpty(workspaceId) || workspaceId.StartsWith("--", StringComparison.Ordinal)
                 || (pause && args.Length > 2 && (!int.TryParse(args[2], NumberStyles.None, CultureInfo.InvariantCulture, out minutes) || minutes < 1)))
             {
                 Console.Error.WriteLine(pause
-                    ? "Usage: VelriRix.exe --pause-workspace <workspaceId> [minutes]   (1 to " + 10080.ToString(CultureInfo.InvariantCulture) + ", default " + 60.ToString(CultureInfo.InvariantCulture) + "; VelriRix.exe status lists the workspaces)"
+                    ? "Usage: VelriRix.exe --pause-workspace <workspaceId> [minutes]   (1 to " + WorkspacePause.MaxMinutes.ToString(CultureInfo.InvariantCulture) + ", default " + WorkspacePause.DefaultMinutes.ToString(CultureInfo.InvariantCulture) + "; VelriRix.exe status lists the workspaces)"
                     : "Usage: VelriRix.exe --resume-workspace <workspaceId>");
                 return 2;
             }
