@@ -308,8 +308,8 @@ namespace VelriRix.Business.Brirador
         /// asks which one when the command line does not settle it, and connects to its Firebird file.</summary>
         private static int JoinDatabase(Options options, string code, string engine)
         {
-            bool secondEngine = string.Equals(engine, "sqlaccount", StringComparison.OrdinalIgnoreCase);
-            if (!secondEngine && !string.Equals(engine, "sqlserver", StringComparison.OrdinalIgnoreCase))
+            bool sqlAccount = string.Equals(engine, "sqlaccount", StringComparison.OrdinalIgnoreCase);
+            if (!sqlAccount && !string.Equals(engine, "sqlserver", StringComparison.OrdinalIgnoreCase))
             {
                 Console.Error.WriteLine("--engine is sqlserver (another database) or sqlaccount (a SQL Account company). Without --engine, join takes an AutoCount account book.");
                 return 2;
@@ -329,7 +329,7 @@ namespace VelriRix.Business.Brirador
             string user;
             string password;
             string connectingAs;
-            if (secondEngine)
+            if (sqlAccount)
             {
                 int refusal;
                 entered = ChooseSqlAccountCompany(options, out refusal);
@@ -610,15 +610,15 @@ namespace VelriRix.Business.Brirador
                 return null;
             }
             // The reference carries the username the finder found for the company.
-            var d = chosen.Database;
+            var database = chosen.Database;
             return new DatabaseRef
             {
-                Engine = d.Engine,
-                Product = d.Product,
-                Host = d.Host,
-                Port = d.Port,
-                File = d.File,
-                Company = d.Company,
+                Engine = database.Engine,
+                Product = database.Product,
+                Host = database.Host,
+                Port = database.Port,
+                File = database.File,
+                Company = database.Company,
                 User = chosen.User
             };
         }
@@ -870,8 +870,8 @@ namespace VelriRix.Business.Brirador
                 return 2;
             }
 
-            var checkedLogin = test ?? ((b, l) => l.Test(b));
-            var refused = checkedLogin(book, login);
+            var testLogin = test ?? ((b, l) => l.Test(b));
+            var refused = testLogin(book, login);
             if (refused != null)
             {
                 Console.Error.WriteLine(refused);
@@ -1541,10 +1541,10 @@ namespace VelriRix.Business.Brirador
                 return 2;
             }
             var saved = BriradorAgentConfig.LoadFromSetupFile(setupPath, LogManager.CreateNullLogger());
-            var saving = saved == null ? null : saved.FindWorkspace(workspaceId);
-            if (saving != null && saving.IsDatabaseKind)
+            var workspace = saved == null ? null : saved.FindWorkspace(workspaceId);
+            if (workspace != null && workspace.IsDatabaseKind)
             {
-                return SetDatabaseReadTables(args, setupPath, saving);
+                return SetDatabaseReadTables(args, setupPath, workspace);
             }
             List<string> tables = null;
             if (string.Equals(value, "none", StringComparison.OrdinalIgnoreCase))
@@ -1689,10 +1689,10 @@ namespace VelriRix.Business.Brirador
             var next = 0;
             for (var i = start; i < args.Length; i++)
             {
-                var a = args[i];
-                if (a.StartsWith("--", StringComparison.Ordinal))
+                var arg = args[i];
+                if (arg.StartsWith("--", StringComparison.Ordinal))
                 {
-                    var name = a.Substring(2);
+                    var name = arg.Substring(2);
                     if (flags.Contains(name) || i + 1 >= args.Length)
                     {
                         options.Named[name] = null;
@@ -1704,7 +1704,7 @@ namespace VelriRix.Business.Brirador
                 }
                 else
                 {
-                    options.Positional[next++] = a;
+                    options.Positional[next++] = arg;
                 }
             }
             return options;
