@@ -84,8 +84,8 @@ namespace VelriRix.Business.Brirador
             { problem = "not a SQL Account group file (no DatabaseGroup)"; return null; }
             Func<XElement, string, string> attribute = (element, name) =>
             {
-                var a = element.Attributes().FirstOrDefault(x => string.Equals(x.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
-                var value = a == null ? null : a.Value.Trim();
+                var match = element.Attributes().FirstOrDefault(x => string.Equals(x.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
+                var value = match == null ? null : match.Value.Trim();
                 return string.IsNullOrEmpty(value) ? null : value;
             };
             var engine = attribute(root, "DBEngine");
@@ -126,12 +126,12 @@ namespace VelriRix.Business.Brirador
             var value = (server ?? string.Empty).Trim();
             if (value.Length == 0) return true;
             var colon = value.LastIndexOf('/');
-            if (colon < 0) { var i = value.LastIndexOf(':'); if (i > 0 && value.IndexOf(':') == i) colon = i; }
+            if (colon < 0) { var lastColon = value.LastIndexOf(':'); if (lastColon > 0 && value.IndexOf(':') == lastColon) colon = lastColon; }
             if (colon >= 0)
             {
-                int p;
-                if (!int.TryParse(value.Substring(colon + 1), NumberStyles.None, CultureInfo.InvariantCulture, out p) || p < 1 || p > 65535) return false;
-                port = p == 3050 ? (int?)null : p;
+                int number;
+                if (!int.TryParse(value.Substring(colon + 1), NumberStyles.None, CultureInfo.InvariantCulture, out number) || number < 1 || number > 65535) return false;
+                port = number == 3050 ? (int?)null : number;
                 value = value.Substring(0, colon).Trim();
             }
             if (value.Length == 0 || value.Any(c => char.IsWhiteSpace(c) || c == '\\' || c == '/' || c == '"' || c == ';')) return false;
@@ -150,8 +150,8 @@ namespace VelriRix.Business.Brirador
         // company name in its SY_PROFILE.
         public static DatabaseCheck Check(DatabaseRef database)
         {
-            string decrypted;
-            var connectionString = database == null ? null : database.ConnectionString(out decrypted);
+            string reason;
+            var connectionString = database == null ? null : database.ConnectionString(out reason);
             if (connectionString == null) return new DatabaseCheck { Problem = "The Firebird user and its password are needed." };
             return CheckWith(connectionString, database);
         }
@@ -226,8 +226,8 @@ namespace VelriRix.Business.Brirador
         // The company's tables and views, by name - the system objects left out.
         public static List<string> Tables(DatabaseRef database, out string problem)
         {
-            string decrypted;
-            var connectionString = database == null ? null : database.ConnectionString(out decrypted);
+            string reason;
+            var connectionString = database == null ? null : database.ConnectionString(out reason);
             if (connectionString == null) { problem = "The Firebird user and its password are needed."; return null; }
             return TablesWith(connectionString, database, out problem);
         }
