@@ -60,7 +60,7 @@ namespace VelriRix.Business.Brirador
         /// <summary>
         /// Which of its tables Brirador reads; null: all of them.
         /// </summary>
-        public System.Collections.Generic.List<string> ReadTables { get; set; }
+        public List<string> ReadTables { get; set; }
 
         /// <summary>ISO-8601 UTC: when this PC joined it with Brirador</summary>
         public string JoinedUtc { get; set; }

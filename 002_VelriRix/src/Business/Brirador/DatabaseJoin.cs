@@ -28,8 +28,8 @@ namespace VelriRix.Business.Brirador
                 return "This PC already serves " + existing.Label + " for " + (existing.Book != null ? "the AutoCount book " + existing.Book.DisplayName : "another source") + ". One workspace reads one kind of source per PC: leave it first, or join the database from another PC.";
 
             string now = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
-            System.Collections.Generic.List<DatabaseRef> databases = existing == null || existing.Databases == null
-                ? new System.Collections.Generic.List<DatabaseRef>()
+            List<DatabaseRef> databases = existing == null || existing.Databases == null
+                ? new List<DatabaseRef>()
                 : existing.Databases.Where(d => !d.Matches(database)).ToList();
             database.JoinedUtc = now;
             databases.Add(database);
@@ -81,18 +81,18 @@ namespace VelriRix.Business.Brirador
     public static class DatabaseFinder
     {
         /// <summary>Every database (not the system four) on the given SQL Server instances, each read for an AutoCount account book if it holds one</summary>
-        public static System.Collections.Generic.List<DatabaseChoice> FindDatabases(System.Collections.Generic.IEnumerable<string> servers, string sqlUser, string sqlPassword, out System.Collections.Generic.List<string> problems)
+        public static List<DatabaseChoice> FindDatabases(IEnumerable<string> servers, string sqlUser, string sqlPassword, out List<string> problems)
         {
-            problems = new System.Collections.Generic.List<string>();
-            System.Collections.Generic.List<DatabaseChoice> found = new System.Collections.Generic.List<DatabaseChoice>();
+            problems = new List<string>();
+            List<DatabaseChoice> found = new List<DatabaseChoice>();
 
             foreach (string server in (servers ?? BookFinder.LocalInstances()).Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                System.Collections.Generic.List<string> names;
+                List<string> names;
 
                 try
                 {
-                    names = new System.Collections.Generic.List<string>();
+                    names = new List<string>();
                     using (SqlConnection connection = Open(server, "master", sqlUser, sqlPassword))
                     using (SqlCommand command = new SqlCommand("SELECT name FROM sys.databases WHERE database_id > 4 AND state = 0 AND HAS_DBACCESS(name) = 1 ORDER BY name;", connection))
                     using (SqlDataReader row = command.ExecuteReader())
@@ -112,7 +112,7 @@ namespace VelriRix.Business.Brirador
         }
 
         /// <summary>The tables and views a database holds, as schema.name — for joining one by hand; a name SqlServerRenderer.Quote and SqlGuard cannot make canonical is left out</summary>
-        public static System.Collections.Generic.List<string> Tables(DatabaseRef database, string sqlUser, string sqlPassword, out string problem)
+        public static List<string> Tables(DatabaseRef database, string sqlUser, string sqlPassword, out string problem)
         {
             problem = null;
 
@@ -126,7 +126,7 @@ namespace VelriRix.Business.Brirador
 
             try
             {
-                System.Collections.Generic.List<string> found = new System.Collections.Generic.List<string>();
+                List<string> found = new List<string>();
                 using (SqlConnection connection = Open(database.Server, database.Database, sqlUser, sqlPassword))
                 using (SqlCommand command = new SqlCommand("SELECT s.name, o.name FROM sys.objects AS o JOIN sys.schemas AS s ON s.schema_id = o.schema_id WHERE o.type IN ('U', 'V') AND o.is_ms_shipped = 0 AND s.name NOT IN (N'sys', N'INFORMATION_SCHEMA') ORDER BY s.name, o.name;", connection))
                 using (SqlDataReader row = command.ExecuteReader())
@@ -134,7 +134,7 @@ namespace VelriRix.Business.Brirador
                     while (row.Read())
                     {
                         string qualified = row.GetString(0) + "." + row.GetString(1);
-                        if (SqlGuard.NormalizeTableName(global::Brirador.ModuleSources.Databases.SqlServerRenderer.Quote(new ObjectName(row.GetString(0), row.GetString(1)))) != null) found.Add(qualified);
+                        if (SqlGuard.NormalizeTableName(SqlServerRenderer.Quote(new ObjectName(row.GetString(0), row.GetString(1)))) != null) found.Add(qualified);
                     }
                 }
                 return found;
