@@ -32,11 +32,11 @@ namespace VelriRix.Business.Brirador
         /// the machine's name, and 127.0.0.1, with any "tcp:" prefix dropped and any named instance left on.</summary>
         public static string NormalizeServer(string server)
         {
-            string s = (server ?? string.Empty).Trim();
-            if (s.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)) s = s.Substring(4);
-            int backslash = s.IndexOf('\\');
-            string host = backslash < 0 ? s : s.Substring(0, backslash);
-            string instance = backslash < 0 ? string.Empty : s.Substring(backslash);
+            string name = (server ?? string.Empty).Trim();
+            if (name.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase)) name = name.Substring(4);
+            int backslash = name.IndexOf('\\');
+            string host = backslash < 0 ? name : name.Substring(0, backslash);
+            string instance = backslash < 0 ? string.Empty : name.Substring(backslash);
             if (host == "." || host.Equals("(local)", StringComparison.OrdinalIgnoreCase)
                 || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
                 || host == "127.0.0.1" || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
