@@ -2074,21 +2074,21 @@ namespace VelriRix.Business.Brirador
                     new JObject
                     {
                         ["workspaceId"] = "134", ["workspaceName"] = "ABC Trading", ["state"] = "online", ["writes"] = new JArray("ARDebtor: create", "ARInvoice: create, update"), ["allowWrites"] = true, ["requestedWrites"] = new JArray("ARDebtor: create", "ARInvoice: create, update"),
-                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", [JoinDatabase] = "AED_ABC", ["company"] = "ABC Trading Sdn Bhd" },
-                        ["activity"] = new JArray(call(12, "Read", JoinAutoCount, 84, false, "clerk@trading.example"), call(40, "Read", JoinAutoCount, 31, false, "ops (via Zapier)"), call(95, "Checked the book", JoinAutoCount, 168, false, "clerk@trading.example"))
+                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", ["database"] = "AED_ABC", ["company"] = "ABC Trading Sdn Bhd" },
+                        ["activity"] = new JArray(call(12, "Read", "autocount", 84, false, "clerk@trading.example"), call(40, "Read", "autocount", 31, false, "ops (via Zapier)"), call(95, "Checked the book", "autocount", 168, false, "clerk@trading.example"))
                     },
                     new JObject
                     {
                         ["workspaceId"] = "135", ["workspaceName"] = "ABC Holdings", ["state"] = "online", ["writes"] = new JArray(), ["allowWrites"] = false, ["requestedWrites"] = new JArray("ARInvoice: create"),
                         ["readTables"] = new JArray(DemoShared.Cast<object>().ToArray()), ["requestedTables"] = new JArray(DemoRequested.Cast<object>().ToArray()),
-                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", [JoinDatabase] = "AED_ABCHOLD", ["company"] = "ABC Holdings Sdn Bhd" },
-                        ["activity"] = new JArray(call(25, "Read", JoinAutoCount, 52, false, "accounts@holdings.example"), call(70, "Refused", "AED_ABC is not given to ABC Holdings", 0, true, null))
+                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", ["database"] = "AED_ABCHOLD", ["company"] = "ABC Holdings Sdn Bhd" },
+                        ["activity"] = new JArray(call(25, "Read", "autocount", 52, false, "accounts@holdings.example"), call(70, "Refused", "AED_ABC is not given to ABC Holdings", 0, true, null))
                     },
                     new JObject
                     {
                         ["workspaceId"] = "136", ["workspaceName"] = "ABC Logistics", ["state"] = "paused", ["pausedUntilUtc"] = now.AddMinutes(45).ToString("o"),
                         ["writes"] = new JArray(), ["allowWrites"] = false,
-                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", [JoinDatabase] = "AED_ABCLOG", ["company"] = "ABC Logistics Sdn Bhd" },
+                        ["book"] = new JObject { ["server"] = "ACCOUNTS-PC\\A2006", ["database"] = "AED_ABCLOG", ["company"] = "ABC Logistics Sdn Bhd" },
                         ["activity"] = new JArray()
                     }
                 )
