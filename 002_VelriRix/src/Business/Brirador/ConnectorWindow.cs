@@ -1394,35 +1394,35 @@ namespace VelriRix.Business.Brirador
             var workspaces = (answer["workspaces"] as JArray ?? new JArray()).OfType<JObject>().ToList();
             var allPausedUntil = (string)answer["pausedUntilUtc"];
             var pausedCount = 0;
-            foreach (var o in workspaces)
+            foreach (var workspace in workspaces)
             {
-                var book = BookRef.FromJson(o["book"] as JObject);
-                var id = (string)o["workspaceId"];
-                var label = (string)o["workspaceName"] ?? "workspace " + id;
-                var state = (string)o["state"];
-                var own = demo ? ParseUtc((string)o["pausedUntilUtc"]) : OwnPause(pauses, id);
+                var book = BookRef.FromJson(workspace["book"] as JObject);
+                var id = (string)workspace["workspaceId"];
+                var label = (string)workspace["workspaceName"] ?? "workspace " + id;
+                var state = (string)workspace["state"];
+                var own = demo ? ParseUtc((string)workspace["pausedUntilUtc"]) : OwnPause(pauses, id);
                 if (own.HasValue)
                 {
                     state = "paused";
                     pausedCount++;
                 }
                 else if (state == "paused" && allPausedUntil == null) state = "connecting";
-                var shown = (JObject)o.DeepClone();
+                var shown = (JObject)workspace.DeepClone();
                 shown.Remove("lastContactUtc");
                 shown.Remove("connections");
                 shown.Remove("activity");
                 key.Append(Key(shown, state, own));
-                var problem = (string)o["problem"];
-                var access = Access.From(o);
-                var databases = (string)o["kind"] == JoinDatabase ? DatabasesOf(o) : null;
-                var baseUrl = (string)o["baseUrl"] ?? (string)answer["baseUrl"];
+                var problem = (string)workspace["problem"];
+                var access = Access.From(workspace);
+                var databases = (string)workspace["kind"] == JoinDatabase ? DatabasesOf(workspace) : null;
+                var baseUrl = (string)workspace["baseUrl"] ?? (string)answer["baseUrl"];
                 build.Add(() => WorkspaceRow(id, label, book, state, problem, own, access, databases, baseUrl));
-                foreach (var t in (o["activity"] as JArray ?? new JArray()).OfType<JObject>())
+                foreach (var entry in (workspace["activity"] as JArray ?? new JArray()).OfType<JObject>())
                 {
-                    var time = DateTime.Parse((string)t["timeUtc"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime();
-                    var item = new ListViewItem(new[] { time.ToString("HH:mm:ss"), label, (string)t["what"], (string)t["by"] ?? string.Empty, (string)t["detail"], ((long)t["milliseconds"]).ToString(CultureInfo.InvariantCulture) + " ms" });
-                    if (t["by"] != null && t["by"].Type == JTokenType.String) item.ToolTipText = "Asked for by " + (string)t["by"] + " in Brirador";
-                    if ((bool)t["refused"]) item.ForeColor = Color.FromArgb(138, 75, 0);
+                    var time = DateTime.Parse((string)entry["timeUtc"], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime();
+                    var item = new ListViewItem(new[] { time.ToString("HH:mm:ss"), label, (string)entry["what"], (string)entry["by"] ?? string.Empty, (string)entry["detail"], ((long)entry["milliseconds"]).ToString(CultureInfo.InvariantCulture) + " ms" });
+                    if (entry["by"] != null && entry["by"].Type == JTokenType.String) item.ToolTipText = "Asked for by " + (string)entry["by"] + " in Brirador";
+                    if ((bool)entry["refused"]) item.ForeColor = Ui.WarnText;
                     item.Tag = time;
                     items.Add(item);
                 }
@@ -1740,8 +1740,8 @@ namespace VelriRix.Business.Brirador
         {
             refresh.Stop();
             var config = book == null ? null : Config();
-            var joinedBook = config == null ? null : config.FindWorkspace(workspaceId);
-            var joinedBookRef = joinedBook == null || joinedBook.Legacy ? null : joinedBook.Book;
+            var workspace = config == null ? null : config.FindWorkspace(workspaceId);
+            var joinedBookRef = workspace == null || workspace.Legacy ? null : workspace.Book;
             using (var dialog = AccessDialog(label, book, access, delegate(bool allow, List<string> readTables)
                 {
                     try
@@ -1756,7 +1756,7 @@ namespace VelriRix.Business.Brirador
                     {
                         return "The setting could not be saved (" + error.GetType().Name + "). Open the connector's window as administrator.";
                     }
-                }, joinedBookRef == null ? null : BookLogin.Summary(joinedBook.BookLogin),
+                }, joinedBookRef == null ? null : BookLogin.Summary(workspace.BookLogin),
                 joinedBookRef == null ? (Func<IWin32Window, string>)null : delegate(IWin32Window owner) { return ChangeSignIn(owner, workspaceId, joinedBookRef); }))
             {
                 dialog.ShowDialog(this);
