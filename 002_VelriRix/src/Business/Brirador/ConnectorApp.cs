@@ -165,10 +165,10 @@ namespace VelriRix.Business.Brirador {
             pause.Text = paused ? "Resume every workspace now" : "Pause every workspace for an hour";
 
             var online = workspaces.Count(w => (string)w["state"] == "online");
-            var paused2 = workspaces.Count(w => PausedUntil(w) != null);
+            var pausedWorkspaces = workspaces.Count(w => PausedUntil(w) != null);
             header.Text = paused ? "VelriRix · paused"
                 : "VelriRix · connected to " + online + " workspace" + (online == 1 ? "" : "s")
-                  + (paused2 == 0 ? "" : ", " + paused2 + " paused");
+                  + (pausedWorkspaces == 0 ? "" : ", " + pausedWorkspaces + " paused");
             icon.Text = header.Text.Length > 63 ? header.Text.Substring(0, 63) : header.Text;
 
             FillPauseOne(workspaces);
@@ -218,7 +218,7 @@ namespace VelriRix.Business.Brirador {
                 pauseOne.DropDownItems.Add(new ToolStripMenuItem(
                     resume ? "Resume " + entry.Name + " (paused until " + WorkspacePause.When(entry.Until.Value) + ")" : "Pause " + entry.Name + " for an hour",
                     Ui.PauseSign(16, resume, resume ? Ui.Accent : Ui.Text),
-                    delegate { ConnectorApp.Elevated(resume ? "--resume-workspace " + id : "--pause-workspace " + id + " " + 60.ToString(System.Globalization.CultureInfo.InvariantCulture)); }));
+                    delegate { ConnectorApp.Elevated(resume ? "--resume-workspace " + id : "--pause-workspace " + id + " " + WorkspacePause.DefaultMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)); }));
             }
             pauseOne.Enabled = entries.Count > 0;
         }

@@ -149,7 +149,7 @@ namespace VelriRix.Business.Brirador
                 }
                 else if (operation == "pause")
                 {
-                    int minutes = parsed["minutes"] != null && parsed["minutes"].Type == JTokenType.Integer ? (int)parsed["minutes"] : 60;
+                    int minutes = parsed["minutes"] != null && parsed["minutes"].Type == JTokenType.Integer ? (int)parsed["minutes"] : WorkspacePause.DefaultMinutes;
                     host.Pause(TimeSpan.FromMinutes(Math.Max(1, Math.Min(minutes, 1440))));
                     reply = new JObject { ["ok"] = true };
                 }
