@@ -40,11 +40,11 @@ namespace VelriRix.HttpListeners
                     var prop = props.FirstOrDefault(x => x.Name.ToLowerInvariant() == item.Name.ToLowerInvariant());
                     if (prop != null && prop.CanWrite && item.Value != null && item.Value.Type != JTokenType.Null)
                     {
-                        var t = prop.PropertyType.Name;
-                        if (t == "Nullable`1")
-                            t = Nullable.GetUnderlyingType(prop.PropertyType).Name;
+                        var typeName = prop.PropertyType.Name;
+                        if (typeName == "Nullable`1")
+                            typeName = Nullable.GetUnderlyingType(prop.PropertyType).Name;
 
-                        switch (t)
+                        switch (typeName)
                         {
                             case "String":
                                 prop.SetValue(domain, item.Value.Value<string>());
@@ -96,10 +96,10 @@ namespace VelriRix.HttpListeners
                             {
                                 inv.ClearDetails();
                             }
-                            foreach (var item2 in arr)
+                            foreach (var detailValue in arr)
                             {
                                 var detail = inv.AddDetail();
-                                setValue(detail, item2 as JObject);
+                                setValue(detail, detailValue as JObject);
                             }
                         }
                         else if(domain as PurchaseInvoice != null)
@@ -109,10 +109,10 @@ namespace VelriRix.HttpListeners
                             {
                                 inv.ClearDetails();
                             }
-                            foreach (var item2 in arr)
+                            foreach (var detailValue in arr)
                             {
                                 var detail = inv.AddDetail();
-                                setValue(detail, item2 as JObject);
+                                setValue(detail, detailValue as JObject);
                             }
                         }
                     }

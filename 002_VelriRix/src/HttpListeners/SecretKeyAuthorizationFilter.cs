@@ -63,13 +63,13 @@ namespace VelriRix.HttpListeners
 
             using (var sha = SHA256.Create())
             {
-                var a = sha.ComputeHash(Encoding.UTF8.GetBytes(presented));
-                var b = sha.ComputeHash(Encoding.UTF8.GetBytes(expected));
+                var presentedHash = sha.ComputeHash(Encoding.UTF8.GetBytes(presented));
+                var expectedHash = sha.ComputeHash(Encoding.UTF8.GetBytes(expected));
 
                 var diff = 0;
-                for (var i = 0; i < b.Length; i++)
+                for (var i = 0; i < expectedHash.Length; i++)
                 {
-                    diff |= a[i] ^ b[i];
+                    diff |= presentedHash[i] ^ expectedHash[i];
                 }
 
                 return diff == 0;

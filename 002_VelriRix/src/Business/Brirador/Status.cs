@@ -122,14 +122,14 @@ namespace VelriRix.Business.Brirador
 
         private System.IO.FileSystemWatcher Watch(string path)
         {
-            var w = new System.IO.FileSystemWatcher(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)), System.IO.Path.GetFileName(path)) {
+            var watcher = new System.IO.FileSystemWatcher(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path)), System.IO.Path.GetFileName(path)) {
                 NotifyFilter = System.IO.NotifyFilters.FileName | System.IO.NotifyFilters.Size | System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.CreationTime,
             };
             System.IO.FileSystemEventHandler changed = (sender, args) => this.ScheduleReload();
-            w.Changed += changed; w.Created += changed; w.Deleted += changed;
-            w.Renamed += (sender, args) => this.ScheduleReload();
-            w.EnableRaisingEvents = true;
-            return w;
+            watcher.Changed += changed; watcher.Created += changed; watcher.Deleted += changed;
+            watcher.Renamed += (sender, args) => this.ScheduleReload();
+            watcher.EnableRaisingEvents = true;
+            return watcher;
         }
 
         public string Fingerprint { get { lock (gate) return key == null ? null : key.Fingerprint; } }
