@@ -15,7 +15,6 @@ namespace VelriRix.Business.Brirador
     {
         private sealed class PollTestServer
         {
-            // Fields
             public ConcurrentQueue<JObject> polls;
 
             public int badSignatures;
@@ -29,7 +28,6 @@ namespace VelriRix.Business.Brirador
             public List<JObject> pollList;
             public JObject result;
 
-            // Methods
             internal Tuple<int, string> Handle(FakeRequest request)
             {
                 if (request.Path == "/api/connector/poll")
@@ -169,11 +167,9 @@ namespace VelriRix.Business.Brirador
         }
         private sealed class PollConnection
         {
-            // Fields
             public TcpClient client;
             public AgentSelfTest.PollTestServer owner;
 
-            // Methods
             internal async Task ServeAsync()
             {
                 using (TcpClient connection = this.client)
@@ -193,7 +189,6 @@ namespace VelriRix.Business.Brirador
         }
         private sealed class PairingTestServer
         {
-            // Fields
             public ConcurrentQueue<JObject> pairBodies;
 
             public ConcurrentQueue<JObject> polls;
@@ -210,7 +205,6 @@ namespace VelriRix.Business.Brirador
             public string approvalAfter;
             public List<string> served;
 
-            // Methods
             internal Tuple<int, string> Handle(FakeRequest request)
             {
                 if (request.Path == "/api/connector/pair") {
@@ -324,11 +318,9 @@ namespace VelriRix.Business.Brirador
         }
         private sealed class PairingConnection
         {
-            // Fields
             public TcpClient client;
             public AgentSelfTest.PairingTestServer owner;
 
-            // Methods
             internal async Task ServeAsync()
             {
                 using (TcpClient connection = this.client)
@@ -348,11 +340,9 @@ namespace VelriRix.Business.Brirador
         }
         private sealed class GuardCase
         {
-            // Fields
             public Runner r;
             public HashSet<string> tables;
 
-            // Methods
             internal void Allows(string name, string sql)
             {
                 AgentSelfTest.AllowedCase vl = new AgentSelfTest.AllowedCase();
@@ -375,27 +365,23 @@ namespace VelriRix.Business.Brirador
         }
         private sealed class AllowedCase
         {
-            // Fields
             public string refusal;
 
             public string sql;
 
             public AgentSelfTest.GuardCase owner;
 
-            // Methods
             internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) == null;
             internal string Refusal() => this.refusal;
         }
         private sealed class RefusedCase
         {
-            // Fields
             public string refusal;
 
             public string sql;
 
             public AgentSelfTest.GuardCase owner;
 
-            // Methods
             internal bool Passes() => (this.refusal = SqlGuard.Evaluate(this.sql, this.owner.tables)) != null;
             internal string Refusal() => refusal;
         }
