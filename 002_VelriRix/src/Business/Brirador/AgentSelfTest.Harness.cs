@@ -40,7 +40,7 @@ namespace VelriRix.Business.Brirador
                             (long)poll["timestamp"], (string)poll["signature"]))
                     {
                         Interlocked.Increment(ref this.badSignatures);
-                        return Tuple.Create<int, string>(403, "{\"error\":\"agent_proof_invalid\"}");
+                        return Tuple.Create(403, "{\"error\":\"agent_proof_invalid\"}");
                     }
                     
                     int i = Interlocked.Increment(ref this.pollCount);
@@ -65,12 +65,12 @@ namespace VelriRix.Business.Brirador
                                 }
                             )
                         };
-                        return Tuple.Create<int, string>(200, new JObject()
+                        return Tuple.Create(200, new JObject()
                             {
                                 ["commands"] = new JArray(),
                                 ["configVersion"] = "v1",
                                 ["config"] = config
-                            }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                            }.ToString(Formatting.None));
                     }
                     
                     if (i == 2)
@@ -89,15 +89,15 @@ namespace VelriRix.Business.Brirador
                                 ["maxRows"] = 10
                             }
                         };
-                        return Tuple.Create<int, string>(200, new JObject()
+                        return Tuple.Create(200, new JObject()
                             {
                                 ["commands"] = new JArray(command),
                                 ["configVersion"] = "v1"
-                            }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                            }.ToString(Formatting.None));
                     }
                     
                     Thread.Sleep(300);
-                    return Tuple.Create<int, string>(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
+                    return Tuple.Create(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
                 }
                 
                 if (request.Path == "/api/connector/results")
@@ -105,14 +105,14 @@ namespace VelriRix.Business.Brirador
                     JObject j = JObject.Parse(request.Body);
                     this.resultPosts.Enqueue(j);
                     IEnumerable<string> accepted = ((JArray)j["results"]).Select<JToken, string>((Func<JToken, string>)((JToken x) => (string)x["requestId"]));
-                    return Tuple.Create<int, string>(200, new JObject()
+                    return Tuple.Create(200, new JObject()
                     {
                         ["accepted"] = new JArray(accepted),
                         ["unknown"] = new JArray()
-                    }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                    }.ToString(Formatting.None));
                 }
                 
-                return Tuple.Create<int, string>(404, "{}");
+                return Tuple.Create(404, "{}");
 
             }
             
@@ -160,10 +160,10 @@ namespace VelriRix.Business.Brirador
 
             internal bool QueryWasRefusedByPolicy() => this.result != null && !(bool)this.result["ok"] && (string)this.result["error"][(object)"kind"] == "policy" && (string)this.result["error"][(object)"message"] != "Unknown connection.";
 
-            internal string DescribeResult() => this.result == null ? "no result" : this.result.ToString(Formatting.None, Array.Empty<JsonConverter>());
+            internal string DescribeResult() => this.result == null ? "no result" : this.result.ToString(Formatting.None);
 
             internal bool PollsCarryNoSecrets() =>
-                System.Linq.Enumerable.All<JObject>((System.Collections.Generic.IEnumerable<JObject>)this.pollList, (System.Func<JObject, bool>)(poll => (poll.ToString(Formatting.None, Array.Empty<JsonConverter>())).IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0 && (poll.ToString(Formatting.None, Array.Empty<JsonConverter>())).IndexOf("selftest-sql", StringComparison.Ordinal) < 0));
+                System.Linq.Enumerable.All<JObject>((System.Collections.Generic.IEnumerable<JObject>)this.pollList, (System.Func<JObject, bool>)(poll => (poll.ToString(Formatting.None)).IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0 && (poll.ToString(Formatting.None)).IndexOf("selftest-sql", StringComparison.Ordinal) < 0));
         }
         private sealed class PollConnection
         {
@@ -212,13 +212,13 @@ namespace VelriRix.Business.Brirador
                     this.pairBodies.Enqueue(body);
                     if (!AgentKey.VerifyPair((JObject)body["agentKey"], (string)body["code"], (string)body["agentId"],
                             (long)body["timestamp"], (string)body["signature"]))
-                        return Tuple.Create<int, string>(403,
+                        return Tuple.Create(403,
                             "{\"error\":\"agent_proof_invalid\",\"message\":\"bad signature\"}");
                     if ((string)body["code"] != "4K7QM2XP9")
-                        return Tuple.Create<int, string>(404,
+                        return Tuple.Create(404,
                             "{\"error\":\"code_unknown\",\"message\":\"This code is not known.\"}");
                     
-                    return Tuple.Create<int, string>(200, new JObject()
+                    return Tuple.Create(200, new JObject()
                     {
                         ["workspaceId"]   = 140,
                         ["workspaceName"] = "ABC Trading",
@@ -227,7 +227,7 @@ namespace VelriRix.Business.Brirador
                         ["token"]         = "ist_paired_selftest",
                         ["fingerprint"]   = AgentKey.FingerprintOf(AgentKey.Thumbprint((string)body["agentKey"][(object)"n"], (string)body["agentKey"][(object)"e"])),
                         ["status"]        = "pending"
-                    }.ToString(Formatting.None, Array.Empty<JsonConverter>()));
+                    }.ToString(Formatting.None));
                 }
                 
                 if (request.Path == "/api/connector/poll")
@@ -236,7 +236,7 @@ namespace VelriRix.Business.Brirador
                     this.polls.Enqueue(poll);
                     int i = Interlocked.Increment(ref this.pollCount);
                     if (i < this.approvedAt)
-                        return Tuple.Create<int, string>(200,
+                        return Tuple.Create(200,
                             "{\"commands\":[],\"approval\":\"pending\",\"fingerprint\":\"AAAA BBBB CCCC DDDD\"}");
                     
                     if (i == this.approvedAt) {
@@ -261,18 +261,18 @@ namespace VelriRix.Business.Brirador
                             makeConnection("autocount", "AED_ABC"),
                             makeConnection("sneaky", "AED_ABCHOLD")
                         });
-                        return Tuple.Create<int, string>(200, new JObject
+                        return Tuple.Create(200, new JObject
                         {
                             ["commands"] = new JArray((object)new object[0]),
                             ["configVersion"] = "v1",
                             ["config"] = config
-                        }.ToString(Formatting.None, new JsonConverter[0]));
+                        }.ToString(Formatting.None));
                     }
 
                     Thread.Sleep(200);
-                    return Tuple.Create<int, string>(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
+                    return Tuple.Create(200, "{\"commands\":[],\"configVersion\":\"v1\"}");
                 }
-                return Tuple.Create<int, string>(404, "{}");
+                return Tuple.Create(404, "{}");
             }
             
             internal async Task AcceptLoopAsync()
