@@ -104,7 +104,7 @@ namespace VelriRix.Business.Brirador
                 {
                     JObject j = JObject.Parse(request.Body);
                     this.resultPosts.Enqueue(j);
-                    IEnumerable<string> accepted = ((JArray)j["results"]).Select<JToken, string>((Func<JToken, string>)((JToken x) => (string)x["requestId"]));
+                    IEnumerable<string> accepted = ((JArray)j["results"]).Select(x => (string)x["requestId"]);
                     return Tuple.Create(200, new JObject()
                     {
                         ["accepted"] = new JArray(accepted),
@@ -132,14 +132,14 @@ namespace VelriRix.Business.Brirador
                         break;
                     }
                     
-                   _ = Task.Run((Func<Task>)connection.ServeAsync);
+                    _ = Task.Run(connection.ServeAsync);
                 }
                 
             }
             internal bool PollsWereSigned() =>
                 this.pollList.Count >= 3 && badSignatures == 0;
 
-            internal string DescribePolls() => "polls=" + (this.pollList.Count).ToString((IFormatProvider)CultureInfo.InvariantCulture) + ", bad signatures=" + this.badSignatures.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+            internal string DescribePolls() => "polls=" + this.pollList.Count.ToString(CultureInfo.InvariantCulture) + ", bad signatures=" + this.badSignatures.ToString(CultureInfo.InvariantCulture);
 
             internal bool FirstPollHasNoConnections()
             {
@@ -151,19 +151,19 @@ namespace VelriRix.Business.Brirador
                 if (this.pollList.Count < 2)
                     return false;
                 
-                JObject jobject = (JObject)((JArray)this.pollList[1]["connections"]).Single<JToken>();
-                if ((string)jobject["name"] == "autocount" && string.Join(",", jobject["kinds"].Select<JToken, string>(k => (string)k)) == "source.query")
+                JObject jobject = (JObject)((JArray)this.pollList[1]["connections"]).Single();
+                if ((string)jobject["name"] == "autocount" && string.Join(",", jobject["kinds"].Select(k => (string)k)) == "source.query")
                     return (string)this.pollList[1]["configVersion"] == "v1";
                 
                 return false;
             }
 
-            internal bool QueryWasRefusedByPolicy() => this.result != null && !(bool)this.result["ok"] && (string)this.result["error"][(object)"kind"] == "policy" && (string)this.result["error"][(object)"message"] != "Unknown connection.";
+            internal bool QueryWasRefusedByPolicy() => this.result != null && !(bool)this.result["ok"] && (string)this.result["error"]["kind"] == "policy" && (string)this.result["error"]["message"] != "Unknown connection.";
 
             internal string DescribeResult() => this.result == null ? "no result" : this.result.ToString(Formatting.None);
 
             internal bool PollsCarryNoSecrets() =>
-                System.Linq.Enumerable.All<JObject>((System.Collections.Generic.IEnumerable<JObject>)this.pollList, (System.Func<JObject, bool>)(poll => (poll.ToString(Formatting.None)).IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0 && (poll.ToString(Formatting.None)).IndexOf("selftest-sql", StringComparison.Ordinal) < 0));
+                this.pollList.All(poll => poll.ToString(Formatting.None).IndexOf("ist_selftest_token", StringComparison.Ordinal) < 0 && poll.ToString(Formatting.None).IndexOf("selftest-sql", StringComparison.Ordinal) < 0);
         }
         private sealed class PollConnection
         {
@@ -225,7 +225,7 @@ namespace VelriRix.Business.Brirador
                         ["agentId"]       = body["agentId"],
                         ["kind"]          = "autocount",
                         ["token"]         = "ist_paired_selftest",
-                        ["fingerprint"]   = AgentKey.FingerprintOf(AgentKey.Thumbprint((string)body["agentKey"][(object)"n"], (string)body["agentKey"][(object)"e"])),
+                        ["fingerprint"]   = AgentKey.FingerprintOf(AgentKey.Thumbprint((string)body["agentKey"]["n"], (string)body["agentKey"]["e"])),
                         ["status"]        = "pending"
                     }.ToString(Formatting.None));
                 }
@@ -291,14 +291,14 @@ namespace VelriRix.Business.Brirador
                         break;
                     }
 
-                    _ = Task.Run((Func<Task>)connection.ServeAsync);
+                    _ = Task.Run(connection.ServeAsync);
                 }
                 
             }
             internal bool PairRequestWasSent() =>
                 this.pair != null && (string)this.pair["code"] == "4K7QM2XP9" &&
-                (string)this.pair["agentId"] == "SELFTEST-JOIN" && (string)this.pair["book"][(object)"database"] == "AED_ABC" &&
-                (string)this.pair["book"][(object)"company"] == "ABC Trading Sdn Bhd" && this.pair["agentKey"][(object)"d"] == null;
+                (string)this.pair["agentId"] == "SELFTEST-JOIN" && (string)this.pair["book"]["database"] == "AED_ABC" &&
+                (string)this.pair["book"]["company"] == "ABC Trading Sdn Bhd" && this.pair["agentKey"]["d"] == null;
 
             internal bool PairingSucceeded() => this.paired != null && this.paired.Ok && this.paired.WorkspaceId == "140" && this.paired.WorkspaceName == "ABC Trading" && this.paired.Token == "ist_paired_selftest";
 
@@ -350,7 +350,7 @@ namespace VelriRix.Business.Brirador
                 vl.owner    = this;
                 vl.sql      = sql;
                 vl.refusal = null;
-                this.r.Check("guard allows: " + name, new System.Func<bool>(vl.Passes), new System.Func<string>(vl.Refusal));
+                this.r.Check("guard allows: " + name, vl.Passes, vl.Refusal);
             }
             
             internal void Refuses(string name, string sql)
@@ -360,7 +360,7 @@ namespace VelriRix.Business.Brirador
                 vl.owner    = this;
                 vl.sql      = sql;
                 vl.refusal  = null;
-                this.r.Check("guard refuses: " + name, new System.Func<bool>(vl.Passes), new System.Func<string>(vl.Refusal));
+                this.r.Check("guard refuses: " + name, vl.Passes, vl.Refusal);
             }
         }
         private sealed class AllowedCase
