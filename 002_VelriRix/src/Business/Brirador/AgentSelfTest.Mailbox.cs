@@ -264,19 +264,19 @@ namespace VelriRix.Business.Brirador
                     // for it - announced first, as it is on the real wire too.
                     var serving = ((JArray)body["connections"]).Count > 0 && count >= 2;
                     var reply = new JObject(
-                        new JProperty("configVersion", (object)"v1"),
+                        new JProperty("configVersion", "v1"),
                         new JProperty("config", body["configVersion"] == null ? CloudConfig() : null),
                         new JProperty("commands", serving ? new JArray(new JObject(
-                            new JProperty("requestId", (object)"c1"),
-                            new JProperty("connection", (object)"autocount"),
-                            new JProperty("kind", (object)"erp.command"),
-                            new JProperty("timeoutSeconds", (object)15),
-                            new JProperty("fetchTicket", (object)CloudFetchTicket),
+                            new JProperty("requestId", "c1"),
+                            new JProperty("connection", "autocount"),
+                            new JProperty("kind", "erp.command"),
+                            new JProperty("timeoutSeconds", 15),
+                            new JProperty("fetchTicket", CloudFetchTicket),
                             new JProperty("body", new JObject(
-                                new JProperty("operation", (object)"create"),
+                                new JProperty("operation", "create"),
                                 new JProperty("model", new JObject(
-                                    new JProperty("type", (object)"ARInvoice"),
-                                    new JProperty("payload", (JToken)CloudModelPayload)))))))
+                                    new JProperty("type", "ARInvoice"),
+                                    new JProperty("payload", CloudModelPayload)))))))
                             : new JArray())).ToString(Newtonsoft.Json.Formatting.None);
                     return Tuple.Create(200, reply);
                 }
@@ -510,9 +510,9 @@ namespace VelriRix.Business.Brirador
                     // in Brirador presses the switch.
                     var pw = AgentKey.PlaceOf("150", "autocount", "sql.password");
                     mailbox.ApplyConfig(new JObject(
-                        new JProperty("version", (object)"v1"),
+                        new JProperty("version", "v1"),
                         new JProperty("connections", new JArray(new JObject(
-                            new JProperty("name", (object)"autocount"),
+                            new JProperty("name", "autocount"),
                             new JProperty("sql", new JObject(
                                 new JProperty("server", ".\\A2006"),
                                 new JProperty("database", "AED_ABC"),
