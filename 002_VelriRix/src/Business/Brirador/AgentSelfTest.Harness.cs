@@ -43,10 +43,10 @@ namespace VelriRix.Business.Brirador
                         return Tuple.Create(403, "{\"error\":\"agent_proof_invalid\"}");
                     }
                     
-                    int i = Interlocked.Increment(ref this.pollCount);
-                    if (i == 1)
+                    int count = Interlocked.Increment(ref this.pollCount);
+                    if (count == 1)
                     {
-                        string sealed_pt = AgentKey.PlaceOf("134", "autocount", "sql.password");
+                        string place = AgentKey.PlaceOf("134", "autocount", "sql.password");
                         JObject config = new JObject()
                         {
                             ["version"] = "v1",
@@ -59,7 +59,7 @@ namespace VelriRix.Business.Brirador
                                         ["database"] = "AED_SELFTEST",
                                         ["user"] = "selftest",
                                         ["password"] = AgentKey.Seal(
-                                            (string)jwk["n"], (string)jwk["e"], "selftest-sql", sealed_pt)
+                                            (string)jwk["n"], (string)jwk["e"], "selftest-sql", place)
                                     },
                                     ["tables"] = new JArray("dbo.IV")
                                 }
@@ -73,7 +73,7 @@ namespace VelriRix.Business.Brirador
                             }.ToString(Formatting.None));
                     }
                     
-                    if (i == 2)
+                    if (count == 2)
                     {
                         JObject command = new JObject()
                         {
@@ -102,9 +102,9 @@ namespace VelriRix.Business.Brirador
                 
                 if (request.Path == "/api/connector/results")
                 {
-                    JObject j = JObject.Parse(request.Body);
-                    this.resultPosts.Enqueue(j);
-                    IEnumerable<string> accepted = ((JArray)j["results"]).Select(x => (string)x["requestId"]);
+                    JObject post = JObject.Parse(request.Body);
+                    this.resultPosts.Enqueue(post);
+                    IEnumerable<string> accepted = ((JArray)post["results"]).Select(x => (string)x["requestId"]);
                     return Tuple.Create(200, new JObject()
                     {
                         ["accepted"] = new JArray(accepted),
@@ -124,8 +124,7 @@ namespace VelriRix.Business.Brirador
                     connection.owner = this;
                     try
                     {
-                        TcpClient tcpClient = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
-                        connection.client = tcpClient;
+                        connection.client = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
                     }
                     catch (Exception)
                     {
@@ -151,8 +150,8 @@ namespace VelriRix.Business.Brirador
                 if (this.pollList.Count < 2)
                     return false;
                 
-                JObject jobject = (JObject)((JArray)this.pollList[1]["connections"]).Single();
-                if ((string)jobject["name"] == "autocount" && string.Join(",", jobject["kinds"].Select(k => (string)k)) == "source.query")
+                JObject announced = (JObject)((JArray)this.pollList[1]["connections"]).Single();
+                if ((string)announced["name"] == "autocount" && string.Join(",", announced["kinds"].Select(k => (string)k)) == "source.query")
                     return (string)this.pollList[1]["configVersion"] == "v1";
                 
                 return false;
@@ -234,12 +233,12 @@ namespace VelriRix.Business.Brirador
                 {
                     JObject poll = JObject.Parse(request.Body);
                     this.polls.Enqueue(poll);
-                    int i = Interlocked.Increment(ref this.pollCount);
-                    if (i < this.approvedAt)
+                    int count = Interlocked.Increment(ref this.pollCount);
+                    if (count < this.approvedAt)
                         return Tuple.Create(200,
                             "{\"commands\":[],\"approval\":\"pending\",\"fingerprint\":\"AAAA BBBB CCCC DDDD\"}");
                     
-                    if (i == this.approvedAt) {
+                    if (count == this.approvedAt) {
                         JObject jwk = (JObject)poll["agentKey"];
                         Func<string, string, JObject> makeConnection = (name, database) => new JObject()
                         {
@@ -283,8 +282,7 @@ namespace VelriRix.Business.Brirador
                     connection.owner = this;
                     try
                     {
-                        TcpClient tcpClient = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
-                        connection.client = tcpClient;
+                        connection.client = await this.listener.AcceptTcpClientAsync().ConfigureAwait(continueOnCapturedContext: false);
                     }
                     catch (Exception)
                     {
@@ -345,22 +343,22 @@ namespace VelriRix.Business.Brirador
 
             internal void Allows(string name, string sql)
             {
-                AgentSelfTest.AllowedCase vl = new AgentSelfTest.AllowedCase();
+                AllowedCase allowed = new AllowedCase();
 
-                vl.owner    = this;
-                vl.sql      = sql;
-                vl.refusal = null;
-                this.r.Check("guard allows: " + name, vl.Passes, vl.Refusal);
+                allowed.owner    = this;
+                allowed.sql      = sql;
+                allowed.refusal = null;
+                this.r.Check("guard allows: " + name, allowed.Passes, allowed.Refusal);
             }
             
             internal void Refuses(string name, string sql)
             {
-                AgentSelfTest.RefusedCase vl = new AgentSelfTest.RefusedCase();
+                RefusedCase refused = new RefusedCase();
                 
-                vl.owner    = this;
-                vl.sql      = sql;
-                vl.refusal  = null;
-                this.r.Check("guard refuses: " + name, vl.Passes, vl.Refusal);
+                refused.owner    = this;
+                refused.sql      = sql;
+                refused.refusal  = null;
+                this.r.Check("guard refuses: " + name, refused.Passes, refused.Refusal);
             }
         }
         private sealed class AllowedCase
