@@ -118,21 +118,21 @@ return AutoCountReports.Find("debtorStatement") != null;
 r.Check("report catalog: the probe's description names each input and table, and says this PC cannot run a recipe without AutoCount's files", () =>
 {
 var described = ProbeHandler.DescribeReports(stock, false);
-var row = (JObject)described["stockCard"]!;
+var row = (JObject)described["stockCard"];
 return described.Count == 4 && (string)row["output"] == "rows"
-    && row["inputs"]!.Any(x => (string)x!["name"]! == "itemCode" && !(bool)x["required"]!)
-    && row["tables"]!["Detail"]!.Any(x => (string)x! == "Balance")
-    && !(bool)row["ready"]! && ((string)row["reason"]!).Contains("AutoCount's own files")
-    && (string)described["debtorStatement"]!["output"]! == "pdf" && described["debtorStatement"]!["ready"] == null;
+    && row["inputs"].Any(x => (string)x["name"] == "itemCode" && !(bool)x["required"])
+    && row["tables"]["Detail"].Any(x => (string)x == "Balance")
+    && !(bool)row["ready"] && ((string)row["reason"]).Contains("AutoCount's own files")
+    && (string)described["debtorStatement"]["output"] == "pdf" && described["debtorStatement"]["ready"] == null;
 });
 r.Check("report as at a date: a recipe that never uses fromDate takes toDate alone, and a period report still needs both", () =>
 {
 var point = ErpReportHandler.Validate(stock, report(
     "{\"report\":\"creditorAging\",\"toDate\":\"2026-09-30\"}"));
 return point.ToDate == new DateTime(2026, 9, 30) && point.FromDate == point.ToDate
-    && !stock.FindReport("creditorAging")!.Recipe!.UsesFromDate
-    && stock.FindReport("stockCard")!.Recipe!.UsesFromDate
-    && stock.FindReport("itemProfitMargin")!.Recipe!.UsesFromDate;
+    && !stock.FindReport("creditorAging").Recipe.UsesFromDate
+    && stock.FindReport("stockCard").Recipe.UsesFromDate
+    && stock.FindReport("itemProfitMargin").Recipe.UsesFromDate;
 });
 refusedStock("a stock card without fromDate (a data report covers both dates)", "validation",
     report("{\"report\":\"stockCard\",\"toDate\":\"2026-09-30\"}"));
@@ -150,7 +150,7 @@ refusedStock("a statement the connection does not allow", "policy",
 
 Action<string, Action<JObject>> recipeRefused = (name, tweak) => r.Check("report recipe refused: " + name, () =>
 {
-    var recipe = (JObject)SampleRecipes()["stockCard"]!;
+    var recipe = (JObject)SampleRecipes()["stockCard"];
     tweak(recipe);
     return ReportDefinition.ParseRecipe("stockCard", recipe, out var why) == null && !string.IsNullOrEmpty(why);
 });
@@ -170,30 +170,30 @@ recipeRefused("an inquire argument that is an object", x => x["inquire"] = new J
 recipeRefused("more than eight inquire arguments", x => x["inquire"] = new JArray(1, 2, 3, 4, 5, 6, 7, 8, 9));
 r.Check("report recipe accepted: inquire arguments of any order and kind, a criteriaType with the default $criteria", () =>
 {
-var reordered = (JObject)SampleRecipes()["stockCard"]!;
+var reordered = (JObject)SampleRecipes()["stockCard"];
 reordered["inquire"] = new JArray("$toDate", true, "x", 3);
-var criteriaType = (JObject)SampleRecipes()["stockCard"]!;
+var criteriaType = (JObject)SampleRecipes()["stockCard"];
 criteriaType["criteriaType"] = "AutoCount.ARAP.CreditorAging.CreditorAgingCriteria";
-var pointRecipe = (JObject)SampleRecipes()["stockCard"]!;
+var pointRecipe = (JObject)SampleRecipes()["stockCard"];
 pointRecipe["inquire"] = new JArray();
 var withType = ReportDefinition.ParseRecipe("stockCard", criteriaType, out _);
 var point = ReportDefinition.ParseRecipe("stockCard", pointRecipe, out _);
 return ReportDefinition.ParseRecipe("stockCard", reordered, out _) != null
-    && withType != null && withType.Recipe!.Inquire.Count == 1 && (string)withType.Recipe.Inquire[0]! == "$criteria"
-    && point != null && point.Recipe!.Inquire.Count == 0;
+    && withType != null && withType.Recipe.Inquire.Count == 1 && (string)withType.Recipe.Inquire[0] == "$criteria"
+    && point != null && point.Recipe.Inquire.Count == 0;
 });
 recipeRefused("an unknown property", x => x["run"] = "calc.exe");
-recipeRefused("a criteria value that is a variable it does not have", x => ((JObject)x["criteria"]!)["FromDate"] = "$today");
-recipeRefused("a criteria value that is an object", x => ((JObject)x["criteria"]!)["FromDate"] = new JObject());
-recipeRefused("a criteria name that is a path", x => ((JObject)x["criteria"]!)["A.B"] = true);
-recipeRefused("a filter that names no input", x => ((JObject)x["filters"]!)["StockItemFilter"] = "nothing");
-recipeRefused("a filter that is also a criteria", x => ((JObject)x["filters"]!)["ActiveItem"] = "itemCode");
+recipeRefused("a criteria value that is a variable it does not have", x => ((JObject)x["criteria"])["FromDate"] = "$today");
+recipeRefused("a criteria value that is an object", x => ((JObject)x["criteria"])["FromDate"] = new JObject());
+recipeRefused("a criteria name that is a path", x => ((JObject)x["criteria"])["A.B"] = true);
+recipeRefused("a filter that names no input", x => ((JObject)x["filters"])["StockItemFilter"] = "nothing");
+recipeRefused("a filter that is also a criteria", x => ((JObject)x["filters"])["ActiveItem"] = "itemCode");
 recipeRefused("create other than new or Create", x => x["create"] = "Run");
 recipeRefused("no tables", x => x["tables"] = new JObject());
-recipeRefused("a column name that is not a name", x => ((JObject)x["tables"]!)["Master"] = new JArray("A B"));
+recipeRefused("a column name that is not a name", x => ((JObject)x["tables"])["Master"] = new JArray("A B"));
 recipeRefused("a result that is a path", x => x["result"] = "A.B");
 r.Check("report recipe refused: a name that is built in", () =>
-    ReportDefinition.ParseRecipe("debtorStatement", SampleRecipes()["stockCard"], out var why) == null && why!.Contains("built in"));
+    ReportDefinition.ParseRecipe("debtorStatement", SampleRecipes()["stockCard"], out var why) == null && why.Contains("built in"));
 ReportRecipeGuardChecks(r);
 }
 }
