@@ -298,7 +298,7 @@ namespace VelriRix.Business.Brirador
                 var resultSets = (JArray)root["resultSets"];
                 var columns = (JArray)resultSets[0]["columns"];
                 var types = string.Join(",", System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Cast<JToken>(columns), (JToken c) => (string)c["type"]));
+                    columns, c => (string)c["type"]));
                 var firstRow = (JArray)resultSets[0]["rows"][0];
                 var secondRow = (JArray)resultSets[0]["rows"][1];
                 var encoded = root.ToString(Formatting.None);
@@ -316,7 +316,7 @@ namespace VelriRix.Business.Brirador
                     && (string)firstRow[9] == "13:45:07"
                     && firstRow[10].Type == JTokenType.Null
                     && (long)firstRow[11] == 7 && (long)firstRow[12] == 8
-                    && System.Linq.Enumerable.All(System.Linq.Enumerable.Cast<JToken>(secondRow), (value) => value.Type == JTokenType.Null)
+                    && System.Linq.Enumerable.All(secondRow, value => value.Type == JTokenType.Null)
                     && (long)resultSets[1]["rows"][0][0] == 2
                     && encoded.Contains("\"1484.0000\"");
             });
