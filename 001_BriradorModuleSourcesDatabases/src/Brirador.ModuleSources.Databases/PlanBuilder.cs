@@ -107,8 +107,6 @@ namespace Brirador.ModuleSources.Databases
             return plan;
         }
 
-        // -------------------------------------------------------------------- charts
-
         public static ReadPlan Summary(SourceBinding binding, JObject filters, JObject baseFilters, SummaryRequest request, out SummaryKeyInfo group, out SummaryKeyInfo breakdown)
         {
             if (!PlanSummary.Aggregates.Contains(request.Aggregate))
@@ -257,8 +255,6 @@ namespace Brirador.ModuleSources.Databases
             plan.Describe.AddRange(objects.Distinct());
             return plan;
         }
-
-        // ---------------------------------------------------------------- shared pieces
 
         private static ReadPlan startChildren(SourceBinding binding, ChildBinding child, bool single)
         {

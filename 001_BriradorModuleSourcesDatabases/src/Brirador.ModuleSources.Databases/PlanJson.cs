@@ -20,8 +20,6 @@ namespace Brirador.ModuleSources.Databases
 
         const int maxItems = 2100;
 
-        // -- write --------------------------------------------------------------
-
         public static JObject Write(ReadPlan plan)
         {
             var json = new JObject { ["v"] = 1, ["kind"] = kindName(plan.Kind) };
@@ -167,8 +165,6 @@ namespace Brirador.ModuleSources.Databases
             throw new InvalidOperationException("Unknown predicate.");
         }
 
-        // -- values -------------------------------------------------------------
-
         public static string TypeName(CanonicalType type)
         {
             switch (type)
@@ -220,8 +216,6 @@ namespace Brirador.ModuleSources.Databases
                     return JToken.FromObject(raw);
             }
         }
-
-        // -- read ---------------------------------------------------------------
 
         public static ReadPlan Read(JToken token)
         {

@@ -341,8 +341,6 @@ namespace Brirador.ModuleSources.Databases
             return all(items.Select(x => x is NotPredicate not && not.Item is ConstPredicate c ? (c.Value ? ConstPredicate.False : ConstPredicate.True) : x).ToList());
         }
 
-        // -------------------------------------------------------------------- values
-
         /// <summary>A parameter holding the value as the column's type; null when no value of the column can equal it.</summary>
         private string parameter(SourceColumn column, JToken value, int table)
         {
@@ -487,8 +485,6 @@ namespace Brirador.ModuleSources.Databases
 
             return (regex.StartsWith("^", StringComparison.Ordinal) ? "" : "%") + pattern + (anchored ? "" : "%");
         }
-
-        // -------------------------------------------------------------------- shared pieces
 
         /// <summary>The operators of a condition: <c>{ $op: value, … }</c>, or a plain value as <c>$eq</c>.</summary>
         private static List<KeyValuePair<string, JToken>> operators(string path, JToken condition)

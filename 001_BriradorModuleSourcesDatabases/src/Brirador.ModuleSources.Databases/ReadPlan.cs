@@ -5,8 +5,6 @@ using System.Linq;
 
 namespace Brirador.ModuleSources.Databases
 {
-    // MODULE SURFACE ................................................ plan
-
     public sealed class ReadPlan
     {
         public const int CurrentVersion = 1;
@@ -79,8 +77,6 @@ namespace Brirador.ModuleSources.Databases
         public bool Descending { get; }
     }
 
-    // SUMMARY MODE .............................................. QueryStatistics* plan
-
     public sealed class PlanSummary
     {
         public static readonly string[] Aggregates = new[] { "count", "sum", "ave", "min", "max" };
@@ -99,8 +95,6 @@ namespace Brirador.ModuleSources.Databases
         public string Bucket { get; }
     }
 
-    // EMBEDDED ARRAYS ........................................... Children plan
-
     public sealed class PlanChildren
     {
         public ObjectName Object { get; set; }
@@ -113,8 +107,6 @@ namespace Brirador.ModuleSources.Databases
         public List<PlanOrder> OrderBy { get; } = new List<PlanOrder>();
         public List<List<string>> Parents { get; } = new List<List<string>>();
     }
-
-    // PARAMETERS ....................................................
 
     public sealed class PlanParameter
     {

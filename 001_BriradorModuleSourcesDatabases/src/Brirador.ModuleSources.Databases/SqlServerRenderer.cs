@@ -18,10 +18,6 @@ public static class SqlServerRenderer
     /// <summary>A header alias: h, h2, h3, …</summary>
     private static readonly Regex aliasPattern = new Regex("^h[0-9]{0,3}$");
 
-    // ``````````````````````````````````````````````````````````````````
-    // The plan
-    // ``````````````````````````````````````````````````````````````````
-
     /// <summary>Renders one plan. Every parameter's native type comes from the given columns, by name.</summary>
     public static RenderedRead Render(ReadPlan plan, IPlanColumns columns)
     {
@@ -77,10 +73,6 @@ public static class SqlServerRenderer
     {
         return Quote(name.Schema) + "." + Quote(name.Name);
     }
-
-    // ``````````````````````````````````````````````````````````````````
-    // Per kind
-    // ``````````````````````````````````````````````````````````````````
 
     /// <summary>A page of rows, in the order the plan gives, from the offset and at most the take.</summary>
     private static string rows(ReadPlan plan)
