@@ -20,7 +20,7 @@ namespace Brirador.ModuleSources.Databases
 
         public ModuleField Find(string name)
         {
-            return Find((IEnumerable<ModuleField>)Fields, name);
+            return Find(Fields, name);
         }
 
         internal static ModuleField Find(IEnumerable<ModuleField> fields, string name)

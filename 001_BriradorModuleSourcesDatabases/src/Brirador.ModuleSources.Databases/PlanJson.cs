@@ -29,7 +29,7 @@ namespace Brirador.ModuleSources.Databases
                 json["headers"] = new JArray(plan.Headers.Select(headerJson));
             if (plan.Computed.Count > 0)
                 json["computed"] = new JArray(plan.Computed.Select(x => x.NonZero
-                    ? (JObject)new JObject { ["name"] = x.Name, ["nonZero"] = x.Operands[0] }
+                    ? new JObject { ["name"] = x.Name, ["nonZero"] = x.Operands[0] }
                     : new JObject
                     {
                         ["name"] = x.Name,
@@ -49,7 +49,7 @@ namespace Brirador.ModuleSources.Databases
             }
 
             if (plan.Tables.Count > 0)
-                json["tables"] = new JArray(plan.Tables.Select(x => (JObject)new JObject
+                json["tables"] = new JArray(plan.Tables.Select(x => new JObject
                 {
                     ["object"] = objectJson(x.Object),
                     ["join"] = pairs(x.Join),
@@ -81,7 +81,7 @@ namespace Brirador.ModuleSources.Databases
                     ["maxRowsPerParent"] = children.MaxRowsPerParent,
                     ["batchRows"] = children.BatchRows,
                     ["single"] = children.Single,
-                    ["parents"] = new JArray(children.Parents.Select(x => (JArray)new JArray(x))),
+                    ["parents"] = new JArray(children.Parents.Select(x => new JArray(x))),
                 };
             }
 
@@ -89,7 +89,7 @@ namespace Brirador.ModuleSources.Databases
                 json["describe"] = new JArray(plan.Describe.Select(objectJson));
 
             if (plan.Parameters.Count > 0)
-                json["parameters"] = new JArray(plan.Parameters.Select(x => (JObject)new JObject
+                json["parameters"] = new JArray(plan.Parameters.Select(x => new JObject
                 {
                     ["name"] = x.Name,
                     ["scope"] = x.Scope,
@@ -119,10 +119,10 @@ namespace Brirador.ModuleSources.Databases
         }
 
         static JArray pairs(IEnumerable<KeyValuePair<string, string>> items) =>
-            new JArray(items.Select(x => (JArray)new JArray(x.Key, x.Value)));
+            new JArray(items.Select(x => new JArray(x.Key, x.Value)));
 
         static JArray orders(IEnumerable<PlanOrder> items) =>
-            new JArray(items.Select(x => (JArray)new JArray(x.Column, x.Descending)));
+            new JArray(items.Select(x => new JArray(x.Column, x.Descending)));
 
         static JObject group(PlanGroup group)
         {

@@ -333,7 +333,7 @@ public static class SqlServerRenderer
     public static RenderedParameter Typed(PlanParameter parameter, SourceColumn column)
     {
         object value = parameter.Value == null ? null : parameter.Value.Value;
-        var parameterValue = new RenderedParameter { Name = parameter.Name, Value = value ?? (object)DBNull.Value };
+        var parameterValue = new RenderedParameter { Name = parameter.Name, Value = value ?? DBNull.Value };
         if (column == null) return parameterValue;
         if (column.IsText || column.Type == CanonicalType.Json || column.Type == CanonicalType.Enum) {
             bool national = column.NativeType == "nchar" || column.NativeType == "nvarchar" || column.NativeType == "ntext" || column.NativeType == "sysname" || column.Type == CanonicalType.Json;

@@ -78,7 +78,7 @@ namespace Brirador.ModuleSources.Databases {
           Value = Combine(aggregate, g.ToList()),
           Values = withBreakdown
             ? g.GroupBy(x => KeyText(x.Breakdown))
-                .Select(b => (JObject)new JObject { ["id"] = b.First().Breakdown,
+                .Select(b => new JObject { ["id"] = b.First().Breakdown,
                   ["value"] = Combine(aggregate, b.ToList()) }).ToList()
             : null})
         .ToList();
@@ -145,7 +145,7 @@ namespace Brirador.ModuleSources.Databases {
             .Sum(x => Convert.ToDouble(x.Value, CultureInfo.InvariantCulture));
           var counts = rows.Where(x => x.ValueCount != null && !(x.ValueCount is DBNull))
             .Sum(x => Convert.ToInt64(x.ValueCount, CultureInfo.InvariantCulture));
-          return counts == 0 ? (JToken)JValue.CreateNull() : new JValue(total / counts);
+          return counts == 0 ? JValue.CreateNull() : new JValue(total / counts);
         default: return new JValue(rows.Sum(x => x.Count));
       }
     }
@@ -157,7 +157,7 @@ namespace Brirador.ModuleSources.Databases {
     private static JToken Number(IEnumerable<object> raw, Func<List<decimal>, decimal> fold) {
       var values = raw.Where(x => x != null && !(x is DBNull))
         .Select(x => Convert.ToDecimal(x, CultureInfo.InvariantCulture)).ToList();
-      return (JToken)(values.Count == 0 ? (object)JValue.CreateNull() : new JValue(fold(values)));
+      return values.Count == 0 ? JValue.CreateNull() : new JValue(fold(values));
     }
 
     /// <summary>
