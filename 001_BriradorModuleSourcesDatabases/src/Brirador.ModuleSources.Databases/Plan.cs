@@ -137,7 +137,7 @@ namespace Brirador.ModuleSources.Databases
 
         static void checkParameters(ReadPlan plan)
         {
-            if (plan.Parameters.Count > 2000) { throw invalid("Too many parameters."); }
+            if (plan.Parameters.Count > ReadPlan.MaxParameters) { throw invalid("Too many parameters."); }
             var named = new HashSet<string>(StringComparer.Ordinal);
             foreach (var param in plan.Parameters)
             {

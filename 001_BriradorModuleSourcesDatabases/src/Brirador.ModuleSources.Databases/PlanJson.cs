@@ -22,7 +22,7 @@ namespace Brirador.ModuleSources.Databases
 
         public static JObject Write(ReadPlan plan)
         {
-            var json = new JObject { ["v"] = 1, ["kind"] = kindName(plan.Kind) };
+            var json = new JObject { ["v"] = ReadPlan.CurrentVersion, ["kind"] = kindName(plan.Kind) };
 
             if (plan.Object != null) json["object"] = objectJson(plan.Object);
             if (plan.Headers.Count > 0)
@@ -223,8 +223,8 @@ namespace Brirador.ModuleSources.Databases
             only(json, "plan", "v", "kind", "object", "headers", "computed", "select", "where",
                 "orderBy", "offset", "take", "count", "tables", "summary", "children", "describe", "parameters");
 
-            var version = integer(json["v"], "v", 1, 1);
-            if (version != 1) throw invalid("This connector reads plan version " + 1 + ".");
+            var version = integer(json["v"], "v", ReadPlan.CurrentVersion, ReadPlan.CurrentVersion);
+            if (version != ReadPlan.CurrentVersion) throw invalid("This connector reads plan version " + ReadPlan.CurrentVersion + ".");
 
             var plan = new ReadPlan { Kind = kindOf(text(json["kind"], "kind")) };
             if (json["object"] != null) plan.Object = objectName(json["object"]);
@@ -270,7 +270,7 @@ namespace Brirador.ModuleSources.Databases
             plan.OrderBy.AddRange(readOrders(json["orderBy"]));
 
             if (json["offset"] != null) plan.Offset = integer(json["offset"], "offset", 0, int.MaxValue);
-            if (json["take"] != null) plan.Take = integer(json["take"], "take", 1, 5000);
+            if (json["take"] != null) plan.Take = integer(json["take"], "take", 1, PlanCheck.MaxPageSize);
             if (json["count"] != null) plan.Count = flag(json["count"], "count");
 
             foreach (var token2 in array(json["tables"], "tables", 16))
@@ -318,9 +318,9 @@ namespace Brirador.ModuleSources.Databases
                 plan.Children = item;
             }
 
-            plan.Describe.AddRange(array(json["describe"], "describe", 64).Select(objectName));
+            plan.Describe.AddRange(array(json["describe"], "describe", PlanCheck.MaxDescribedObjects).Select(objectName));
 
-            foreach (var token2 in array(json["parameters"], "parameters", 2000))
+            foreach (var token2 in array(json["parameters"], "parameters", ReadPlan.MaxParameters))
             {
                 if (!(token2 is JObject parameter)) throw invalid("A parameter is an object.");
                 only(parameter, "parameter", "name", "scope", "column", "type", "value");
@@ -339,7 +339,7 @@ namespace Brirador.ModuleSources.Databases
 
         static Predicate readPredicate(JToken token, int depth)
         {
-            if (depth > 64) throw invalid("The filter is nested too deeply.");
+            if (depth > PlanCheck.MaxPredicateDepth) throw invalid("The filter is nested too deeply.");
             if (!(token is JObject json)) throw invalid("A condition is an object.");
 
             var op = text(json["op"], "op");

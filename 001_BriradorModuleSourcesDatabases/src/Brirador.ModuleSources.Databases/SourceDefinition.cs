@@ -246,7 +246,7 @@ namespace Brirador.ModuleSources.Databases
             if (block["limits"] is JObject limits)
             {
                 source.DefaultPageSize = boundedInt(limits["pageSize"], source.DefaultPageSize, 1, 1000);
-                source.MaxPageSize = boundedInt(limits["maxPageSize"], source.MaxPageSize, 1, 5000);
+                source.MaxPageSize = boundedInt(limits["maxPageSize"], source.MaxPageSize, 1, PlanCheck.MaxPageSize);
                 source.CommandTimeoutSeconds = boundedInt(limits["commandTimeoutSeconds"], source.CommandTimeoutSeconds, 1, 120);
             }
 
