@@ -131,11 +131,10 @@ public static class SqlServerRenderer
                     break;
             }
         }
-        var text = group.Count == 0
+        return group.Count == 0
             ? "SELECT " + string.Join(", ", selects) + " FROM " + from(plan) + " WHERE " + where(plan) + ";"
             // The biggest groups first: a chart is the top N of it.
             : "SELECT TOP (@__take) " + string.Join(", ", selects) + " FROM " + from(plan) + " WHERE " + where(plan) + " GROUP BY " + string.Join(", ", group) + " ORDER BY [n] DESC;";
-        return text;
     }
 
     /// <summary>The column, or its time bucket where the group names one.</summary>
@@ -342,8 +341,7 @@ public static class SqlServerRenderer
                 : System.Data.DbType.AnsiString;
             parameterValue.NativeType = national ? "nvarchar" : "varchar";
             int narrow = national ? 4000 : 8000;
-            int declared = column.MaxLength != null && column.MaxLength.Value > 0 && column.MaxLength.Value <= 8000 ? column.MaxLength.Value : -1;
-            int size = declared;
+            int size = column.MaxLength != null && column.MaxLength.Value > 0 && column.MaxLength.Value <= 8000 ? column.MaxLength.Value : -1;
             string declaredText = value as string;
             // A value longer than the column is bound at the type's limit, or at max beyond it.
             if (size > 0 && declaredText != null && declaredText.Length > size)
