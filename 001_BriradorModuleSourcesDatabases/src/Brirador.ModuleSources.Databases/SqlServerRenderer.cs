@@ -159,7 +159,7 @@ public static class SqlServerRenderer
     private static string children(ReadPlan plan)
     {
         var children = plan.Children;
-        string obj      = Quote(children.Object);
+        string table    = Quote(children.Object);
         string select   = selectList(children.Select);
         string ordering = order(children.OrderBy);
         string cap      = children.MaxRowsPerParent.ToString(CultureInfo.InvariantCulture);
@@ -168,7 +168,7 @@ public static class SqlServerRenderer
             // One condition per join column.
             var parent = children.Parents[0];
             var id = children.Join.Select((column, i) => Quote(column) + " = " + parent[i]);
-            return "SELECT TOP (" + cap + ") " + select + " FROM " + obj + " WHERE " + string.Join(" AND ", id) + " ORDER BY " + ordering + ";";
+            return "SELECT TOP (" + cap + ") " + select + " FROM " + table + " WHERE " + string.Join(" AND ", id) + " ORDER BY " + ordering + ";";
         }
         // ONE statement for all of them. IN when the parent is one key, an OR of ANDed tuples otherwise.
         string matched = children.Join.Count == 1
@@ -178,7 +178,7 @@ public static class SqlServerRenderer
         return
             "SELECT TOP (" + children.BatchRows.ToString(CultureInfo.InvariantCulture) + ") " + select + " FROM "
             + "(SELECT " + select + ", ROW_NUMBER() OVER (PARTITION BY " + keys + " ORDER BY " + ordering + ") AS [__row] "
-            + "FROM " + obj + " WHERE " + matched + ") AS [rows] "
+            + "FROM " + table + " WHERE " + matched + ") AS [rows] "
             + "WHERE [__row] <= " + cap + " ORDER BY " + keys + ", [__row];";
     }
 
@@ -191,10 +191,10 @@ public static class SqlServerRenderer
         var conditions = new List<string>();
         for (int i = 0; i < plan.Describe.Count; i++)
         {
-            string n = i.ToString(CultureInfo.InvariantCulture);
-            command.Parameters.Add(new RenderedParameter { Name = "@s" + n, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Schema });
-            command.Parameters.Add(new RenderedParameter { Name = "@t" + n, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Name });
-            conditions.Add("(c.TABLE_SCHEMA = @s" + n + " AND c.TABLE_NAME = @t" + n + ")");
+            string index = i.ToString(CultureInfo.InvariantCulture);
+            command.Parameters.Add(new RenderedParameter { Name = "@s" + index, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Schema });
+            command.Parameters.Add(new RenderedParameter { Name = "@t" + index, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Name });
+            conditions.Add("(c.TABLE_SCHEMA = @s" + index + " AND c.TABLE_NAME = @t" + index + ")");
         }
         return "SELECT c.TABLE_SCHEMA, c.TABLE_NAME, c.COLUMN_NAME, c.DATA_TYPE, " +
             "c.CHARACTER_MAXIMUM_LENGTH, c.NUMERIC_PRECISION, c.NUMERIC_SCALE, c.IS_NULLABLE " +
@@ -221,8 +221,8 @@ public static class SqlServerRenderer
     /// </summary>
     private static string from(ReadPlan plan)
     {
-        var obj = Quote(plan.Object);
-        if (plan.Headers.Count == 0 && plan.Computed.Count == 0) return obj;
+        var source = Quote(plan.Object);
+        if (plan.Headers.Count == 0 && plan.Computed.Count == 0) return source;
         var columns = new List<string> { "t.*" };
         foreach (var header in plan.Headers)
             columns.AddRange(header.Columns.Select(x => alias(header) + "." + Quote(x.Value) + " AS " + Quote(x.Key)));
@@ -233,7 +233,7 @@ public static class SqlServerRenderer
                 header.Join.Select(x => alias(header) + "." + Quote(x.Value) + " = t." + Quote(x.Key))
                 .Concat(header.NotNull.Select(x => alias(header) + "." + Quote(x) + " IS NOT NULL"))
             )));
-        return "(SELECT " + string.Join(", ", columns) + " FROM " + obj + " AS t" + joins + ") AS [src]";
+        return "(SELECT " + string.Join(", ", columns) + " FROM " + source + " AS t" + joins + ") AS [src]";
     }
 
     /// <summary>A plan-owned alias, validated anyway.</summary>
@@ -332,46 +332,46 @@ public static class SqlServerRenderer
     public static RenderedParameter Typed(PlanParameter parameter, SourceColumn column)
     {
         object value = parameter.Value == null ? null : parameter.Value.Value;
-        var parameterValue = new RenderedParameter { Name = parameter.Name, Value = value ?? DBNull.Value };
-        if (column == null) return parameterValue;
+        var rendered = new RenderedParameter { Name = parameter.Name, Value = value ?? DBNull.Value };
+        if (column == null) return rendered;
         if (column.IsText || column.Type == CanonicalType.Json || column.Type == CanonicalType.Enum) {
             bool national = column.NativeType == "nchar" || column.NativeType == "nvarchar" || column.NativeType == "ntext" || column.NativeType == "sysname" || column.Type == CanonicalType.Json;
-            parameterValue.Type = national
+            rendered.Type = national
                 ? System.Data.DbType.String
                 : System.Data.DbType.AnsiString;
-            parameterValue.NativeType = national ? "nvarchar" : "varchar";
+            rendered.NativeType = national ? "nvarchar" : "varchar";
             int narrow = national ? 4000 : 8000;
             int size = column.MaxLength != null && column.MaxLength.Value > 0 && column.MaxLength.Value <= 8000 ? column.MaxLength.Value : -1;
-            string declaredText = value as string;
+            string text = value as string;
             // A value longer than the column is bound at the type's limit, or at max beyond it.
-            if (size > 0 && declaredText != null && declaredText.Length > size)
-                size = declaredText.Length <= narrow ? narrow : -1;
-            parameterValue.Size = size;
+            if (size > 0 && text != null && text.Length > size)
+                size = text.Length <= narrow ? narrow : -1;
+            rendered.Size = size;
         } else if (column.IsNaiveDateTime) {
-            parameterValue.Type = System.Data.DbType.DateTime2;
-            parameterValue.NativeType = "datetime2";
+            rendered.Type = System.Data.DbType.DateTime2;
+            rendered.NativeType = "datetime2";
         } else if (column.IsDateTimeOffset) {
-            parameterValue.Type = System.Data.DbType.DateTimeOffset;
-            parameterValue.NativeType = "datetimeoffset";
+            rendered.Type = System.Data.DbType.DateTimeOffset;
+            rendered.NativeType = "datetimeoffset";
         } else if (column.IsBool) {
-            parameterValue.Type = System.Data.DbType.Boolean;
-            parameterValue.NativeType = "bit";
+            rendered.Type = System.Data.DbType.Boolean;
+            rendered.NativeType = "bit";
         } else if (column.IsGuid) {
-            parameterValue.Type = System.Data.DbType.Guid;
-            parameterValue.NativeType = "uniqueidentifier";
+            rendered.Type = System.Data.DbType.Guid;
+            rendered.NativeType = "uniqueidentifier";
         } else if (column.IsApproximateNumeric) {
-            parameterValue.Type = System.Data.DbType.Double;
-            parameterValue.NativeType = "float";
+            rendered.Type = System.Data.DbType.Double;
+            rendered.NativeType = "float";
         } else if (column.IsInteger && value is long) {
-            parameterValue.Type = System.Data.DbType.Int64;
-            parameterValue.NativeType = "bigint";
+            rendered.Type = System.Data.DbType.Int64;
+            rendered.NativeType = "bigint";
         } else if (column.IsNumeric) {
-            parameterValue.Type = System.Data.DbType.Decimal;
-            parameterValue.NativeType = "decimal";
+            rendered.Type = System.Data.DbType.Decimal;
+            rendered.NativeType = "decimal";
         } else if (column.IsTime) {
-            parameterValue.Type = System.Data.DbType.Time;
-            parameterValue.NativeType = "time";
+            rendered.Type = System.Data.DbType.Time;
+            rendered.NativeType = "time";
         }
-        return parameterValue;
+        return rendered;
     }
 }
