@@ -69,14 +69,14 @@ namespace Brirador.ModuleSources.Databases
         {
             var scope = PlanScope.Of(plan, catalog);
             checkParameters(plan);
-            foreach (var p in plan.Parameters)
+            foreach (var parameter in plan.Parameters)
             {
                 SourceColumn met;
-                if (p.Scope == "row") { met = scope.RequireRow(p.Column ?? ""); }
-                else if (p.Scope == "children") { met = scope.RequireChildren(p.Column ?? ""); }
-                else if (p.Scope != null && p.Scope.StartsWith("table:", StringComparison.Ordinal) && int.TryParse(p.Scope.Substring(6), NumberStyles.None, CultureInfo.InvariantCulture, out int t)) { met = scope.RequireTable(t, p.Column ?? ""); }
-                else { throw invalid("Parameter " + p.Name + " names no scope."); }
-                checkValue(p, met, false);
+                if (parameter.Scope == "row") { met = scope.RequireRow(parameter.Column ?? ""); }
+                else if (parameter.Scope == "children") { met = scope.RequireChildren(parameter.Column ?? ""); }
+                else if (parameter.Scope != null && parameter.Scope.StartsWith("table:", StringComparison.Ordinal) && int.TryParse(parameter.Scope.Substring(6), NumberStyles.None, CultureInfo.InvariantCulture, out int index)) { met = scope.RequireTable(index, parameter.Column ?? ""); }
+                else { throw invalid("Parameter " + parameter.Name + " names no scope."); }
+                checkValue(parameter, met, false);
             }
             switch (plan.Kind)
             {
@@ -99,9 +99,9 @@ namespace Brirador.ModuleSources.Databases
             {
                 throw invalid("The plan selects no column.");
             }
-            foreach (var o in plan.OrderBy)
+            foreach (var order in plan.OrderBy)
             {
-                notLargeText(scope.RequireRow(o.Column), "sort");
+                notLargeText(scope.RequireRow(order.Column), "sort");
             }
             for (var t = 0; t < plan.Tables.Count; t++)
             {
@@ -162,10 +162,10 @@ namespace Brirador.ModuleSources.Databases
             {
                 throw invalid("A breakdown needs a group.");
             }
-            foreach (var g in new[] { summary.Group, summary.Breakdown }.Where(x => x != null))
+            foreach (var group in new[] { summary.Group, summary.Breakdown }.Where(x => x != null))
             {
-                notLargeText(scope.RequireRow(g.Column), "group");
-                if (g.Bucket != null && (!PlanSummary.Buckets.Contains(g.Bucket) || !scope.RequireRow(g.Column).IsNaiveDateTime))
+                notLargeText(scope.RequireRow(group.Column), "group");
+                if (group.Bucket != null && (!PlanSummary.Buckets.Contains(group.Bucket) || !scope.RequireRow(group.Column).IsNaiveDateTime))
                 {
                     throw invalid("A time group is day, week or month of a date column.");
                 }
@@ -240,16 +240,16 @@ namespace Brirador.ModuleSources.Databases
             {
                 case ConstPredicate _: return;
                 case null: return;
-                case AndPredicate and_p:
-                    if (and_p.Items.Count < 2) { throw invalid("An AND holds two conditions or more."); }
-                    foreach (var item in and_p.Items)
+                case AndPredicate all:
+                    if (all.Items.Count < 2) { throw invalid("An AND holds two conditions or more."); }
+                    foreach (var item in all.Items)
                     {
                         checkPredicate(item, plan, scope, table, depth + 1);
                     }
                     return;
-                case OrPredicate or_p:
-                    if (or_p.Items.Count < 2) { throw invalid("An OR holds two conditions or more."); }
-                    foreach (var item in or_p.Items)
+                case OrPredicate any:
+                    if (any.Items.Count < 2) { throw invalid("An OR holds two conditions or more."); }
+                    foreach (var item in any.Items)
                     {
                         checkPredicate(item, plan, scope, table, depth + 1);
                     }
@@ -259,44 +259,44 @@ namespace Brirador.ModuleSources.Databases
                     column(guard.Column);
                     checkPredicate(guard.Item, plan, scope, table, depth + 1);
                     return;
-                case ComparePredicate cmp:
+                case ComparePredicate compare:
                 {
-                    var c = notLargeText(column(cmp.Column), "compare");
-                    if (!ComparePredicate.Operators.Contains(cmp.Operator))
+                    var met = notLargeText(column(compare.Column), "compare");
+                    if (!ComparePredicate.Operators.Contains(compare.Operator))
                     {
                         throw invalid("Unknown comparison.");
                     }
-                    check(cmp.Parameter, c, false);
+                    check(compare.Parameter, met, false);
                     return;
                 }
-                case InPredicate i:
+                case InPredicate membership:
                 {
-                    var c = notLargeText(column(i.Column), "compare");
-                    if (i.Parameters.Count == 0) { throw invalid("An IN needs values."); }
-                    foreach (var other in i.Parameters)
+                    var met = notLargeText(column(membership.Column), "compare");
+                    if (membership.Parameters.Count == 0) { throw invalid("An IN needs values."); }
+                    foreach (var other in membership.Parameters)
                     {
-                        check(other, c, false);
+                        check(other, met, false);
                     }
                     return;
                 }
-                case NullPredicate n: column(n.Column); return;
-                case NullOrNotInPredicate z:
+                case NullPredicate nulls: column(nulls.Column); return;
+                case NullOrNotInPredicate nullOr:
                     {
-                        var c = notLargeText(column(z.Column), "compare");
-                        foreach (var other in z.Parameters)
+                        var met = notLargeText(column(nullOr.Column), "compare");
+                        foreach (var other in nullOr.Parameters)
                         {
-                            check(other, c, false);
+                            check(other, met, false);
                         }
                         return;
                     }
                 case LikePredicate like:
                     {
-                        var c = column(like.Column);
-                        if (!c.IsText)
+                        var met = column(like.Column);
+                        if (!met.IsText)
                         {
                             throw invalid("LIKE is for text columns.");
                         }
-                        check(like.Parameter, c, true);
+                        check(like.Parameter, met, true);
                         return;
                     }
                 case ExistsPredicate exists:
@@ -429,15 +429,15 @@ namespace Brirador.ModuleSources.Databases
                     scope.row[read.Key] = column.Renamed(read.Key, column.Nullable || header.Optional);
                 }
             }
-            foreach (var c in plan.Computed)
+            foreach (var computed in plan.Computed)
             {
-                if (!SourceDefinition.IsIdentifier(c.Name) || scope.row.ContainsKey(c.Name)) { throw new PlanRefusedException("validation", "A computed column's name is new to the row."); }
-                if (c.NonZero ? c.Operands.Count != 1 || c.EmptyWhenZero.Count > 0 : c.Operands.Count < 2) { throw new PlanRefusedException("validation", "A computed column names its columns."); }
-                foreach (var name in c.Operands.Concat(c.EmptyWhenZero))
+                if (!SourceDefinition.IsIdentifier(computed.Name) || scope.row.ContainsKey(computed.Name)) { throw new PlanRefusedException("validation", "A computed column's name is new to the row."); }
+                if (computed.NonZero ? computed.Operands.Count != 1 || computed.EmptyWhenZero.Count > 0 : computed.Operands.Count < 2) { throw new PlanRefusedException("validation", "A computed column names its columns."); }
+                foreach (var name in computed.Operands.Concat(computed.EmptyWhenZero))
                 {
                     if (!require(fields, name, plan.Object.Name).IsNumeric) { throw new PlanRefusedException("validation", "A computed column reads number columns only."); }
                 }
-                scope.row[c.Name] = c.NonZero ? new SourceColumn(c.Name, "bit", CanonicalType.Bool, null, false, null, null) : new SourceColumn(c.Name, "decimal", CanonicalType.Decimal, null, true, null, null);
+                scope.row[computed.Name] = computed.NonZero ? new SourceColumn(computed.Name, "bit", CanonicalType.Bool, null, false, null, null) : new SourceColumn(computed.Name, "decimal", CanonicalType.Decimal, null, true, null, null);
             }
             foreach (var table in plan.Tables)
             {
