@@ -24,8 +24,8 @@ namespace Brirador.ModuleSources.Databases
                         case "$eq": matched = equal(value, property.Value); break;
                         case "$ne": matched = !equal(value, property.Value); break;
                         case "$gt": case "$lt": case "$gte": case "$lte": matched = compare(value, property.Value, property.Name); break;
-                        case "$in": matched = property.Value is JArray arr ? arr.Any(x => equal(value, x)) : (bool?)null; break; // type mismatch, null fails
-                        case "$nin": matched = property.Value is JArray narr ? !narr.Any(x => equal(value, x)) : (bool?)null; break;
+                        case "$in": matched = property.Value is JArray candidates ? candidates.Any(x => equal(value, x)) : (bool?)null; break; // type mismatch, null fails
+                        case "$nin": matched = property.Value is JArray excluded ? !excluded.Any(x => equal(value, x)) : (bool?)null; break;
                         case "$regex": matched = regex(value, property.Value, options); break;
                         case "$not":
                             var inner = Matches(value, property.Value);
@@ -73,10 +73,10 @@ namespace Brirador.ModuleSources.Databases
         {
             if (pattern == null || pattern.Type != JTokenType.String) return null;
             if (value == null || value.Type != JTokenType.String) return false;
-            var general = options.Contains("i") ? RegexOptions.IgnoreCase : RegexOptions.None;
+            var regexOptions = options.Contains("i") ? RegexOptions.IgnoreCase : RegexOptions.None;
             try
             {
-                return Regex.IsMatch((string)value, (string)pattern, general, regexTimeout);
+                return Regex.IsMatch((string)value, (string)pattern, regexOptions, regexTimeout);
             }
             catch (ArgumentException) { return null; }
             catch (RegexMatchTimeoutException) { return null; }

@@ -229,9 +229,9 @@ namespace Brirador.ModuleSources.Databases
             var plan = new ReadPlan { Kind = kindOf(text(json["kind"], "kind")) };
             if (json["object"] != null) plan.Object = objectName(json["object"]);
 
-            foreach (var token2 in array(json["headers"], "headers", 8))
+            foreach (var entry in array(json["headers"], "headers", 8))
             {
-                if (!(token2 is JObject header)) throw invalid("A header is an object.");
+                if (!(entry is JObject header)) throw invalid("A header is an object.");
                 only(header, "header", "object", "alias", "optional", "join", "columns", "notNull");
 
                 var item = new PlanHeader
@@ -246,9 +246,9 @@ namespace Brirador.ModuleSources.Databases
                 plan.Headers.Add(item);
             }
 
-            foreach (var token2 in array(json["computed"], "computed", 64))
+            foreach (var entry in array(json["computed"], "computed", 64))
             {
-                if (!(token2 is JObject computed)) throw invalid("A computed column is an object.");
+                if (!(entry is JObject computed)) throw invalid("A computed column is an object.");
                 only(computed, "computed column", "name", "nonZero", "minus", "emptyWhenZero");
 
                 var item = new PlanComputed { Name = text(computed["name"], "name") };
@@ -273,9 +273,9 @@ namespace Brirador.ModuleSources.Databases
             if (json["take"] != null) plan.Take = integer(json["take"], "take", 1, PlanCheck.MaxPageSize);
             if (json["count"] != null) plan.Count = flag(json["count"], "count");
 
-            foreach (var token2 in array(json["tables"], "tables", 16))
+            foreach (var entry in array(json["tables"], "tables", 16))
             {
-                if (!(token2 is JObject table)) throw invalid("A table is an object.");
+                if (!(entry is JObject table)) throw invalid("A table is an object.");
                 only(table, "table", "object", "join");
                 var item = new PlanTable { Object = objectName(table["object"]) };
                 item.Join.AddRange(readPairs(table["join"], "join"));
@@ -320,9 +320,9 @@ namespace Brirador.ModuleSources.Databases
 
             plan.Describe.AddRange(array(json["describe"], "describe", PlanCheck.MaxDescribedObjects).Select(objectName));
 
-            foreach (var token2 in array(json["parameters"], "parameters", ReadPlan.MaxParameters))
+            foreach (var entry in array(json["parameters"], "parameters", ReadPlan.MaxParameters))
             {
-                if (!(token2 is JObject parameter)) throw invalid("A parameter is an object.");
+                if (!(entry is JObject parameter)) throw invalid("A parameter is an object.");
                 only(parameter, "parameter", "name", "scope", "column", "type", "value");
                 var type = typeOf(text(parameter["type"], "type"));
                 plan.Parameters.Add(new PlanParameter

@@ -36,14 +36,14 @@ namespace Brirador.ModuleSources.Databases
         /// <summary>The filters and the base filters, both to hold. <see cref="ConstPredicate.False"/> itself when no row can match.</summary>
         public Predicate Build(JObject filters, JObject baseFilters = null)
         {
-            int parameters = plan.Parameters.Count;
+            int parametersBefore = plan.Parameters.Count;
             int tablesBefore = plan.Tables.Count;
             Predicate where = all(new[] { document(baseFilters), document(filters) });
 
             // A filter decided without the database asks it nothing.
             if (where is ConstPredicate)
             {
-                plan.Parameters.RemoveRange(parameters, plan.Parameters.Count - parameters);
+                plan.Parameters.RemoveRange(parametersBefore, plan.Parameters.Count - parametersBefore);
                 plan.Tables.RemoveRange(tablesBefore, plan.Tables.Count - tablesBefore);
             }
 
