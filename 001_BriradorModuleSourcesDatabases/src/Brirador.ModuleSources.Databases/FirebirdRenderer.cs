@@ -312,9 +312,9 @@ namespace Brirador.ModuleSources.Databases
         {
             Func<string, string> value = x => "COALESCE(t." + Quote(x) + ", 0)";
             if (computed.NonZero) return "CASE WHEN " + value(computed.Operands[0]) + " <> 0 THEN TRUE ELSE FALSE END";
-            var paid = string.Join(" - ", computed.Operands.Select(value));
-            if (computed.EmptyWhenZero.Count == 0) return paid;
-            return "CASE WHEN " + string.Join(" OR ", computed.EmptyWhenZero.Select(x => value(x) + " = 0")) + " THEN NULL ELSE " + paid + " END";
+            var difference = string.Join(" - ", computed.Operands.Select(value));
+            if (computed.EmptyWhenZero.Count == 0) return difference;
+            return "CASE WHEN " + string.Join(" OR ", computed.EmptyWhenZero.Select(x => value(x) + " = 0")) + " THEN NULL ELSE " + difference + " END";
         }
 
         private static string Qualifier(ReadPlan plan)

@@ -130,9 +130,9 @@ namespace Brirador.ModuleSources.Databases
 
             if (missing.Any())
             {
-                var lead = string.Join(", ", missing.Select(x => "'" + x + "'"));
+                var names = string.Join(", ", missing.Select(x => "'" + x + "'"));
                 throw new DatabaseSourceConfigurationException(
-                    $"{definition.Schema}.{definition.Table} has no column {lead}.");
+                    $"{definition.Schema}.{definition.Table} has no column {names}.");
             }
             refuseUnreadable(definition.Table, unreadable);
             foreach (var value in binding.KeyColumns.Concat(new[] { binding.StateColumn }).Where(x => x != null))
@@ -403,10 +403,10 @@ namespace Brirador.ModuleSources.Databases
         public Dictionary<string, SourceColumn> FieldColumns { get; } = new Dictionary<string, SourceColumn>(StringComparer.Ordinal);
         public List<KeyValuePair<SourceColumn, bool>> OrderBy { get; } = new List<KeyValuePair<SourceColumn, bool>>();
 
-        internal static ChildBinding Bind(ChildDefinition child, SourceBinding parent, IDictionary<string, SourceColumn> catalog)
+        internal static ChildBinding Bind(ChildDefinition child, SourceBinding parent, IDictionary<string, SourceColumn> tableColumns)
         {
             var binding = new ChildBinding { Definition = child };
-            if (catalog == null || catalog.Count == 0)
+            if (tableColumns == null || tableColumns.Count == 0)
                 throw new DatabaseSourceConfigurationException(
                     $"{child.Schema}.{child.Table} (table '{child.FieldLabel}') was not found, or the sign-in cannot read it.");
             var missing = new List<string>();
@@ -422,23 +422,23 @@ namespace Brirador.ModuleSources.Databases
                 missing.Add(where + "." + name);
                 return null;
             };
-            binding.Key = column(catalog, child.KeyColumn, child.Table);
+            binding.Key = column(tableColumns, child.KeyColumn, child.Table);
             foreach (var pair in child.Join)
             {
-                var mine = column(catalog, pair.Key, child.Table);
+                var mine = column(tableColumns, pair.Key, child.Table);
                 var other = column(parent.Columns, pair.Value, parent.Definition.Table);
                 if (mine != null && other != null)
                     binding.Join.Add(new KeyValuePair<SourceColumn, SourceColumn>(mine, other));
             }
             foreach (var pair in child.FieldColumns)
             {
-                var value = column(catalog, pair.Value, child.Table);
+                var value = column(tableColumns, pair.Value, child.Table);
                 if (value != null)
                     binding.FieldColumns[pair.Key] = value;
             }
             foreach (var sort in child.OrderBy)
             {
-                var value = column(catalog, sort.Key, child.Table);
+                var value = column(tableColumns, sort.Key, child.Table);
                 if (value != null)
                     binding.OrderBy.Add(new KeyValuePair<SourceColumn, bool>(value, sort.Value));
             }

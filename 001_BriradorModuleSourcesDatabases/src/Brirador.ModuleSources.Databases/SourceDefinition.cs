@@ -269,15 +269,15 @@ namespace Brirador.ModuleSources.Databases
                     break;
             }
 
-            var headerTable = source.Headers
+            var repeated = source.Headers
                 .SelectMany(header => header.Columns.Select(column => column.Key))
                 .GroupBy(name => name, StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault(group => group.Count() > 1);
 
-            if (headerTable != null)
+            if (repeated != null)
             {
                 throw new DatabaseSourceConfigurationException(
-                    "\"header\" name '" + headerTable.Key + "' is used twice; give each column its own name.");
+                    "\"header\" name '" + repeated.Key + "' is used twice; give each column its own name.");
             }
 
             // Computed: columns the server calculates from values it
