@@ -192,8 +192,8 @@ public static class SqlServerRenderer
         for (int i = 0; i < plan.Describe.Count; i++)
         {
             string index = i.ToString(CultureInfo.InvariantCulture);
-            command.Parameters.Add(new RenderedParameter { Name = "@s" + index, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Schema });
-            command.Parameters.Add(new RenderedParameter { Name = "@t" + index, Type = DbType.String, NativeType = "nvarchar", Size = 128, Value = plan.Describe[i].Name });
+            command.Parameters.Add(new RenderedParameter { Name = "@s" + index, Type = DbType.String, NativeType = "nvarchar", Size = SourceDefinition.MaxIdentifierLength, Value = plan.Describe[i].Schema });
+            command.Parameters.Add(new RenderedParameter { Name = "@t" + index, Type = DbType.String, NativeType = "nvarchar", Size = SourceDefinition.MaxIdentifierLength, Value = plan.Describe[i].Name });
             conditions.Add("(c.TABLE_SCHEMA = @s" + index + " AND c.TABLE_NAME = @t" + index + ")");
         }
         return "SELECT c.TABLE_SCHEMA, c.TABLE_NAME, c.COLUMN_NAME, c.DATA_TYPE, " +
