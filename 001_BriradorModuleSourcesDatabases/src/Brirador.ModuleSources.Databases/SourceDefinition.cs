@@ -711,15 +711,15 @@ namespace Brirador.ModuleSources.Databases
                 throw new DatabaseSourceConfigurationException("\"header\" needs \"table\".");
             }
 
-            if (block["optional"] is JToken optionals && optionals.Type != JTokenType.Null)
+            if (block["optional"] is JToken optional && optional.Type != JTokenType.Null)
             {
-                if (optionals.Type != JTokenType.Boolean)
+                if (optional.Type != JTokenType.Boolean)
                 {
                     throw new DatabaseSourceConfigurationException(
                         "\"header\" \"optional\" must be true or false.");
                 }
 
-                header.Optional = (bool)optionals;
+                header.Optional = (bool)optional;
             }
 
             if (block["notNull"] is JToken given && given.Type != JTokenType.Null)
