@@ -204,8 +204,8 @@ namespace Brirador.ModuleSources.Databases
 
                     default:
                         // An integer column is summed as BIGINT.
-                        var sum = columns?.Row(summary.Value);
-                        columnsOut.Add(sum != null && sum.IsInteger
+                        var summed = columns?.Row(summary.Value);
+                        columnsOut.Add(summed != null && summed.IsInteger
                             ? "SUM(CAST(" + column + " AS BIGINT)) AS \"V\""
                             : "SUM(" + column + ") AS \"V\"");
                         break;

@@ -167,8 +167,8 @@ public static class SqlServerRenderer
         {
             // One condition per join column.
             var parent = children.Parents[0];
-            var id = children.Join.Select((column, i) => Quote(column) + " = " + parent[i]);
-            return "SELECT TOP (" + cap + ") " + select + " FROM " + table + " WHERE " + string.Join(" AND ", id) + " ORDER BY " + ordering + ";";
+            var filter = children.Join.Select((column, i) => Quote(column) + " = " + parent[i]);
+            return "SELECT TOP (" + cap + ") " + select + " FROM " + table + " WHERE " + string.Join(" AND ", filter) + " ORDER BY " + ordering + ";";
         }
         // ONE statement for all of them. IN when the parent is one key, an OR of ANDed tuples otherwise.
         string matched = children.Join.Count == 1
