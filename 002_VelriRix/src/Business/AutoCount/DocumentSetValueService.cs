@@ -60,7 +60,7 @@ namespace VelriRix.Business.AutoCount
             CashBook paymentVoucher = domain as CashBook;
 
             // The payload is applied in settingOrder's order, as some properties depend on others.
-            foreach (JProperty property in (IEnumerable<JProperty>)settingOrder(payload))
+            foreach (JProperty property in settingOrder(payload))
             {
                 try {
                     PropertyInfo propertyInfo = props.FirstOrDefault(x => x.Name.ToLowerInvariant() == property.Name.ToLowerInvariant());
@@ -68,7 +68,7 @@ namespace VelriRix.Business.AutoCount
                     // The base unit of measure is set through setBaseUom.
                     if (property.Name.ToLower() == "baseuom" && property.Value.Type == JTokenType.String)
                     {
-                        setBaseUom(domain, ((object)property.Value).ToString());
+                        setBaseUom(domain, property.Value.ToString());
                         continue;
                     }
 
@@ -151,10 +151,10 @@ namespace VelriRix.Business.AutoCount
                             if (arr != null)
                             {
                                 // Contact detail
-                                DebtorEntity d = domain as DebtorEntity;
-                                if (d != null)
+                                DebtorEntity debtor = domain as DebtorEntity;
+                                if (debtor != null)
                                 {
-                                    List<DataRow> targetRows = d.ContactTable.Rows.OfType<DataRow>().ToList();
+                                    List<DataRow> targetRows = debtor.ContactTable.Rows.OfType<DataRow>().ToList();
 
                                     int originalCount = targetRows.Count;
 
@@ -166,11 +166,11 @@ namespace VelriRix.Business.AutoCount
                                         if (originalCount > index)
                                         {
                                             string contactCode = targetRows[index]["Name"].ToString();
-                                            contact = d.GetContact(contactCode);
+                                            contact = debtor.GetContact(contactCode);
                                         }
                                         else
                                         {
-                                            contact = d.NewContact();
+                                            contact = debtor.NewContact();
                                         }
 
                                         setValue(contact, item as JObject);
@@ -181,16 +181,16 @@ namespace VelriRix.Business.AutoCount
                                         for (int i = arr.Count; i < originalCount; i++) // trim existing contact items
                                         {
                                             string contactCode = targetRows[i]["Name"].ToString();
-                                            d.DeleteContact(contactCode);
+                                            debtor.DeleteContact(contactCode);
                                         }
                                     }
                                 }
 
                                 // Contact detail
-                                CreditorEntity c = domain as CreditorEntity;
-                                if (c != null)
+                                CreditorEntity creditor = domain as CreditorEntity;
+                                if (creditor != null)
                                 {
-                                    List<DataRow> targetRows = c.ContactTable.Rows.OfType<DataRow>().ToList();
+                                    List<DataRow> targetRows = creditor.ContactTable.Rows.OfType<DataRow>().ToList();
 
                                     int originalCount = targetRows.Count;
 
@@ -202,11 +202,11 @@ namespace VelriRix.Business.AutoCount
                                         if (originalCount > index)
                                         {
                                             string contactCode = targetRows[index]["Name"].ToString();
-                                            contact = c.GetContact(contactCode);
+                                            contact = creditor.GetContact(contactCode);
                                         }
                                         else
                                         {
-                                            contact = c.NewContact();
+                                            contact = creditor.NewContact();
                                         }
 
                                         setValue(contact, item as JObject);
@@ -217,7 +217,7 @@ namespace VelriRix.Business.AutoCount
                                         for (int i = arr.Count; i < originalCount; i++) // trim existing contact items
                                         {
                                             string contactCode = targetRows[i]["Name"].ToString();
-                                            c.DeleteContact(contactCode);
+                                            creditor.DeleteContact(contactCode);
                                         }
                                     }
                                 }
@@ -312,29 +312,29 @@ namespace VelriRix.Business.AutoCount
                                 }
 
                                 //CashBook detail
-                                CashBook cashBookDetail = domain as CashBook;
-                                if (cashBookDetail != null)
+                                CashBook cashBook = domain as CashBook;
+                                if (cashBook != null)
                                 {
-                                    if (cashBookDetail.DocKey > 0)
-                                        cashBookDetail.ClearDetails();
+                                    if (cashBook.DocKey > 0)
+                                        cashBook.ClearDetails();
 
                                     foreach (var item in arr)
                                     {
-                                        CashBookDetail detail = cashBookDetail.AddDetail();
+                                        CashBookDetail detail = cashBook.AddDetail();
                                         setValue(detail, WithoutLineKey(item as JObject));
                                     }
                                 }
 
                                 //Journal Entry detail
-                                JournalEntry journalEntryDetail = domain as JournalEntry;
-                                if (journalEntryDetail != null)
+                                JournalEntry journalEntry = domain as JournalEntry;
+                                if (journalEntry != null)
                                 {
-                                    if (journalEntryDetail.DocKey > 0)
-                                        journalEntryDetail.ClearDetails();
+                                    if (journalEntry.DocKey > 0)
+                                        journalEntry.ClearDetails();
 
                                     foreach (var item in arr)
                                     {
-                                        JournalEntryDetail detail = journalEntryDetail.AddDetail();
+                                        JournalEntryDetail detail = journalEntry.AddDetail();
                                         setValue(detail, WithoutLineKey(item as JObject));
                                     }
                                 }
@@ -467,7 +467,7 @@ namespace VelriRix.Business.AutoCount
                     if (propertyInfo != null && property.Value.Type == JTokenType.String && (property.Name.ToLower() == "furtherdescription" || property.Name.ToLower() == "note"))
                     {
                         RTFManager rtfManager = new RTFManager();
-                        string rtf = rtfManager.GenerateRTF(((object)property.Value).ToString());
+                        string rtf = rtfManager.GenerateRTF(property.Value.ToString());
                         propertyInfo.SetValue(domain, rtf);
                     }
                 }
@@ -518,7 +518,7 @@ namespace VelriRix.Business.AutoCount
                     // It is not a property the document will accept, so it is never offered to one.
                     id.Remove();
 
-                    string text = id.Value.Type == JTokenType.Null ? "" : ((object)id.Value).ToString().Trim();
+                    string text = id.Value.Type == JTokenType.Null ? "" : id.Value.ToString().Trim();
 
                     // An empty DtlKey marks a new line.
                     if (text.Length > 0)
@@ -541,9 +541,9 @@ namespace VelriRix.Business.AutoCount
             }
 
             // Lines no longer named are removed before the others are written.
-            IEnumerable<long> desiredKeys = documentKeys.Where(x => !named.Contains(x)).ToList();
+            IEnumerable<long> unnamedKeys = documentKeys.Where(x => !named.Contains(x)).ToList();
 
-            foreach (long key in desiredKeys)
+            foreach (long key in unnamedKeys)
                 delete(key);
 
             foreach (KeyValuePair<long?, JObject> item in desired)
@@ -597,13 +597,13 @@ namespace VelriRix.Business.AutoCount
 
             foreach (JProperty property in line.Properties())
             {
-                PropertyInfo writable = props.FirstOrDefault(x => string.Equals(x.Name, property.Name, StringComparison.OrdinalIgnoreCase) && x.CanRead && x.GetIndexParameters().Length == 0);
+                PropertyInfo propertyInfo = props.FirstOrDefault(x => string.Equals(x.Name, property.Name, StringComparison.OrdinalIgnoreCase) && x.CanRead && x.GetIndexParameters().Length == 0);
 
                 object current = null;
                 bool readable = false;
-                if (writable != null)
+                if (propertyInfo != null)
                 {
-                    try { current = writable.GetValue(detail); readable = true; }
+                    try { current = propertyInfo.GetValue(detail); readable = true; }
                     catch (Exception) { }
                 }
 
@@ -618,7 +618,7 @@ namespace VelriRix.Business.AutoCount
 
         public static bool SameValue(object current, JToken sent)
         {
-            string text = sent == null || sent.Type == JTokenType.Null ? "" : ((object)sent).ToString().Trim();
+            string text = sent == null || sent.Type == JTokenType.Null ? "" : sent.ToString().Trim();
             if (current == null || current is DBNull)
                 return text.Length == 0;
             if (text.Length == 0)
