@@ -51,23 +51,20 @@ namespace VelriRix.Business.AutoCount {
             Bitmap bitmap = new Bitmap(image);
 
             Metafile metafile = null;
-            using (Graphics g1 = Graphics.FromImage(bitmap)) {
-                IntPtr hdc = g1.GetHdc();
+            using (Graphics graphics = Graphics.FromImage(bitmap)) {
+                IntPtr hdc = graphics.GetHdc();
                 metafile = new Metafile(hdc, EmfType.EmfOnly);
-                g1.ReleaseHdc(hdc);
+                graphics.ReleaseHdc(hdc);
             }
 
 
-            using (Graphics g2 = Graphics.FromImage(metafile)) {
-                g2.DrawImage(image, 0, 0);
-
-                int mResolutionX = (int)g2.DpiX;
-                int mResolutionY = (int)g2.DpiY;
+            using (Graphics graphics = Graphics.FromImage(metafile)) {
+                graphics.DrawImage(image, 0, 0);
             }
 
             IntPtr henh = metafile.GetHenhmetafile();
 
-            uint bSize = GdipEmfToWmfBits(henh, (uint)0, null, MM_ANISOTROPIC, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+            uint bSize = GdipEmfToWmfBits(henh, 0, null, MM_ANISOTROPIC, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
             byte[] buffer = new byte[bSize];
             GdipEmfToWmfBits(henh, bSize, buffer, MM_ANISOTROPIC, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
 
@@ -80,24 +77,21 @@ namespace VelriRix.Business.AutoCount {
             metafile.Dispose();
             bitmap.Dispose();
 
-            MemoryStream m = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             byte[] data = File.ReadAllBytes(tempName);
             File.Delete(tempName);
-            int len = data.Length;
-            m.Write(data, 0, len);
+            stream.Write(data, 0, data.Length);
 
-            m.Close();
-            StringBuilder result = new StringBuilder(BitConverter.ToString(m.ToArray()).Replace("-", string.Empty));
-            return result.ToString();
+            stream.Close();
+            return BitConverter.ToString(stream.ToArray()).Replace("-", string.Empty);
         }
 
-        private static string ConvertImageToWmfRtf2(Image image)
+        private static string ConvertImageToWmfRtf(Image image)
         {
             string hexString = convertImageToWmfHex(image);
             int picwgoal = image.Width * 15;
             int pichgoal = image.Height * 15;
-            var shppictString = $@"{{\pict\wmetafile8\picw{image.Width}\pich{image.Height}\picwgoal{picwgoal}\pichgoal{pichgoal} " + hexString.ToString() + @"}";
-            return shppictString;
+            return $@"{{\pict\wmetafile8\picw{image.Width}\pich{image.Height}\picwgoal{picwgoal}\pichgoal{pichgoal} " + hexString + @"}";
         }
 
         public string GenerateRTF(string input) 
@@ -107,11 +101,11 @@ namespace VelriRix.Business.AutoCount {
             }
             string picture;
             using (Image image = ByteArrayToImage(HexStringToByteArray(input)))
-                picture = ConvertImageToWmfRtf2(image);
+                picture = ConvertImageToWmfRtf(image);
             StringBuilder rtfContent = new StringBuilder();
             rtfContent.AppendLine(@"{\rtf1\ansi\deff0");
             rtfContent.AppendLine(@"{\fonttbl{\f0 Arial;}}");
-            rtfContent.AppendLine(@"\viewkind4\uc1\pard\fs20 " + @String.Format(@"Image on {0}", DateTime.Now));
+            rtfContent.AppendLine(@"\viewkind4\uc1\pard\fs20 " + String.Format(@"Image on {0}", DateTime.Now));
             rtfContent.AppendLine(@"\par");
             rtfContent.AppendLine(picture);
             rtfContent.AppendLine(@".\fs20\par");
