@@ -22,7 +22,7 @@ namespace VelriRix.Business.AutoCount
 
                 if (strNewCode == "")
                 {
-                    throw new Exception(string.Format("The system is unable to generate the next Debtor Code. The issue may be due to the Debtor Code format."));
+                    throw new Exception("The system is unable to generate the next Debtor Code. The issue may be due to the Debtor Code format.");
                 }
             }
             catch (InvalidAutoDebtorCodeFormatException ex)
@@ -36,24 +36,24 @@ namespace VelriRix.Business.AutoCount
 
             return strNewCode;
         }
-        public static string GetNewCreditorCode(global::AutoCount.Authentication.UserSession userSession, string controlAccNo, string companyName)
+        public static string GetNewCreditorCode(UserSession userSession, string controlAccNo, string companyName)
         {
             string strNewCode = null;
 
             try
             {
-                strNewCode = global::AutoCount.GL.AccountCodeHelper.Create(userSession.DBSetting).GetNextCreditorCode(controlAccNo, companyName);
+                strNewCode = AccountCodeHelper.Create(userSession.DBSetting).GetNextCreditorCode(controlAccNo, companyName);
 
                 if (strNewCode == "")
                 {
-                    throw new Exception(string.Format("The system is unable to generate the next Creditor Code. The issue may be due to the Creditor Code format."));
+                    throw new Exception("The system is unable to generate the next Creditor Code. The issue may be due to the Creditor Code format.");
                 }
             }
-            catch (global::AutoCount.GL.InvalidAutoDebtorCodeFormatException ex)
+            catch (InvalidAutoDebtorCodeFormatException ex)
             {
                 throw;
             }
-            catch (global::AutoCount.Data.DataAccessException ex)
+            catch (DataAccessException ex)
             {
                 throw;
             }
