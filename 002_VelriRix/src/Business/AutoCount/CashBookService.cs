@@ -10,16 +10,16 @@ using NLog;
 using System;
 
 namespace VelriRix.Business.AutoCount {
-    public class CashBookService<CashBook> : DocumentService<CashBook> {
+    public class CashBookService<T> : DocumentService<T> {
 
         private Logger logger = LogManager.GetCurrentClassLogger();
-        private Func<CashBookType, CashBook> create;
+        private Func<CashBookType, T> create;
 
         private Func<long, bool> cancel_boolAction;
         private Func<long, bool> uncancel_boolAction;
 
-        public CashBookService(UserSession userSession, Func<CashBookType, CashBook> create, Func<long, CashBook> retrieve,
-            Func<string, CashBook> retrieveByDocNo = null) {
+        public CashBookService(UserSession userSession, Func<CashBookType, T> create, Func<long, T> retrieve,
+            Func<string, T> retrieveByDocNo = null) {
             this.create = create;
             this.retrieve = retrieve;
             this.userSession = userSession;
@@ -27,13 +27,13 @@ namespace VelriRix.Business.AutoCount {
 
         }
 
-        public CashBook UpdateOrCreate(JObject payload) {
+        public T UpdateOrCreate(JObject payload) {
             throw new NotSupportedException("UpdateOrCreate is not supported in CashBookService");
         }
 
-        public CashBook UpdateOrCreate(JObject payload, CashBookType type ) {
+        public T UpdateOrCreate(JObject payload, CashBookType type ) {
 
-            CashBook doc;
+            T doc;
             string docNo = payload.Value<string>("docNo");
             var docKey = payload["docKey"];
             if(!string.IsNullOrEmpty(docNo) && retrieveByDocNo != null) {
