@@ -104,19 +104,19 @@ namespace VelriRix.Business.AutoCount
             }
 
             // The report class, how it is created, and what it is asked.
-            var recipeJson = new ReportRecipe
+            var reportRecipe = new ReportRecipe
             {
                 Helper = (string)recipe["helper"],
                 Create = (string)recipe["create"] ?? "new",
                 Result = (string)recipe["result"]
             };
-            if (!ReportRecipeGuard.IsAllowedTypeName(recipeJson.Helper)) { return Refuse("the helper must be an AutoCount report class (not a Command)", out refusal); }
-            if (recipeJson.Create != "new" && recipeJson.Create != "Create") { return Refuse("create is \"new\" or \"Create\"", out refusal); }
-            if (recipeJson.Result != null && !Identifier.IsMatch(recipeJson.Result)) { return Refuse("result names a property", out refusal); }
+            if (!ReportRecipeGuard.IsAllowedTypeName(reportRecipe.Helper)) { return Refuse("the helper must be an AutoCount report class (not a Command)", out refusal); }
+            if (reportRecipe.Create != "new" && reportRecipe.Create != "Create") { return Refuse("create is \"new\" or \"Create\"", out refusal); }
+            if (reportRecipe.Result != null && !Identifier.IsMatch(reportRecipe.Result)) { return Refuse("result names a property", out refusal); }
             if (recipe["criteriaType"] != null)
             {
-                recipeJson.CriteriaType = recipe["criteriaType"].Type == JTokenType.String ? (string)recipe["criteriaType"] : null;
-                if (!ReportRecipeGuard.IsAllowedCriteriaTypeName(recipeJson.CriteriaType))
+                reportRecipe.CriteriaType = recipe["criteriaType"].Type == JTokenType.String ? (string)recipe["criteriaType"] : null;
+                if (!ReportRecipeGuard.IsAllowedCriteriaTypeName(reportRecipe.CriteriaType))
                 {
                     return Refuse("criteriaType must be an AutoCount …Criteria type", out refusal);
                 }
@@ -129,8 +129,8 @@ namespace VelriRix.Business.AutoCount
             if (argumentList == null)
             {
                 // Without a list: the criteria, or else the period
-                if (recipeJson.CriteriaType != null) { recipeJson.Inquire.Add("$criteria"); }
-                else { recipeJson.Inquire.Add("$fromDate"); recipeJson.Inquire.Add("$toDate"); }
+                if (reportRecipe.CriteriaType != null) { reportRecipe.Inquire.Add("$criteria"); }
+                else { reportRecipe.Inquire.Add("$fromDate"); reportRecipe.Inquire.Add("$toDate"); }
             }
             else
             {
@@ -140,34 +140,34 @@ namespace VelriRix.Business.AutoCount
                     string name = argument.Type == JTokenType.String ? (string)argument : null;
                     if (!(argument.Type == JTokenType.Boolean || argument.Type == JTokenType.Integer || argument.Type == JTokenType.Float
                         || name != null && name.Length <= 80 && (!name.StartsWith("$") || name == "$fromDate" || name == "$toDate" || name == "$criteria"))) { return Refuse("inquire arguments are the period, \"$criteria\", a bool, a number or a short text", out refusal); }
-                    recipeJson.Inquire.Add(argument.DeepClone());
+                    reportRecipe.Inquire.Add(argument.DeepClone());
                 }
             }
             // $criteria belongs in a report inquire exactly when the recipe
             // collects one
-            if (recipeJson.Inquire.Any(x => x.Type == JTokenType.String && (string)x == "$criteria") != (recipeJson.CriteriaType != null))
+            if (reportRecipe.Inquire.Any(x => x.Type == JTokenType.String && (string)x == "$criteria") != (reportRecipe.CriteriaType != null))
             {
                 return Refuse("\"$criteria\" is an inquire argument exactly when there is a criteriaType", out refusal);
             }
-            var arguments = recipe["criteria"] as JObject ?? new JObject();
-            if (recipe["criteria"] != null && recipe["criteria"].Type != JTokenType.Object || arguments.Count > 40) { return Refuse("criteria is an object of at most 40 properties", out refusal); }
-            foreach (JProperty argument in arguments.Properties())
+            var criteria = recipe["criteria"] as JObject ?? new JObject();
+            if (recipe["criteria"] != null && recipe["criteria"].Type != JTokenType.Object || criteria.Count > 40) { return Refuse("criteria is an object of at most 40 properties", out refusal); }
+            foreach (JProperty argument in criteria.Properties())
             {
                 string value = argument.Value.Type == JTokenType.String ? (string)argument.Value : null;
                 bool fine = argument.Value.Type == JTokenType.Boolean || argument.Value.Type == JTokenType.Integer || argument.Value.Type == JTokenType.Float
                     || value != null && value.Length <= 80 && (!value.StartsWith("$") || value == "$fromDate" || value == "$toDate");
                 if (!Identifier.IsMatch(argument.Name) || !fine) { return Refuse("criteria " + argument.Name + " is a bool, a number, a short text or the period", out refusal); }
-                recipeJson.Criteria[argument.Name] = argument.Value.DeepClone();
+                reportRecipe.Criteria[argument.Name] = argument.Value.DeepClone();
             }
             var filters = recipe["filters"] as JObject ?? new JObject();
             if (recipe["filters"] != null && recipe["filters"].Type != JTokenType.Object || filters.Count > 8) { return Refuse("filters is an object of at most 8 properties", out refusal); }
             foreach (JProperty filter in filters.Properties())
             {
                 string input = filter.Value.Type == JTokenType.String ? (string)filter.Value : null;
-                if (!Identifier.IsMatch(filter.Name) || input == null || definition.Inputs.All(x => x.Name != input) || recipeJson.Criteria.ContainsKey(filter.Name)) { return Refuse("filter " + filter.Name + " names one of the report's inputs", out refusal); }
-                recipeJson.Filters[filter.Name] = input;
+                if (!Identifier.IsMatch(filter.Name) || input == null || definition.Inputs.All(x => x.Name != input) || reportRecipe.Criteria.ContainsKey(filter.Name)) { return Refuse("filter " + filter.Name + " names one of the report's inputs", out refusal); }
+                reportRecipe.Filters[filter.Name] = input;
             }
-            definition.Recipe = recipeJson;
+            definition.Recipe = reportRecipe;
             return definition;
         }
 
